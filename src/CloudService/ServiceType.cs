@@ -1,0 +1,6 @@
+namespace CloudService;
+
+public enum ServiceType
+{
+    Default, Blue, Time
+}

@@ -1,0 +1,57 @@
+using System.Text;
+
+namespace TalriTia.Barcode;
+
+public class BarcodeFromKeyboardInput
+{
+    private readonly StringBuilder _barcodeSB;
+
+    private DateTime _lastCharacterInput;
+
+    private bool _isValid;
+
+    private readonly TimeSpan _interval;
+    private readonly int _minLength;
+
+    private readonly char? _finalChar;
+    private readonly Action<string>? _onBarcodeComplete;
+
+    public BarcodeFromKeyboardInput(TimeSpan _interval, int _minLength, char? _finalChar = null, Action<String>? _onBarcodeComplete = null)
+    {
+        this._interval = _interval;
+        this._minLength = _minLength;
+        this._finalChar = _finalChar;
+        this._onBarcodeComplete = _onBarcodeComplete;
+        _barcodeSB = new StringBuilder();
+        _lastCharacterInput = DateTime.MinValue;
+    }
+
+    public bool IgnoreEnter { get; set; }
+    
+    public string Barcode => _barcodeSB.ToString();
+
+    public bool IsValidBarcode => _isValid && Barcode.Length >= _minLength;
+
+    public void SetNewChar(char newChar)
+    {
+        if (_lastCharacterInput > DateTime.UtcNow - _interval)
+        {
+            _isValid = true;
+
+            if(newChar == _finalChar)
+            {
+                _onBarcodeComplete?.Invoke(Barcode);
+                _barcodeSB.Clear();
+            }
+        }
+        else
+        {
+            _barcodeSB.Clear();
+            _isValid = false;
+        }
+
+        _lastCharacterInput = DateTime.UtcNow;
+        _barcodeSB.Append(newChar);
+
+    }
+}

@@ -1,0 +1,9 @@
+namespace PocketTime.Model;
+public enum AppStatus
+{
+    Unknown,
+    OnlineAllDataSynced,
+    OnlineSyncingInProgress,
+    OnlineLanmeNoOffline,
+    Offline
+}

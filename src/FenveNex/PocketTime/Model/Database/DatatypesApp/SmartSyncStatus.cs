@@ -1,0 +1,15 @@
+namespace PocketTime.Model.Database.DatatypesApp;
+
+public enum SmartSyncStatus
+{
+    /// <summary>
+    /// Alles OK
+    /// </summary>
+    Ok,
+
+
+    /// <summary>
+    /// Konflikt
+    /// </summary>
+    Problem
+}

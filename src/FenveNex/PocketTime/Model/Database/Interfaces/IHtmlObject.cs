@@ -1,0 +1,5 @@
+namespace PocketTime.Model.Database.Interfaces;
+public interface IHtmlObject
+{
+    string Html { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace PocketTime.Model.Database.Interfaces;
+public interface ITypeKostenstelle
+{
+    string PT2_KS { get; }
+}

@@ -1,0 +1,6 @@
+namespace PocketTime.Model;
+public enum EntityChangeOperation
+{
+    InsertOrUpdate,
+    Delete
+}

@@ -1,0 +1,2 @@
+namespace PocketTime.Model;
+public enum Language { German, English }

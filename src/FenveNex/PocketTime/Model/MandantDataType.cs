@@ -1,0 +1,8 @@
+namespace PocketTime.Model;
+public enum MandantDataType
+{
+    All,
+    Praesenz,
+    Erfassung,
+    Permissions
+}

@@ -1,0 +1,6 @@
+namespace PocketTime.Model;
+public enum UserLoginStatus
+{
+    NotLoggedIn, 
+    UserLoggedIn
+}

@@ -1,0 +1,6 @@
+namespace PocketTime.UserInterface;
+public enum ErfassungGrouping
+{
+    ByTime,
+    ByObject
+}

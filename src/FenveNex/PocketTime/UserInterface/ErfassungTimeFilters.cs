@@ -1,0 +1,7 @@
+namespace PocketTime.UserInterface;
+public enum ErfassungTimeFilters
+{
+    Day,
+    Week,
+    Month
+}

@@ -1,0 +1,6 @@
+namespace PocketTime.UserInterface;
+public enum ErfassungViews
+{
+    Presence,
+    Erfassung
+}

@@ -1,0 +1,2 @@
+namespace PocketTime.UserInterface;
+public enum MandantLoginState { NotDone, Success, Error }

@@ -1,0 +1,6 @@
+namespace PocketTime;
+
+public static class AppSettings
+{
+    public const int BatchSizeGetData = 100;
+}

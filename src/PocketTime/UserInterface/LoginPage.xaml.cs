@@ -1,0 +1,12 @@
+using CommunityToolkit.Mvvm.Messaging;
+using PocketTime.Logic;
+using PocketTime.Model;
+
+namespace PocketTime.UserInterface;
+
+/// <summary>
+/// Startansicht
+/// </summary>
+public partial class LoginPage : ContentPage, IRecipient<MandantSelectedMessage>
+{
+}

@@ -1,0 +1,10 @@
+namespace TalriTia.Barcode;
+
+public enum BarcodeCommand
+{
+	None,
+	Kommen,
+	Gehen,
+	Pause,
+	Ende,
+}

@@ -1,0 +1,10 @@
+namespace TalriTia.Barcode;
+
+public enum BarcodeObject
+{
+	None,
+	Adresse,
+	Auftrag,
+	Werkauftrag,
+	Projekt,
+}

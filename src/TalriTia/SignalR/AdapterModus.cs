@@ -1,0 +1,9 @@
+namespace TalriTia.SignalR;
+
+public enum AdapterModus
+{
+	None,
+	WriteAdapterValueOnly,
+	WriteBoth,
+	WriteValueOnly,
+}

@@ -1,0 +1,10 @@
+namespace TalriTia.SignalR;
+
+public enum ClientType
+{
+	Default,
+	App,
+	LanmeNo,
+	BelegService,
+	All,
+}

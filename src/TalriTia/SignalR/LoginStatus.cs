@@ -1,0 +1,13 @@
+namespace TalriTia.SignalR;
+
+public enum LoginStatus
+{
+	Success,
+	MandantWrong,
+	ServerGuidWrong,
+	UserWrong,
+	UserUnknown,
+	Error,
+	AppVersionTooOld,
+	CustomerServerNotConnected,
+}

@@ -1,0 +1,9 @@
+namespace TalriTia.Update;
+
+public enum AutoUpdateOption
+{
+	NoAutoUpdate,
+	AutoUpdateFastRollout,
+	AutoUpdateSlowRollout,
+	AutoUpdateNightObligatory,
+}

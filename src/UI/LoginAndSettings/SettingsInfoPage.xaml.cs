@@ -1,0 +1,15 @@
+using PocketTime.Helpers.Models;
+using PocketTime.Resources;
+using PocketTime.UserInterface;
+
+namespace PocketTime.UserInterface;
+
+public partial class SettingsInfoPage : ContentPage
+{
+    public SettingsInfoPage(ViewModelLogin viewModelLogin)
+    {
+        InitializeComponent();
+
+        BindingContext = viewModelLogin;
+    }
+}
