@@ -155,9 +155,9 @@ public static class DateTimeHelper
     /// </summary>
     public static DateTime? RoundToMinutes(this DateTime? dateTime, int minutesToRound)
     {
-        if (dateTime is null)
+        if (dateTime is null || minutesToRound <= 0)
         {
-            return null;
+            return dateTime;
         }
 
         DateTime d = (DateTime)dateTime;

@@ -1,7 +1,5 @@
 using System.Data;
 using System.Text.RegularExpressions;
-using TalriTia.RestApiGeneric.Dtos;
-using TalriTia.RestApiGeneric.Helpers;
 using Newtonsoft.Json;
 using RestSharp;
 

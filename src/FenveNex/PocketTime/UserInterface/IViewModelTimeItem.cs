@@ -1,7 +1,5 @@
 using LanmeNo.Model.Database.Datatypes;
 using PocketTime.Model.Database.Interfaces;
-using PocketTime.UserInterface.Data;
-using PocketTime.UserInterface.Time;
 using System;
 
 namespace PocketTime.UserInterface;

@@ -1,3 +1,4 @@
+using static TalriTia.Log;
 using LanmeNo.Model.Database;
 
 using TalriTia.Database;

@@ -1,3 +1,4 @@
+using static TalriTia.Log;
 using SQLite;
 using TalriTia.Database;
 

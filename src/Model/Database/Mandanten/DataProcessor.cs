@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using TalriTia.Database.Grundlagen;
 using System.Runtime.CompilerServices;
 
-using CsResultsAndExceptions;
 
 using PocketTime.Model.Database.DatatypesApp;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using TalriTia.Database.Grundlagen;
-using TalriTia.RestApiGeneric.Helpers;
 
 namespace TalriTia.SettingsManager;
 

@@ -1,3 +1,4 @@
+using static TalriTia.Log;
 using TalriTia.Database;
 using SQLite;
 using System;

@@ -164,7 +164,7 @@ public partial class TimeBarcode
     {
         if (ObjectType == BarcodeObject.None && string.IsNullOrEmpty(Kostenart) && Command == BarcodeCommand.None)
         {
-            XSystem.Log.logger.Warn($"Scanned Barcode {this} is not OK for PT2");
+            TalriTia.Log.logger.Warn($"Scanned Barcode {this} is not OK for PT2");
             return false;
         }
 

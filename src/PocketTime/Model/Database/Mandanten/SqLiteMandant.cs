@@ -10,7 +10,7 @@ using TalriTia.SignalR.Client;
 using TalriTia.StringTools;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json;
-using PocketTime.TalriTia.Maui.Device;
+using TalriTia.Maui.Device;
 using PocketTime.Model.Database.DatatypesApp;
 using PocketTime.Model.Database.Interfaces;
 using SQLite;

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace PocketTime.Model.Database.Mandanten;
 public interface IDataProcessor
 {
-    Task<(bool fullSynced, long maxId, bool tablesRecreated, HashSet<Type> tablesReset, bool noMoreData)> ProcessDataEntries(
+    Task<(bool moreDataToProcess, long lastDataId, bool singleMessageReceived, HashSet<Type> changedTypes, bool needSyncReset)> ProcessDataEntries(
         int mandantId,
         ITimeRemoteClient remoteClient,
         long lastDatId,

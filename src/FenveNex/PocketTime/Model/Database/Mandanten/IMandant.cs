@@ -1,6 +1,6 @@
 using TalriTia.Database.Grundlagen;
 using TalriTia.SettingsManager;
-using TalriTia.SignalR.LoginResult;
+using static TalriTia.SignalR.LoginResult;
 using PocketTime.Model.Database.DatatypesApp;
 using PocketTime.Model.Database.Interfaces;
 using System;
