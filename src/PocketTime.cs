@@ -33,9 +33,9 @@ using TalriTia.Maui.Theme;
 
 namespace PocketTime {
 	public static class Constants {
-		public const string SignalRUrl = "https://sync.timetracking.example/signalr";
-		const string BaseUrl = "https://sync.timetracking.example/";
-		public const string RestApiUrl = $"{BaseUrl}api";
+		public static string SignalRUrl => $"{BaseUrl}signalr";
+		static readonly string BaseUrl = Environment.GetEnvironmentVariable("POCKETTIME_SYNC_URL") ?? "https://sync.timetracking.example/";
+		public static string RestApiUrl => $"{BaseUrl}api";
 		public static string AppDataPath => FileSystem.Current.AppDataDirectory;
 		public static Guid? DeviceGuid { get; set; }
 		public static readonly string LogfilePath = Path.Combine(AppDataPath, "log");

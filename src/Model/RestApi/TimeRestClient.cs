@@ -36,7 +36,7 @@ public class TimeRestClient : ITimeRemoteClient
 
     public TimeRestClient(ISignalRClient signalRClient)
     {
-        _restApiBaseUrl = "https://pt2.sync-service.example/api";
+        _restApiBaseUrl = Constants.RestApiUrl;
         _signalRClient = signalRClient;
     }
 
@@ -61,7 +61,7 @@ public class TimeRestClient : ITimeRemoteClient
         Dictionary<string, string> headers = new()
         {
             { "MandantId", mandantId.ToString() },
-            { "ServiceType", ((int)ServiceType.PocketTime).ToString() },
+            { "ServiceType", ((int)CloudService.ServiceType.Time).ToString() },
             { "ExcludeDeleted", excludeDeleted.ToString() },
             { "GetNewestOnly", getNewestOnly.ToString() }
         };
@@ -76,8 +76,8 @@ public class TimeRestClient : ITimeRemoteClient
         {
             result = await RestApiClient.GetWithHeadersAsync<List<Data>>(
                 baseUrl: _restApiBaseUrl,
-                relativeUrl: relativeUrl,
-                connectionId: ConnectionId!,
+                endPoint: relativeUrl,
+                seed: ConnectionId!,
                 headers: headers);
         }
         catch (NotAuthorizedException)
@@ -145,9 +145,9 @@ public class TimeRestClient : ITimeRemoteClient
         {
             await RestApiClient.PostAsync<string>(
                 baseUrl: _restApiBaseUrl,
-                relativeUrl: "change",
-                jsonData: encryptedData,
-                connectionId: ConnectionId,
+                endPoint: "change",
+                data: encryptedData,
+                seed: ConnectionId,
                 headers: headers);
         }
         catch (NotAuthorizedException)

@@ -27,7 +27,7 @@ public static class RC4
         return stringBuilder.ToString();
     }
 
-    public static string? Decrypt(string data, int[]? keys = null)
+    public static string? Decrypt(this string data, int[]? keys = null)
     {
         if (data == null)
             return null;

@@ -82,10 +82,10 @@ public class Dateien : PT2Dateien, IEditableType, IAppTypeBase
 
     public string StatusSymbol {
         get {
-            if (SmartSyncStatus == SmartSyncStatus.none)
+            if (SmartSyncStatus == SmartSyncStatus.None)
                 return "";
             else {
-                if (SyncStatus == SyncStatus.Insert || SyncStatus == SyncStatus.Edit)
+                if (SyncStatus == SyncStatus.New || SyncStatus == SyncStatus.Edit)
                     return ViewHelper.GetSymbol(SyncStatus);
                 else
                     return "";

@@ -12,6 +12,9 @@ namespace PocketTime.Model.Database.DatatypesApp;
 
 [TableAttribute("PT2_User")]
 public class TypeUserApp : TimeUser, IAppTypeBase {
+    public const string Ncl_UserKurzName = nameof(USR_Kurz);
+    public const string Ncl_UserLpeId = nameof(USR_LPE_ID);
+
     string IAppTypeBase.TableName => TableName;
 
     [PrimaryKeyAttribute]

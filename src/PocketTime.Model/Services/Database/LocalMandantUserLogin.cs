@@ -87,7 +87,7 @@ public class SqLiteAppSettings : IAppSettings
         await CheckTableExistsAndCreateIfNot(MandantLogin.TableName);
         await CheckTableExistsAndCreateIfNot(UserLogin.TableName);
 
-        var currentVersion = await _grundlagen.ReadAsync(KeyNameMandant.DbVersion, DbVersionApp, writeShowConfigIfNot: true);
+        var currentVersion = await _grundlagen.ReadAsync(KeyNameMandant.DbVersion, DbVersionApp);
 
         while (currentVersion < DbVersionApp)
         {
@@ -200,7 +200,7 @@ public class SqLiteAppSettings : IAppSettings
             true);
         try
         {
-            return await connection.GetAsync<MandantLogin>(mandantId);
+            return await connection.FindAsync<MandantLogin>(mandantId);
         }
         catch(KeyNotFoundException)
         {

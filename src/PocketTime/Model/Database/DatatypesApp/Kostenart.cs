@@ -9,6 +9,7 @@ namespace PocketTime.Model.Database.DatatypesApp;
 [Table("PT2_Kostenarten")]
 public class Kostenart : IAppTypeBase, IObjectSelectionType
 {
+	public const string ColNameZKA_TYPE = nameof(ZKA_TYPE);
 	public const string TableName = $"PT2_Kostenarten";
 
 	string IAppTypeBase.TableName => TableName;

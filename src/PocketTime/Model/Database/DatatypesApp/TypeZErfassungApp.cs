@@ -10,9 +10,10 @@ using SQLite;
 namespace PocketTime.Model.Database.DatatypesApp;
 
 [Table("PT2_Erfassung")]
-public class TypeZErfassungApp : TypeZErfassung, IEditableType
+public class TypeZErfassungApp : TypeZErfassung, IEditableType, IDateTypeWithStartStop
 {
 	public const string TableName = $"PT2_Erfassung";
+	public const string ColNameZER_LPE = nameof(ZER_LPE);
 
 	[PrimaryKey]
 	public override Guid Guid { get; set; }

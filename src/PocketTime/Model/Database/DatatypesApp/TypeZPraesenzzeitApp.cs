@@ -8,9 +8,10 @@ using SQLite;
 namespace PocketTime.Model.Database.DatatypesApp;
 
 [Table("PT2_Praesenz")]
-public class TypeZPraesenzzeitApp : TypeZPraesenzzeit, IEditableType
+public class TypeZPraesenzzeitApp : TypeZPraesenzzeit, IEditableType, IDateTypeWithStartStop
 {
 	public const string TableName = $"PT2_Praesenz";
+	public const string ColNameZPZ_LPE_ID = nameof(ZPZ_LPE_ID);
 
     [PrimaryKey]
     public override Guid Guid { get; set; }

@@ -1,6 +1,7 @@
 using System.Linq.Expressions;
 using CommunityToolkit.Mvvm.Messaging;
 using TalriTia;
+using TalriTia.Database;
 using TalriTia.Database.Grundlagen;
 using TalriTia.DateTimeHelper;
 using TalriTia.FilesFolders;
@@ -74,7 +75,7 @@ public class SqLiteMandant : SqLiteBase, IMandant,
 
     public async Task CheckTableExistsAndCreateIfNot(string table)
     {
-        SQLiteAsyncConnection connection = new(DbFileNameMandant, Constants.Flags);
+        SQLiteAsyncConnection connection = new(DbFileNameMandant, SqLiteConstants.Flags);
         if (!await SqLite.TableExists(connection, table)) await CreateTable(connection, table);
     }
 
@@ -171,7 +172,7 @@ public class SqLiteMandant : SqLiteBase, IMandant,
         Log.logger.Warn($"reset Mandant with ID {MandantId}");
         try
         {
-            ResetDatabase(new SQLiteAsyncConnection(DbFileNameMandant, Constants.Flags));
+            ResetDatabase(new SQLiteAsyncConnection(DbFileNameMandant, SqLiteConstants.Flags));
             FilesAndFolders.DeleteFolder(Constants.PicturePath);
             Directory.CreateDirectory(Constants.PicturePath);
             MandantId = 0;
@@ -382,7 +383,7 @@ public class SqLiteMandant : SqLiteBase, IMandant,
 
     private async void OnSignalRLogin(object? sender, SignalRConnectedAndLoggedInEventArgs eventArgs)
     {
-        if (eventArgs.LoginResult.LoginStatus != LoginStatus.LoginSuccessful)
+        if (eventArgs.LoginResult.LoginStatus != LoginStatus.Success)
         {
             Log.logger.Trace("SignalR Login failed");
             return;
@@ -537,7 +538,7 @@ public class SqLiteMandant : SqLiteBase, IMandant,
 
     private async Task CleanUserTable()
     {
-        SQLiteAsyncConnection conn = new(DbFileNameMandant, Constants.Flags);
+        SQLiteAsyncConnection conn = new(DbFileNameMandant, SqLiteConstants.Flags);
         List<TypeUserApp> list = await conn.QueryAsync<TypeUserApp>("select * from PT2_User");
         bool hasInvalidUsers = list.Exists(x => x.LPE_Nr == 0);
         if (hasInvalidUsers)
@@ -554,7 +555,7 @@ public class SqLiteMandant : SqLiteBase, IMandant,
 
     private async Task AddMissingColumns()
     {
-        SQLiteAsyncConnection conn = new(DbFileNameMandant, Constants.Flags);
+        SQLiteAsyncConnection conn = new(DbFileNameMandant, SqLiteConstants.Flags);
 
         if (await TypeUserApp.AddColumns(conn)) _cloudCommunication.AddTask(new CloudCommunicationGetUser());
 
@@ -578,7 +579,7 @@ public class SqLiteMandant : SqLiteBase, IMandant,
 
     private async Task UpdateDatabaseByOneVersion(int currentDbVersion)
     {
-        SQLiteAsyncConnection connection = new(DbFileNameMandant, Constants.Flags);
+        SQLiteAsyncConnection connection = new(DbFileNameMandant, SqLiteConstants.Flags);
         await Task.Delay(1); // so return Task will not directly return and throw exceptions
         if (currentDbVersion == 1)
         {

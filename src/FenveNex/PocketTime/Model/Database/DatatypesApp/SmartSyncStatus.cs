@@ -11,5 +11,10 @@ public enum SmartSyncStatus
     /// <summary>
     /// Konflikt
     /// </summary>
-    Problem
+    Problem,
+
+    /// <summary>
+    /// Nichts zu melden
+    /// </summary>
+    None
 }
