@@ -156,7 +156,16 @@ public sealed class SyncStore
                 QUE_ID = ++_lastQueId, QUE_Mandant_ID = mandantId, QUE_Typ = type, QUE_Key = dbKey, QUE_Value = value,
                 QUE_Guid = guid, QUE_TimeStamp = DateTime.Now, QUE_Status = ChangeStatus.ConfirmedToApp,
             });
-        return Upsert(NewRow(mandantId, type, key, value, guid), notify: true);
+        return Upsert(NewRow(mandantId, type, key, value == null ? null : WithGuid(mandantId, value, guid), guid), notify: true);
+    }
+
+    /// <summary>Books a change as the back office does: the entity keeps the Guid that came in the header
+    /// (the app leaves it out of the body).</summary>
+    private string WithGuid(int mandantId, string encryptedValue, Guid guid)
+    {
+        var entity = JObject.Parse(Decrypt(mandantId, encryptedValue) ?? "{}");
+        entity["Guid"] = guid;
+        return Encrypt(mandantId, entity.ToString(Formatting.None));
     }
 
     public void AddFile(UploadedFile file)
