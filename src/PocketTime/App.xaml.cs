@@ -6,9 +6,11 @@ using TalriTia.Database.Grundlagen.SQLiteBasic;
 using TalriTia.DataModel;
 using TalriTia.Util;
 using Microsoft.Maui.Devices;
+#if WINDOWS
 using Microsoft.UI;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Windowing;
+#endif
 using PocketTime.Model;
 using PocketTime.Model.Cloud;
 using PocketTime.Model.Database;
@@ -29,7 +31,9 @@ using PocketTime.Model.DataImportExport.Json.JsonV06.Urlaub;
 using PocketTime.Model.DataImportExport.Json.JsonV06.Zeitspeicher;
 using PocketTime.Model.DataImportExport.Shared;
 using PocketTime.ViewModel;
+#if WINDOWS
 using WinRT.Interop;
+#endif
 using Switch = Microsoft.Maui.Controls.Compatibility.Switch;
 
 namespace PocketTime;
@@ -54,6 +58,7 @@ public partial class App : Application
         _cloudCommunication = cloudCommunication;
         _appSettings = appSettings;
 
+#if WINDOWS
         // Window Mapper
         WindowHandler.Mapper.AppendToMapping("IWindow", async (handler, view) =>
         {
@@ -76,6 +81,7 @@ public partial class App : Application
             }
 
         });
+#endif
         
         MainPage = new AppShell(viewModelApp);
         

@@ -2,7 +2,7 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 
-namespace PocketTime.TalriTia.Maui.Device;
+namespace TalriTia.Maui.Device;
 
 public class MauiDeviceInfo
 {
