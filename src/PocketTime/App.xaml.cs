@@ -2,9 +2,6 @@ using System.Runtime.InteropServices;
 using CommunityToolkit.Mvvm.Messaging;
 using TalriTia;
 using TalriTia.Database.Grundlagen;
-using TalriTia.Database.Grundlagen.SQLiteBasic;
-using TalriTia.DataModel;
-using TalriTia.Util;
 using Microsoft.Maui.Devices;
 #if WINDOWS
 using Microsoft.UI;
@@ -12,24 +9,8 @@ using Microsoft.UI.Composition;
 using Microsoft.UI.Windowing;
 #endif
 using PocketTime.Model;
-using PocketTime.Model.Cloud;
 using PocketTime.Model.Database;
-using PocketTime.Model.Database.Anwesenheiten;
-using PocketTime.Model.Database.Buchungstypen;
-using PocketTime.Model.Database.Einstellungen;
 using PocketTime.Model.Database.Mandanten;
-using PocketTime.Model.Database.Timeline_Aktivitäten;
-using PocketTime.Model.Database.Urlaub;
-using PocketTime.Model.Database.Zeitspeicher;
-using PocketTime.Model.DataImportExport;
-using PocketTime.Model.DataImportExport.CSV;
-using PocketTime.Model.DataImportExport.Json;
-using PocketTime.Model.DataImportExport.Json.JsonV06;
-using PocketTime.Model.DataImportExport.Json.JsonV06.Einstellungen;
-using PocketTime.Model.DataImportExport.Json.JsonV06.Timeline_Aktivitäten;
-using PocketTime.Model.DataImportExport.Json.JsonV06.Urlaub;
-using PocketTime.Model.DataImportExport.Json.JsonV06.Zeitspeicher;
-using PocketTime.Model.DataImportExport.Shared;
 using PocketTime.ViewModel;
 #if WINDOWS
 using WinRT.Interop;

@@ -7,7 +7,6 @@ using TalriTia.Log;
 using TalriTia.Maui;
 using Microsoft.Maui.Graphics;
 using PocketTime.Resources;
-using TcpShared.Enums;
 using PocketTime.Model;
 using PocketTime.Model.Database.DatatypesApp;
 using PocketTime.ViewModel;

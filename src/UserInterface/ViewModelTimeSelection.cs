@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using Microsoft.Maui.Controls.PlatformConfiguration;
 using PocketTime.Model;
-using PocketTime.Services;
 using System.Collections.ObjectModel;
 
 namespace PocketTime.UserInterface

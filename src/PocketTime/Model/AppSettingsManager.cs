@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging;
 using TalriTia;
-using TalriTia.Data;
 using TalriTia.Maui.Theme;
 using TalriTia.SettingsManager;
 using TalriTia.Database.Grundlagen;

@@ -4,8 +4,6 @@ using Microsoft.Maui.Networking;
 using LanmeNo.Model.Database.Datatypes;
 using CommunityToolkit.Mvvm.Messaging;
 using TalriTia;
-using TalriTia.Data.RequestEntityFilter;
-using TalriTia.Database.Extensions;
 using TalriTia.Database.Grundlagen;
 using TalriTia.Maui.Connection;
 using TalriTia.RestApiGeneric;

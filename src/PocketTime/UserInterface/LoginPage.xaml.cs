@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Messaging;
-using PocketTime.Logic;
 using PocketTime.Model;
 
 namespace PocketTime.UserInterface;

@@ -1,4 +1,3 @@
-using PocketTime.Helpers.Models;
 using PocketTime.Resources;
 using PocketTime.UserInterface;
 

@@ -12,7 +12,6 @@ using PocketTime.Model.Database.Mandanten;
 using PocketTime.Model.Database.DatatypesApp;
 using PocketTime.Model;
 using PocketTime.Helpers;
-using PocketTime.Model.Database.Rpc;
 using PocketTime.Resources;
 #if IOS || MACCATALYST
 using PocketTime.Platforms.iOS;

@@ -1,5 +1,3 @@
-using PocketTime.Data;
-using PocketTime.Management;
 using PocketTime.Model;
 
 namespace PocketTime.UserInterface;

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using TalriTia.Crypto;
 using TalriTia.Database.Grundlagen;
-using TalriTia.Json;
 using static TalriTia.Log;
 using TalriTia.Maui.Dialogs;
 using TalriTia.Maui.Mailing;

@@ -8,7 +8,6 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using NLog;
 using PocketTime.Model.Database;
-using PocketTime.Model.Database.Datatypes;
 using PocketTime.Model.Database.DatatypesApp;
 using PocketTime.Model.Database.Interfaces;
 using PocketTime.Resources;

@@ -2,19 +2,12 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using TalriTia.DateTimeHelper;
-using TalriTia.Logs;
 using PocketTime.Model;
-using PocketTime.Model.Database.ConnectionDefinition;
 using PocketTime.Model.Database.Mandanten;
 using PocketTime.Resources;
 using Color = Microsoft.Maui.Graphics.Color;
-using PocketTime.Model.Database.TableDataEntityFramework;
 using PocketTime.Model.Database.DatatypesApp;
-using TalriTia.LinqExtensions;
-using PocketTime.Model.Database.DatatypesEF;
 using System.Linq;
-using PocketTime.Model.Database.Utilities;
-using PocketTime.Integration;
 
 namespace PocketTime.UserInterface;
 

@@ -2,8 +2,6 @@ using LanmeNo.Model.Database;
 using LanmeNo.Model.Database.Datatypes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TalriTia.EnumUtil;
-using NET;
-using PocketTime.Enums;
 using PocketTime.Model;
 using PocketTime.Model.Database;
 using PocketTime.Model.Database.DatatypesApp;

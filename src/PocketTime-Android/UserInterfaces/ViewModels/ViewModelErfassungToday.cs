@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using TalriTia;
 using TalriTia.DateTimeHelper;
-using NET;
 using PocketTime.Model;
 using PocketTime.Model.Database;
 using PocketTime.Model.Database.DatatypesApp;
@@ -17,10 +16,8 @@ using TalriTia.Maui.Dialogs;
 // ReSharper disable once RedundantUsing  -- Required for Database Extensions
 using TalriTia.Database.Grundlagen;
 
-using PocketTime.Model.BusinessLogic;
 
 // ReSharper disable once RedundantUsing
-using PocketTime.Model.MandantManager;
 
 namespace PocketTime.UserInterface;
 

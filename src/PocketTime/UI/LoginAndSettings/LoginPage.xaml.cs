@@ -3,13 +3,9 @@ using PocketTime.Model;
 using PocketTime;
 using PocketTime.Resources;
 using System.Text.Json;
-using PocketTimeLogic.Model;
-using PocketTimeLogic;
 using PocketTime.Helpers;
 using System.Net.Http.Headers;
-using PocketTime.Interfaces;
 using System.Net.Http;
-using PocketTime.WinUI.Helpers;
 using CommunityToolkit.Maui.Converters;
 
 namespace PocketTime.UserInterface;

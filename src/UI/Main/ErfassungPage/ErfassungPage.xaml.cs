@@ -7,20 +7,10 @@ using static PocketTime.UserInterface.ColorCalculator;
 
 namespace PocketTime.UserInterface;
 
-using Communication;
-using Controlz;
-using DataAccess;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Media;
 using Microsoft.Maui.Storage;
-using Microsoft.UI.Input;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Data;
-using Models;
-using Utils;
-using ViewSystem;
-using Windows.Foundation;
 
 public partial class ErfassungPage : ContentPage
 {

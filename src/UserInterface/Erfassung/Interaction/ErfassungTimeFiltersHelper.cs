@@ -1,5 +1,4 @@
 using System;
-using TalriTia.Attributes;
 using PocketTime.Resources;
 
 

@@ -7,7 +7,6 @@ using TalriTia.DateTimeHelper;
 using CommunityToolkit.Mvvm.Messaging;
 using PocketTime.Model.Database;
 using PocketTime.Resources;
-using TalriTia.Theme;
 using TalriTia.Database.Grundlagen;
 using TalriTia.Maui.Theme;
 

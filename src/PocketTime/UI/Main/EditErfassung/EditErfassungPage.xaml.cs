@@ -1,9 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
-using PocketTime.Config;
-using PocketTime.Extensions;
 using PocketTime.Model.Database.DatatypesApp;
-using PocketTime.UI.Popup;
-using PureWeen.Maui.FixesAndWorkarounds;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 

@@ -1,4 +1,3 @@
-using PocketTime.Classes;
 using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Maui.Markup;
 

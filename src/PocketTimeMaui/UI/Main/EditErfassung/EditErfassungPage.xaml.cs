@@ -1,6 +1,4 @@
 using CommunityToolkit.Maui.Views;
-using PocketTime.ViewModels;
-using PocketTime.DataModels;
 using PocketTime.Resources;
 using PocketTime.Model;
 using TalriTia.Maui.Theme;

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PocketTime.Database;
 
 namespace PocketTime.UserInterface;
 

@@ -1,6 +1,5 @@
 namespace PocketTime.UserInterface
 {
-    using TalriTia.Extensions;
     using TalriTia.Maui.Dialogs;
     using Microsoft.Maui.Controls;
     using Microsoft.Maui.Graphics;
