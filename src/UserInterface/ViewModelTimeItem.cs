@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using LanmeNo.Model.Database.Datatypes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using TalriTia.DateTimeHelper;
-using TalriTia.Log;
+using static TalriTia.Log;
 using TalriTia.Maui;
 using Microsoft.Maui.Graphics;
 using PocketTime.Resources;
@@ -15,7 +15,7 @@ using static TalriTia.Maui.Theme.ThemeHelper;
 
 namespace PocketTime.UserInterface;
 
-public abstract partial class ViewModelTimeItem : ViewModelBase, IViewModelTimeItem, IViewModelScheduler
+public abstract partial class ViewModelTimeItem : ObservableObject, IViewModelTimeItem, IViewModelScheduler
 {
     protected readonly ActiveUserPermissions _permissions;
     
@@ -36,6 +36,8 @@ public abstract partial class ViewModelTimeItem : ViewModelBase, IViewModelTimeI
     public abstract double EntityStd100 { get; set; }
     public abstract DateTime? EntityVon { get; set; }
     public abstract DateTime? EntityBis { get; set; }
+    public bool HasStart => EntityVon != null;
+    public bool HasEnd => EntityBis != null;
 
     public abstract bool IsTeam { get; }
     public abstract Guid? TeamGuid { get; set; }

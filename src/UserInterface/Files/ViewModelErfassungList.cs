@@ -122,7 +122,7 @@ public partial class ViewModelErfassungList : ObservableObject,
 
     private string GetExpandableHeader(ITimeEntityViewExpandable vmEntity)
     {
-        if (CurrentView == ErfassungViews.Erfassung && CurrentGrouping != ErfassungGrouping.None)
+        if (CurrentView == ErfassungViews.Erfassung && CurrentGrouping == ErfassungGrouping.ByObject)
             return vmEntity.ViewObject;
         return vmEntity.EntityDate.ToString(LangRes.FormatDate, System.Globalization.CultureInfo.InvariantCulture);
     }
@@ -455,7 +455,7 @@ public partial class ViewModelErfassungList : ObservableObject,
             {
                 RemoveEntity(itemToUpdate, erfassungExpandable);
             }
-            else if (changeOperation == EntityChangeOperation.Insert)
+            else if (changeOperation == EntityChangeOperation.InsertOrUpdate)
             {
                 var index = erfassungExpandable.Children.IndexOf(itemToUpdate);
                 erfassungExpandable.Children[index] = temp;

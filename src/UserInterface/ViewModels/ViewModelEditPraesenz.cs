@@ -18,7 +18,9 @@ using XCalendar.Core.Models;
 
 namespace PocketTime.UserInterface;
 
+#if WINDOWS
 [WinRT.GeneratedBindableCustomProperty]
+#endif
 public partial class ViewModelEditPraesenz : ObservableObject, IQueryAttributable
 {
   public bool ViewIsActive { get; set; } = false;

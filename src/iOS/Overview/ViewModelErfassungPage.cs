@@ -202,7 +202,7 @@ public partial class ViewModelErfassungPage : ObservableObject, IRecipient<Erfas
     [RelayCommand]
     public Task Erfassung()
     {
-        return _viewModelOverview.Erfassung(_viewModelErfassungList.SelectedDate.ToDateTime(TimeOnly.FromTimeSpan(DateTime.Now.TimeOfDay)), updateInputType: !SelectedDayIsToday);
+        return _viewModelOverview.Erfassung(_viewModelErfassungList.SelectedDate.ToDateTime(TimeOnly.FromTimeSpan(DateTime.Now.TimeOfDay)), nacherfassung: !SelectedDayIsToday);
     }
 
     public async Task SwitchView(ErfassungViews targetView)

@@ -41,6 +41,8 @@ namespace PocketTime.UserInterface
             return !_dbItem.Equals(_dbItemOriginal);
         }
 
+        public bool OriginalItemHasEnd => _dbItemOriginal.ZPZ_Bis != null;
+
         protected override bool OriginalItemHasDurationOnly => _dbItemOriginal.ZPZ_Std100 != 0                                                             && _dbItemOriginal.ZPZ_Von == null;
 
         public override DateOnly EntityDate { get => DateOnly.FromDateTime(_dbItem.ZPZ_Datum); set => _dbItem.ZPZ_Datum = value.ToDateTime(TimeOnly.MinValue); }

@@ -1,3 +1,4 @@
+using LanmeNo.Model.Database.Datatypes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 using TalriTia;

@@ -350,7 +350,7 @@ public class ViewModelErfassungItem : ViewModelTimeItem, ITimeEntityViewExpandab
 
     public override string DatePretty  => $"{EntityDate:dd.MM.yy}";
 
-    public override string ObjectOrDateHeader => CurrentGrouping == Grouping.Today ? ObjectPretty : DatePretty;
+    public override string ObjectOrDateHeader => CurrentGrouping == ErfassungGrouping.ByTime ? ObjectPretty : DatePretty;
 
     public override bool IsTeam => _dbItem.PT2_Team is { } teamGuid && teamGuid != Guid.Empty;
 

@@ -61,11 +61,11 @@ public partial class ViewModelErfassungToday : ViewModelTime<ViewModelErfassungI
         }
         
         Log.logger.Info($"New Erfassung with guid {newEntity.Guid}");
-        await Shell.Current.GoToAsync(nameof(PageRoute.EditErfassungPage), true,
+        await Shell.Current.GoToAsync(nameof(EditErfassungPage), true,
           new Dictionary<string, object>
           {
             { nameof(TypeZErfassungApp), newEntity },
-                        { nameof(QueryKeyNames.IsNewItem), true }
+                        { "IsNewItem", true }
           });
       }
       catch (Exception e)
@@ -137,7 +137,7 @@ public partial class ViewModelErfassungToday : ViewModelTime<ViewModelErfassungI
         }
 
         Log.logger.Info($"Edit Erfassung with {dbIdentifier}");
-        await Shell.Current.GoToAsync(nameof(PageRoute.EditErfassungPage), true,
+        await Shell.Current.GoToAsync(nameof(EditErfassungPage), true,
           new Dictionary<string, object> { { nameof(DbIdentifier), dbIdentifier } });
       }
       catch (Exception e)
@@ -223,7 +223,7 @@ public partial class ViewModelErfassungToday : ViewModelTime<ViewModelErfassungI
           await _mandant.SaveData(erfassung);
         }
         
-        await _mandant.GrundlagenMandant.WriteAsync(KeyNameMandant.PausedErfassungsId);
+        await _mandant.GrundlagenMandant.WriteAsync(KeyNameMandant.PausedErfassungsId, "");
 
       }
       catch (Exception e)

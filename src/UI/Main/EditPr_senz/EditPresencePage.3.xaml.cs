@@ -1,5 +1,5 @@
 using CommunityToolkit.Maui.Views;
-using TalriTia.Log;
+using static TalriTia.Log;
 using TalriTia.Maui.Theme;
 using Microsoft.Maui.Graphics;
 using PocketTime.UserInterface;

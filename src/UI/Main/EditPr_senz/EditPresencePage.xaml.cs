@@ -121,21 +121,7 @@ namespace PocketTime.UserInterface
 
         private async Task ShowTeamSelection()
         {
-            var viewModel = new ViewModelProjektTeamSelection(_permissions);
-            var selection = await ShellPage.GoToProjektTeamSelection(viewModel);
-            if (selection is TeamPerson teamPerson && teamPerson.IsValid)
-            {
-                if (TalriTia.Maui.Theme.ThemeHelper.IsDarkModeEnabled)
-                {
-                    teamPerson.PrioritiesColor = TimeColors.ScheduledEventDarkTheme;
-                }
-                else
-                {
-                    teamPerson.PrioritiesColor = TimeColors.ScheduledEventLightTheme;
-                }
-
-                _viewModel.SelectedItem.TeamPerson = teamPerson;
-            }
+            await StartPopupTeamErfassung();
         }
 
         private void NavigateBack(object sender, TappedEventArgs e)

@@ -3,7 +3,6 @@ using CommunityToolkit.Maui.Layouts;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls.Shapes;
 using PocketTime.Resources;
-using static PocketTime.UserInterface.ColorCalculator;
 
 namespace PocketTime.UserInterface;
 

@@ -9,7 +9,7 @@ namespace PocketTime.UserInterface.ViewModel
         [ObservableProperty] private bool hasOpenEntity;
 
         [ObservableProperty]
-        private ObservableCollection<ErfassungStapel> objects;
+        private ObservableCollection<ErfassungExpandable> objects;
 
         [ObservableProperty] private bool searchIsFocused = false;
         [ObservableProperty] private bool pauseIsActive;

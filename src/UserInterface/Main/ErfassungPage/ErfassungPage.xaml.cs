@@ -108,17 +108,17 @@ public partial class ErfassungPage : ContentPage
         List<string> actionSheetButtons = _viewModel.CurrentView == ErfassungViews.Presence ? 
             new()
                 {
-                    _viewModelErfassungList.CurrentTimeFilterPresence == ErfassungTimeFilters.Today ? LangRes.ViewPresenceDay.ToUpper() : LangRes.ViewPresenceDay,
+                    _viewModelErfassungList.CurrentTimeFilterPresence == ErfassungTimeFilters.Day ? LangRes.ViewPresenceDay.ToUpper() : LangRes.ViewPresenceDay,
                     _viewModelErfassungList.CurrentTimeFilterPresence == ErfassungTimeFilters.Week ? LangRes.ViewPresenceWeek.ToUpper() : LangRes.ViewPresenceWeek,
                     _viewModelErfassungList.CurrentTimeFilterPresence == ErfassungTimeFilters.Month ? LangRes.ViewPresenceMonth.ToUpper() : LangRes.ViewPresenceMonth
                 } : 
             new()
                 {
-                    _viewModelErfassungList.CurrentTimeFilterErfassung == ErfassungTimeFilters.Today && _viewModelErfassungList.CurrentGrouping == ErfassungGrouping.ByDate ? LangRes.ViewErfassungDay.ToUpper() : LangRes.ViewErfassungDay,
-                    _viewModelErfassungList.CurrentTimeFilterErfassung == ErfassungTimeFilters.Today && _viewModelErfassungList.CurrentGrouping == ErfassungGrouping.ByObject ? LangRes.ViewErfassungDayObject.ToUpper() : LangRes.ViewErfassungDayObject,                    
-                    _viewModelErfassungList.CurrentTimeFilterErfassung == ErfassungTimeFilters.Week && _viewModelErfassungList.CurrentGrouping == ErfassungGrouping.ByDate ? LangRes.ViewErfassungWeek.ToUpper() : LangRes.ViewErfassungWeek,
+                    _viewModelErfassungList.CurrentTimeFilterErfassung == ErfassungTimeFilters.Day && _viewModelErfassungList.CurrentGrouping == ErfassungGrouping.ByTime ? LangRes.ViewErfassungDay.ToUpper() : LangRes.ViewErfassungDay,
+                    _viewModelErfassungList.CurrentTimeFilterErfassung == ErfassungTimeFilters.Day && _viewModelErfassungList.CurrentGrouping == ErfassungGrouping.ByObject ? LangRes.ViewErfassungDayObject.ToUpper() : LangRes.ViewErfassungDayObject,                    
+                    _viewModelErfassungList.CurrentTimeFilterErfassung == ErfassungTimeFilters.Week && _viewModelErfassungList.CurrentGrouping == ErfassungGrouping.ByTime ? LangRes.ViewErfassungWeek.ToUpper() : LangRes.ViewErfassungWeek,
                     _viewModelErfassungList.CurrentTimeFilterErfassung == ErfassungTimeFilters.Week && _viewModelErfassungList.CurrentGrouping == ErfassungGrouping.ByObject ? LangRes.ViewErfassungWeekObject.ToUpper() : LangRes.ViewErfassungWeekObject,
-                    _viewModelErfassungList.CurrentTimeFilterErfassung == ErfassungTimeFilters.Month && _viewModelErfassungList.CurrentGrouping == ErfassungGrouping.ByDate ? LangRes.ViewErfassungMonth.ToUpper() : LangRes.ViewErfassungMonth,
+                    _viewModelErfassungList.CurrentTimeFilterErfassung == ErfassungTimeFilters.Month && _viewModelErfassungList.CurrentGrouping == ErfassungGrouping.ByTime ? LangRes.ViewErfassungMonth.ToUpper() : LangRes.ViewErfassungMonth,
                     _viewModelErfassungList.CurrentTimeFilterErfassung == ErfassungTimeFilters.Month && _viewModelErfassungList.CurrentGrouping == ErfassungGrouping.ByObject ? LangRes.ViewErfassungMonthObject.ToUpper() : LangRes.ViewErfassungMonthObject
                 };
         
