@@ -15,7 +15,6 @@ using PocketTime.ViewModel;
 #if WINDOWS
 using WinRT.Interop;
 #endif
-using Switch = Microsoft.Maui.Controls.Compatibility.Switch;
 
 namespace PocketTime;
 
@@ -56,7 +55,7 @@ public partial class App : Application
                 await Task.Delay(100);
             }
 
-            if (await mandant.GrundlagenMandant.TryReadAsync(KeyNameMandant.SettingWindowsFullScreen, true))
+            if (await mandant.GrundlagenMandant.TryReadAsync<bool>(KeyNameMandant.SettingWindowsFullScreen, true))
             {
                 appWindow.SetPresenter(AppWindowPresenterKind.FullScreen);
             }
@@ -77,7 +76,7 @@ public partial class App : Application
         Log.logger.Trace("App Started");
         _cloudCommunication.ResumeTask();
         
-        var lastMandantId = await _grundlagen.TryReadAsync(KeyNameAppSettings.LastMandantId, true);
+        var lastMandantId = await _grundlagen.TryReadAsync<int>(KeyNameAppSettings.LastMandantId, true);
         if (lastMandantId == 0)
         {
             WeakReferenceMessenger.Default.Send(new UserLoginMessage(UserLoginStatus.NotLoggedIn));

@@ -82,7 +82,7 @@ public partial class LoginPage : ContentPage, IRecipient<MandantSelectedMessage>
         }
         if (selectedMandantId.HasValue)
         {
-            await _viewModelLogin.SetMandant(selectedMandantId.Value);
+            await _viewModelLogin.SetMandant(selectedMandantId.Value, false, true);
         }
         else if (_viewModelLogin.LoginMandant() == false)
         {
@@ -96,7 +96,7 @@ public partial class LoginPage : ContentPage, IRecipient<MandantSelectedMessage>
             return;
 
         UserLoginResult result = await _viewModelLogin.LoginUser();
-        if (result == UserLoginResult.Ok)
+        if (result == UserLoginResult.Success)
         {
             if (!selectedMandantId.HasValue)
             {

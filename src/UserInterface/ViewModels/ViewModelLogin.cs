@@ -203,7 +203,7 @@ public partial class ViewModelLogin : ObservableObject
 
   public bool LoginMandant()
   {
-    MandantLoginStatus = MandantLoginState.NotDone;
+    MandantLoginStatus = MandantLoginState.Running;
     SignalRLoginInProgress = true;
     ErrorText = "";
     try
@@ -223,6 +223,7 @@ public partial class ViewModelLogin : ObservableObject
     catch (Exception ex)
     {
       logger.Error(ex);
+      MandantLoginStatus = MandantLoginState.NotDone;
       SignalRLoginInProgress = false;
       return false;
     }
@@ -251,7 +252,7 @@ public partial class ViewModelLogin : ObservableObject
   {
     try
     {
-      if (e.LoginResult.LoginStatus != LoginStatus.Ok)
+      if (e.LoginResult.LoginStatus != LoginStatus.Success)
       {
         ErrorText = e.LoginResult.LoginStatus == LoginStatus.Error ? LangRes.LoginErrorMessage : LangRes.LoginErrorMessageGeneral;
         return;
@@ -271,6 +272,8 @@ public partial class ViewModelLogin : ObservableObject
     }
     finally
     {
+      if (MandantLoginStatus == MandantLoginState.Running)
+        MandantLoginStatus = MandantLoginState.Error;
       SignalRLoginInProgress = false;
       _signalRClient.OnLogin -= OnSignalRLogin;
     }

@@ -1,2 +1,2 @@
 namespace PocketTime.UserInterface;
-public enum MandantLoginState { NotDone, Success, Error }
+public enum MandantLoginState { NotDone, Success, Error, Running }

@@ -29,7 +29,7 @@ public class BarcodeDistributor
         {
             changeDetectionState?.Invoke(false);
             Log.logger.Info($"Got valid Barcode {barcode}");
-            if (barcode.Command != BarcodeCommand.NONE)
+            if (barcode.Command != BarcodeCommand.None)
             {
                 await HandleCommand(barcode.Command, changeDetectionState);
                 
@@ -57,13 +57,13 @@ public class BarcodeDistributor
             _viewModelPresence.HasOpenEntity == false &&
             _viewModelOverview.PauseIsActive == false)
         {
-            await _viewModelOverview.Presence(DateTime.Now);
+            await _viewModelOverview.Presence(DateTime.Now, false);
         }
         else if (command == BarcodeCommand.Gehen &&
                  _viewModelPresence.HasOpenEntity &&
                  _viewModelOverview.PauseIsActive == false)
         {
-            await _viewModelOverview.Presence(DateTime.Now);
+            await _viewModelOverview.Presence(DateTime.Now, false);
         }
         else if(command == BarcodeCommand.Pause)
         {

@@ -25,19 +25,6 @@ public partial class LoginPage : ContentPage, IRecipient<MandantSelectedMessage>
     private Grid GridSettingsApp;
 
     /// <summary>
-    /// Konstruktor.
-    /// </summary>
-    public LoginPage()
-	{
-		InitializeComponent();
-
-		ToggleAppSettings(false);
-
-        // Registrieren der Messages
-        WeakReferenceMessenger.Default.Register(this);
-    }
-
-    /// <summary>
     /// Baut die Oberfläche der Seite auf.
     /// </summary>
     private void InitializeComponent()
@@ -371,78 +358,5 @@ public partial class LoginPage : ContentPage, IRecipient<MandantSelectedMessage>
             FindStaticResource("TextMainLightTheme"),
             FindStaticResource("TextMainDarkTheme"));
         return icon;
-    }
-
-    /// <summary>
-    /// Methode <c>Receive</c> ist der Event-Handler für die MVVM Messages, die in diese Page geschickt werden.
-    /// </summary>
-    public async void Receive(MandantSelectedMessage message)
-    {
-        if (message.Value == "ShowSettings")
-        {
-            ToggleAppSettings(true);
-        }
-
-        if (message.Value == "ShowLogin")
-        {
-            ToggleAppSettings(false);
-        }
-    }
-
-    /// <summary>
-    /// Event-Handler für Button <c>ButtonResetMandant</c>. Zeigt einen MandantSelection-Dialog an
-    /// damit der Benutzer auswählen kann welcher Mandant/DB-Profil genutzt werden soll.
-    /// </summary>
-    private async void ButtonResetMandant(object sender, EventArgs e)
-    {
-        await PopupHelper.ShowMandantSelectionDialog(this);
-    }
-
-    /// <summary>
-    /// Event-Handler für Button <c>ButtonSystemSettings</c>. Öffnet das SystemSettingsUI an.
-    /// Ein Tap auf den Anzeigen von Uhrzeit/Datum öffnet unter Windows die Datum/Zeiteinstellungen.
-    /// </summary>
-    private void ButtonSystemSettingsClicked(object sender, EventArgs e)
-    {
-        NativeHelpers.OpenSystemDateTimeSettings();
-        ToggleAppSettings(false);
-    }
-
-    /// <summary>
-    /// Event-Handler für Button <c>ButtonInfoClicked</c>. Zeigt ein Dialog mit Versions, Serverinformationen,
-    /// News. Der Dialog zeigt Updatemöglichkeiten an.
-    /// </summary>
-    private void ButtonInfoClicked(object sender, EventArgs e)
-    {
-        ShowAppInfoDialog();
-        ToggleAppSettings(false);
-    }
-
-    /// <summary>
-    /// Event-Handler für Button <c>ButtonLogin</c>. Macht den Login und bei Erfolg den Login in
-    /// den Server.
-    /// </summary>
-    private async void OnButtonUserLoginClick(object sender, EventArgs e)
-    {
-        var viewModel = (ViewModelLogin)BindingContext;
-        
-        var tupleLogin = await viewModel.OnButtonLoginClicked();
-        if (tupleLogin.Loggedin)
-        {
-            ToggleAppSettings(false);
-            ShowSideButton();
-            ShowSideMenu();
-
-            viewModel.OnButtonTopAppClicked();
-        }
-    }
-    /// <summary>
-    /// Event-Handler für Button <c>ButtonMandantSelection</c>. Zeigt den MandantSelection-Dialog
-    /// beim Starten der App. Der MandantSelection-Dialog dient zur Auswahl des DB-Profiles/Mandant, zu 
-    /// welchem der User sich anmelden kann.
-    /// </summary>
-    private async void ButtonMandantSelectionClicked(object sender, EventArgs e)
-    {
-        await PopupHelper.ShowMandantSelectionDialog(this);
     }
 }

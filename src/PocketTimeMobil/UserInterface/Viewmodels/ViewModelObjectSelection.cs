@@ -9,11 +9,6 @@ using System.Threading.Tasks;
 
 namespace PocketTime.UserInterface
 {
-    public interface IViewModelObjectSelection
-    {
-
-    }
-
     public partial class ViewModelObjectSelection<T> : ObservableObject, IViewModelObjectSelection
         where T : IAppTypeBase, IObjectSelectionType, new()
     {

@@ -96,7 +96,7 @@ public partial class TerminalViewModel : ObservableObject
 
     private async Task DoLogin(TypeUserApp user, string? password)
     {
-        var result = await _mandant.SelectUser(user.USR_LPE_ID, null, password, skipUpdates: true);
+        var result = await _mandant.SelectUser(user.USR_LPE_ID, null, password, fromTerminal: true);
         if (result == UserLoginResult.PasswordWrong)
         {
             ErrorText = LangRes.LoginUserErrorPasswordWrong;
