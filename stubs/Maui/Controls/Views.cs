@@ -191,7 +191,17 @@ namespace Microsoft.Maui.Controls
 
     public class CheckedChangedEventArgs : EventArgs { }
 
-    public class SelectionChangedEventArgs : EventArgs { }
+    public class SelectionChangedEventArgs : EventArgs
+    {
+        public SelectionChangedEventArgs() { }
+        public SelectionChangedEventArgs(IReadOnlyList<object> previousSelection, IReadOnlyList<object> currentSelection)
+        {
+            PreviousSelection = previousSelection;
+            CurrentSelection = currentSelection;
+        }
+        public IReadOnlyList<object> PreviousSelection { get; } = Array.Empty<object>();
+        public IReadOnlyList<object> CurrentSelection { get; } = Array.Empty<object>();
+    }
 
     public class ValueChangedEventArgs : EventArgs { }
 }

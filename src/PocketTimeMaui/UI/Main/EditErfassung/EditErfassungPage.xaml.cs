@@ -118,7 +118,7 @@ public partial class EditErfassungPage : ContentPage
             else if (!entryHasBinding)
             {
                 _viewModel.NewDurationErfassung(dNum);
-                EntryDuration.SetBinding(Entry.TextProperty, nameof(_viewModel.SelectedItem) + "." + nameof(DataModelErfassung.DurationView));
+                EntryDuration.SetBinding(Entry.TextProperty, nameof(_viewModel.SelectedItem) + "." + nameof(ViewModelErfassungItem.DurationView));
                 entryHasBinding = true;
                 return;
             }
