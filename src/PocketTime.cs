@@ -45,7 +45,7 @@ namespace PocketTime {
 	}
 	public static class MauiProgram {
 		public static MauiApp CreateMauiApp() {
-			RestApiGeneric.RestClientLowLevel.Timeout = 200000;
+			TalriTia.RestApiGeneric.RestClientLowLevel.Timeout = 200000;
 			_ = FileSystem.Current.AppDataDirectory;
 			SetupLogging();
 			Log.logger.Info("---------------- Start PocketTime ---------------------");

@@ -1,0 +1,56 @@
+using System.Runtime.CompilerServices;
+using Microsoft.Extensions.DependencyInjection;
+using CloudService.Model.Database.Datatypes;
+using Newtonsoft.Json;
+using PocketTime.Model;
+using PocketTime.RestApi;
+using PocketTime.Model.Database.Interfaces;
+using TalriTia.Crypto;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PocketTime.Tests;
+
+/// <summary>The app as MAUI starts it, once for the test run, with its data in a temporary folder.</summary>
+public static class TestApp
+{
+    [ModuleInitializer]
+    internal static void UseTemporaryAppData() =>
+        Environment.SetEnvironmentVariable("POCKETTIME_APPDATA", Directory.CreateTempSubdirectory("pockettime-appdata-").FullName);
+
+    static IServiceProvider? _services;
+
+    public static IServiceProvider Services => _services ??= Start();
+
+    static IServiceProvider Start()
+    {
+        var services = MauiProgram.CreateMauiApp().Services;
+        services.GetRequiredService<PocketTime.Model.Database.IAppSettings>(); // creates AppSettings.db in the background
+        SpinWait.SpinUntil(() => PocketTime.Model.Database.SqLiteAppSettings.AppSettingsManagerInitialized, TimeSpan.FromSeconds(10));
+        return services;
+    }
+
+    public static T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    /// <summary>A data row as the cloud sends it: the entity encrypted with the company's key.</summary>
+    public static Data Row(long id, string type, object entity, string encryptionPassword) => new()
+    {
+        Dat_ID = id, Dat_Typ = type, Dat_Key = "", Dat_TimeStamp = DateTime.Now,
+        Dat_Value = AesHelper.EncryptToBase64(encryptionPassword, JsonConvert.SerializeObject(entity)),
+    };
+}
+
+/// <summary>Hands the data processor prepared rows, page by page, as the REST client would.</summary>
+public class RowsFromCloud(params Data[] rows) : ITimeRemoteClient
+{
+    public Task<Tuple<List<Data>, int>> GetDataEntries(int mandantId, long lastDatId, long numberOfItemsToGet,
+        DataTypes dataTypesToGet = DataTypes.All, bool excludeDeleted = false, bool getNewestOnly = false)
+    {
+        var page = rows.Where(r => r.Dat_ID > lastDatId).Take((int)numberOfItemsToGet).ToList();
+        return Task.FromResult(Tuple.Create(page, rows.Count(r => r.Dat_ID > lastDatId) - page.Count));
+    }
+
+    public Task PostChange<T>(T entity, Guid guid, string encryptionPassword, int mandantId) where T : IAppTypeBase => Task.CompletedTask;
+
+    public Task PostFile(string filePath, string password, int mandantId) => Task.CompletedTask;
+}
