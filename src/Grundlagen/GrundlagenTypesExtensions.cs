@@ -10,7 +10,7 @@ public static class GrundlagenTypesExtensions
 {
     public static async Task WriteDateTimeAsync(this IAsyncGrundlagen grundlagen, GrundlagenKey key, DateTime? value)
     {
-        await grundlagen.WriteAsync(key, $"{value}");
+        await grundlagen.WriteAsync(key, value?.ToString("o") ?? "");
     }
     public static async Task WriteAsync<T1, T2>(this IAsyncGrundlagen grundlagen, GrundlagenKey key, (T1 T1, T2 T2)? value)
     {
@@ -41,7 +41,7 @@ public static class GrundlagenTypesExtensions
 
     public static async Task<DateTime?> TryReadDateTimeAsync(this IAsyncGrundlagen grundlagen, GrundlagenKey key)
     {
-        return DateTime.TryParse(await grundlagen.TryReadAsync<string>(key), DateTimeFormatInfo.CurrentInfo, out var resDateTime) ? resDateTime : null;
+        return DateTime.TryParse(await grundlagen.TryReadAsync<string>(key), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var resDateTime) ? resDateTime : null;
     }
     public static async Task<(T1 T1, T2 T2)?> TryReadAsync<T1, T2>(this IAsyncGrundlagen grundlagen, GrundlagenKey key)
     {

@@ -1,3 +1,4 @@
+extern alias SyncServer;
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
 using CloudService.Model.Database.Datatypes;
@@ -6,6 +7,7 @@ using PocketTime.Model;
 using PocketTime.RestApi;
 using PocketTime.Model.Database.Interfaces;
 using TalriTia.Crypto;
+using SyncServer::PocketTime.SyncServer;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -14,9 +16,25 @@ namespace PocketTime.Tests;
 /// <summary>The app as MAUI starts it, once for the test run, with its data in a temporary folder.</summary>
 public static class TestApp
 {
+    /// <summary>The stand-in cloud service with the demo company, on a free port of this machine.</summary>
+    public static SyncStore Cloud { get; private set; } = null!;
+
     [ModuleInitializer]
-    internal static void UseTemporaryAppData() =>
+    internal static void UseTemporaryAppDataAndLocalCloud()
+    {
         Environment.SetEnvironmentVariable("POCKETTIME_APPDATA", Directory.CreateTempSubdirectory("pockettime-appdata-").FullName);
+        var server = SyncServerHost.StartAsync(Path.Combine(AppContext.BaseDirectory, "demo.json")).GetAwaiter().GetResult();
+        Cloud = server.GetStore();
+        Environment.SetEnvironmentVariable("POCKETTIME_SYNC_URL", server.GetAddress());
+    }
+
+    /// <summary>Waits up to 20 s for a condition that the app reaches in the background.</summary>
+    public static async Task<bool> Eventually(Func<Task<bool>> condition)
+    {
+        for (var until = DateTime.Now.AddSeconds(20); DateTime.Now < until; await Task.Delay(100))
+            if (await condition()) return true;
+        return false;
+    }
 
     static IServiceProvider? _services;
 
@@ -27,6 +45,7 @@ public static class TestApp
         var services = MauiProgram.CreateMauiApp().Services;
         services.GetRequiredService<PocketTime.Model.Database.IAppSettings>(); // creates AppSettings.db in the background
         SpinWait.SpinUntil(() => PocketTime.Model.Database.SqLiteAppSettings.AppSettingsManagerInitialized, TimeSpan.FromSeconds(10));
+        services.GetRequiredService<PocketTime.UserInterface.ViewModelLogin>(); // as the login page at start, before any company is selected
         return services;
     }
 

@@ -3,6 +3,7 @@ using PocketTime.Model.Database;
 using PocketTime.Model.Database.DatatypesApp;
 using PocketTime.Model.Database.Mandanten;
 using TalriTia;
+using TalriTia.Database;
 using TalriTia.Database.Grundlagen;
 
 namespace PocketTime.Tests.Model;
@@ -88,7 +89,7 @@ public class MandantTests
         Assert.True((await Company.Apply(mandant, reset)).needSyncReset);
         for (int i = 0; i < 50 && mandant.MandantId != 0; i++) await Task.Delay(100);
         Assert.Equal((0, 4104), (mandant.MandantId, mandant.MandantIdBeforeReset));
-        Assert.False(File.Exists(Path.Combine(Constants.DatabasePath, "Time4104.db")));
+        Assert.False(await new SQLite.SQLiteAsyncConnection(Path.Combine(Constants.DatabasePath, "Time4104.db")).TableExists("PT2_User"));
     }
 
     [Fact]

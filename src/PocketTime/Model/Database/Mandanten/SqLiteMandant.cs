@@ -176,6 +176,8 @@ public class SqLiteMandant : SqLiteBase, IMandant,
             FilesAndFolders.DeleteFolder(Constants.PicturePath);
             Directory.CreateDirectory(Constants.PicturePath);
             MandantId = 0;
+            _cloudCommunication.MandantId = 0;
+            _permissions.MandantID = 0;
             LoggedInUser = null;
             WeakReferenceMessenger.Default.Send(new UserLoginMessage(UserLoginStatus.NotLoggedIn));
             MainThread.BeginInvokeOnMainThread(async () =>
