@@ -33,7 +33,7 @@ public class FullDataReloadMessage
         {
             _ when type == typeof(TypeZErfassungApp) => MandantDataType.Erfassung,
             _ when type == typeof(TypeZPraesenzzeitApp) => MandantDataType.Praesenz,
-            _ when type == typeof(TimeGruppen) || type == typeof(TypeUserApp) => MandantDataType.Permissions,
+            _ when typeof(TimeGruppen).IsAssignableFrom(type) || type == typeof(TypeUserApp) => MandantDataType.Permissions,
             _ => null
         };
 

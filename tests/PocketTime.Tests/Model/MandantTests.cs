@@ -109,6 +109,8 @@ public class MandantTests
         Assert.Equal(Resources.LangRes.MessageNoPermissionBuchungssperre, locked);
         Assert.False(permissions.UserIsAllowedToEditThisDate(DateOnly.FromDateTime(DateTime.Today.AddDays(-6)), out var past));
         Assert.Equal(Resources.LangRes.MessageNoPermissionPast, past);
+        // a big sync page reports the changed group table; it must reload the permissions
+        Assert.Equal(MandantDataType.Permissions, FullDataReloadMessage.ParseType(typeof(PocketTime.Model.Database.Interfaces.Gruppen)));
     }
 
     [Fact]
