@@ -1,10 +1,5 @@
-using CommunityToolkit.Maui.Views;
-using TalriTia.Maui.Theme;
-using PocketTime.Helpers;
 using PocketTime.Model.Database.DatatypesApp;
 using PocketTime.Resources;
-using Colors = Microsoft.Maui.Graphics.Colors;
-using Size = Microsoft.Maui.Graphics.Size;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
