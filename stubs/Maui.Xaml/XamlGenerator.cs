@@ -1,5 +1,6 @@
 // Stand-in for the .NET MAUI XAML compiler (XamlG): for each XAML file with x:Class it emits a partial class with
-// the x:Name fields and an InitializeComponent() that creates them. It builds no tree, sets no property, wires no event.
+// the x:Name fields and an InitializeComponent() that creates them, and for a Shell its items (FlyoutItem/TabBar with
+// their ShellContent: Route and ContentTemplate). It builds no other tree, sets no other property, wires no event.
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -32,6 +33,7 @@ public sealed class XamlGenerator : IIncrementalGenerator
         public XName? Root;
         public string? RootName;
         public List<(string Name, XName Type)> Named = new();
+        public List<(string? Name, XName Type, List<(string? Name, string? Route, XName? Template)> Contents)> ShellItems = new();
         public string? Error;
     }
 
@@ -57,12 +59,28 @@ public sealed class XamlGenerator : IIncrementalGenerator
             file.Root = root.Name;
             file.RootName = root.Attributes().FirstOrDefault(a => IsX(a.Name, "Name"))?.Value;
             Collect(root, file, isRoot: true);
+            if (root.Name.LocalName == "Shell")
+                foreach (var item in root.Elements().Where(e => !e.Name.LocalName.Contains(".")))
+                    file.ShellItems.Add((NameOf(item), item.Name, item.Elements().Where(e => e.Name.LocalName == "ShellContent")
+                        .Select(c => (NameOf(c), c.Attribute("Route")?.Value, TemplateType(c))).ToList()));
         }
         catch (Exception e)
         {
             file.Error = e.Message;
         }
         return file;
+    }
+
+    static string? NameOf(XElement element) => element.Attributes().FirstOrDefault(a => IsX(a.Name, "Name"))?.Value;
+
+    /// <summary>The type that ContentTemplate="{DataTemplate prefix:Type}" names.</summary>
+    static XName? TemplateType(XElement content)
+    {
+        var value = content.Attribute("ContentTemplate")?.Value.Trim('{', '}', ' ').Split(' ');
+        if (value is not { Length: 2 } || value[0] != "DataTemplate")
+            return null;
+        var parts = value[1].Split(':');
+        return parts.Length == 2 ? content.GetNamespaceOfPrefix(parts[0])! + parts[1] : content.GetDefaultNamespace() + parts[0];
     }
 
     static void Collect(XElement element, XamlFile file, bool isRoot)
@@ -146,6 +164,25 @@ public sealed class XamlGenerator : IIncrementalGenerator
                     sb.AppendLine($"        {f.Name} = this;");
                 else if (f.Creatable)
                     sb.AppendLine($"        {f.Name} = new {f.Type}();");
+            }
+            var shellItems = group.SelectMany(f => f.ShellItems).ToList();
+            for (var i = 0; i < shellItems.Count; i++)
+            {
+                var (itemName, itemType, contents) = shellItems[i];
+                sb.AppendLine($"        var shellItem{i} = {itemName ?? "new " + TypeName(itemType, compilation, out _) + "()"};");
+                sb.AppendLine($"        var shellSection{i} = new global::Microsoft.Maui.Controls.ShellSection();");
+                sb.AppendLine($"        shellItem{i}.Items.Add(shellSection{i});");
+                for (var j = 0; j < contents.Count; j++)
+                {
+                    var (contentName, route, template) = contents[j];
+                    var content = $"shellContent{i}_{j}";
+                    sb.AppendLine($"        var {content} = {contentName ?? "new global::Microsoft.Maui.Controls.ShellContent()"};");
+                    sb.AppendLine($"        {content}.Route = \"{route}\";");
+                    if (template != null)
+                        sb.AppendLine($"        {content}.ContentTemplate = new global::Microsoft.Maui.Controls.DataTemplate(typeof({TypeName(template, compilation, out _)}));");
+                    sb.AppendLine($"        shellSection{i}.Items.Add({content});");
+                }
+                sb.AppendLine($"        Items.Add(shellItem{i});");
             }
             sb.AppendLine("    }").AppendLine("}");
             if (ns != null)

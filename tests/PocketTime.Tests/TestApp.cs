@@ -1,10 +1,14 @@
 extern alias SyncServer;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
 using CloudService.Model.Database.Datatypes;
 using Newtonsoft.Json;
 using PocketTime.Model;
 using PocketTime.RestApi;
+using PocketTime.Resources;
+using PocketTime.UserInterface;
+using Microsoft.Maui.Controls;
 using PocketTime.Model.Database.Interfaces;
 using TalriTia.Crypto;
 using SyncServer::PocketTime.SyncServer;
@@ -40,16 +44,40 @@ public static class TestApp
 
     public static IServiceProvider Services => _services ??= Start();
 
+    /// <summary>Starts the app as the MAUI host does, and waits until its first start has settled on the login page,
+    /// which offers the demo login after 2 s.</summary>
     static IServiceProvider Start()
     {
         var services = MauiProgram.CreateMauiApp().Services;
-        services.GetRequiredService<PocketTime.Model.Database.IAppSettings>(); // creates AppSettings.db in the background
-        SpinWait.SpinUntil(() => PocketTime.Model.Database.SqLiteAppSettings.AppSettingsManagerInitialized, TimeSpan.FromSeconds(10));
-        services.GetRequiredService<PocketTime.UserInterface.ViewModelLogin>(); // as the login page at start, before any company is selected
+        services.GetRequiredService<Application>().SendStart();
+        SpinWait.SpinUntil(() => PageDialogs.Asked.Any(d => d.Message == LangRes.MessageDemoLoginText), TimeSpan.FromSeconds(10));
         return services;
     }
 
     public static T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    /// <summary>The page the shell shows, once it is a <typeparamref name="TPage"/>.</summary>
+    public static async Task<TPage> Shown<TPage>() where TPage : Page
+    {
+        Assert.True(await Eventually(() => Task.FromResult(Shell.Current.CurrentPage is TPage)), $"shown: {Shell.Current.CurrentPage}");
+        return (TPage)Shell.Current.CurrentPage!;
+    }
+
+    /// <summary>A tap: calls the handler that the page's XAML or code wires, and waits for it if it returns a task.</summary>
+    public static Task Tap(object page, string handler, EventArgs? args = null) =>
+        page.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!
+            .Invoke(page, [null, args ?? EventArgs.Empty]) as Task ?? Task.CompletedTask;
+
+    /// <summary>Goes to the login page through the flyout, types the demo company and a user, taps login and waits for
+    /// the main page.</summary>
+    public static async Task<ErfassungPage> LoginOnLoginPage(string user = "demo", string password = "demo")
+    {
+        await Shell.Current.GoToAsync("//LoginPage");
+        var login = Get<ViewModelLogin>();
+        (login.MandantPin, login.MandantPassword, login.CryptoKey, login.UserKurz, login.UserPassword) = ("2001", "demo", "demo123", user, password);
+        await Tap(await Shown<LoginPage>(), "OnButtonUserLoginClick");
+        return await Shown<ErfassungPage>();
+    }
 
     /// <summary>A data row as the cloud sends it: the entity encrypted with the company's key.</summary>
     public static Data Row(long id, string type, object entity, string encryptionPassword) => new()

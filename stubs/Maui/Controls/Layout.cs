@@ -52,6 +52,15 @@ namespace Microsoft.Maui.Controls
         public ResourceDictionary Resources { get => GetOrCreate(() => new ResourceDictionary()); set => Set(value); }
 
         public bool Focus() => IsFocused = true;
+
+        /// <summary>Called by the shell when the element is first shown.</summary>
+        internal void SendLoaded()
+        {
+            if (IsLoaded)
+                return;
+            IsLoaded = true;
+            Loaded?.Invoke(this, EventArgs.Empty);
+        }
     }
 
     public class View : VisualElement

@@ -40,6 +40,10 @@ namespace Microsoft.Maui.Controls
 
         protected virtual void OnAppearing() { }
         protected virtual void OnDisappearing() { }
+
+        /// <summary>Called by the shell when navigation shows the page, or leaves it.</summary>
+        internal void SendAppearing() => OnAppearing();
+        internal void SendDisappearing() => OnDisappearing();
         protected virtual bool OnBackButtonPressed() => false;
         protected virtual void OnNavigatedTo(NavigatedToEventArgs args) { }
 
@@ -100,8 +104,13 @@ namespace Microsoft.Maui.Controls
         protected virtual void OnResume() { }
         protected virtual void OnSleep() { }
 
-        /// <summary>Called by the host when the app starts.</summary>
-        public void SendStart() => OnStart();
+        /// <summary>Called by the host when the app starts: the window shows MainPage (a shell its first visible item), then OnStart.</summary>
+        public void SendStart()
+        {
+            if (MainPage is Shell shell)
+                shell.ShowFirstItem();
+            OnStart();
+        }
 
         /// <summary>Called by the host when the app comes back to the foreground.</summary>
         public void SendResume() => OnResume();

@@ -1,6 +1,7 @@
-// Stand-in for .NET MAUI Shell navigation (Microsoft.Maui.Controls): GoToAsync records the location, creates pages
-// registered with Routing.RegisterRoute from the app's services and hands them the query parameters
-// (IQueryAttributable / [QueryProperty] on the page or its BindingContext). Nothing is shown.
+// Stand-in for .NET MAUI Shell navigation (Microsoft.Maui.Controls): GoToAsync records the location, shows the page of a
+// shell content (made once from its template through the app's services) or pushes and pops pages of routes registered
+// with Routing.RegisterRoute, hands the shown page the query parameters (IQueryAttributable / [QueryProperty] on the
+// page or its BindingContext) and lets it appear and the page left disappear. Nothing is drawn.
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Hosting;
@@ -59,9 +60,26 @@ public class BaseShellItem : NavigableElement
     public bool IsVisible { get => Get(true); set => Set(value); }
 }
 
-public class ShellContent : BaseShellItem { }
+/// <summary>What {DataTemplate type} names: the type of the content to create.</summary>
+public class DataTemplate
+{
+    public DataTemplate(Type type) => Type = type;
+    public Type Type { get; }
+}
 
-public class ShellSection : BaseShellItem { }
+public class ShellContent : BaseShellItem
+{
+    public string? Route { get => Get<string?>(); set => Set(value); }
+    public DataTemplate? ContentTemplate { get => Get<DataTemplate?>(); set => Set(value); }
+
+    /// <summary>The page made from ContentTemplate when the content is first shown, and kept.</summary>
+    public object? Content { get => Get<object?>(); set => Set(value); }
+}
+
+public class ShellSection : BaseShellItem
+{
+    public IList<ShellContent> Items { get; } = new List<ShellContent>();
+}
 
 public class ShellItem : BaseShellItem
 {
@@ -76,7 +94,9 @@ public class TabBar : ShellItem { }
 public class Shell : Page
 {
     static readonly Lazy<Shell> _standIn = new(() => new Shell());
-    readonly List<string> _stack = new();
+    readonly object _lock = new();
+    ShellContent? _content;
+    List<(string Route, Page? Page)> _stack = new();
 
     /// <summary>The app's Shell (Application.Current.MainPage); without one, a stand-in Shell that only records navigation.</summary>
     public static Shell Current => Application.Current?.MainPage as Shell ?? _standIn.Value;
@@ -88,17 +108,31 @@ public class Shell : Page
     public bool FlyoutIsPresented { get => Get(false); set => Set(value); }
     public ShellNavigationState CurrentState { get => Get(new ShellNavigationState("//")); private set => Set(value); }
 
-    /// <summary>The page made by the last navigation to a registered route (null after an absolute route or "..").</summary>
+    /// <summary>The page shown: the last page pushed, else the page of the current shell content.</summary>
     public Page? CurrentPage { get => Get<Page?>(); private set => Set(value); }
 
     public static void SetTitleView(BindableObject obj, View? value) => obj.SetValue(TitleViewProperty, value);
 
     static readonly BindableProperty TitleViewProperty = BindableProperty.For<Shell, View?>("Shell.TitleView");
 
+    /// <summary>At start the shell shows its first visible item.</summary>
+    internal void ShowFirstItem()
+    {
+        var first = Items.Where(i => i.IsVisible).SelectMany(i => i.Items).Where(s => s.IsVisible)
+            .SelectMany(s => s.Items).FirstOrDefault(c => c.IsVisible);
+        if (_content == null && first?.Route != null)
+            GoToAsync("//" + first.Route);
+    }
+
+    ShellContent? FindContent(string route) =>
+        Items.SelectMany(i => i.Items).SelectMany(s => s.Items).FirstOrDefault(c => c.Route == route);
+
     public Task GoToAsync(string state) => GoToAsync(state, true, null);
     public Task GoToAsync(string state, bool animate) => GoToAsync(state, animate, null);
     public Task GoToAsync(string state, IDictionary<string, object> parameters) => GoToAsync(state, true, parameters);
 
+    /// <summary>"//route" shows a shell content (its page made once from its template) and empties the stack, a registered
+    /// route pushes a new page, ".." pops one. The page left disappears; the page shown gets the parameters and appears.</summary>
     public Task GoToAsync(string state, bool animate, IDictionary<string, object>? parameters)
     {
         var query = new Dictionary<string, object>(parameters ?? new Dictionary<string, object>());
@@ -114,42 +148,48 @@ public class Shell : Page
             }
         }
 
-        List<string> stack;
-        lock (_stack)
+        Page? left, page;
+        lock (_lock)
         {
-            if (route.StartsWith("//", StringComparison.Ordinal))
-                _stack.Clear();
-            stack = _stack.ToList();
-        }
-
-        Page? page = null;
-        foreach (var segment in route.Split('/', StringSplitOptions.RemoveEmptyEntries))
-        {
-            if (segment == "..")
+            left = CurrentPage;
+            var absolute = route.StartsWith("//", StringComparison.Ordinal);
+            var content = absolute ? null : _content;
+            var stack = absolute ? new List<(string Route, Page? Page)>() : _stack.ToList();
+            foreach (var segment in route.Split('/', StringSplitOptions.RemoveEmptyEntries))
             {
-                if (stack.Count > 0)
-                    stack.RemoveAt(stack.Count - 1);
-                page = null;
-                continue;
+                if (segment == "..")
+                {
+                    if (stack.Count > 0)
+                        stack.RemoveAt(stack.Count - 1);
+                }
+                else if (absolute && content == null && stack.Count == 0 && FindContent(segment) is { } root)
+                    content = root;
+                else if (Routing.Find(segment) is { } type)
+                    stack.Add((segment, CreatePage(type)));
+                else
+                    stack.Add((segment, null));
             }
-            stack.Add(segment);
-            page = Routing.Find(segment) is { } type ? CreatePage(type) : null;
+            if (content is { Content: null, ContentTemplate: { } template })
+                content.Content = CreatePage(template.Type);
+
+            var target = new ShellNavigationState("//" + string.Join('/', stack.Select(p => p.Route).Prepend(content?.Route).OfType<string>()));
+            Navigating?.Invoke(this, new ShellNavigatingEventArgs(CurrentState, target));
+            (_content, _stack) = (content, stack);
+            CurrentState = target;
+            CurrentPage = page = stack.Count > 0 ? stack[^1].Page : content?.Content as Page;
         }
 
-        var target = new ShellNavigationState("//" + string.Join('/', stack));
-        Navigating?.Invoke(this, new ShellNavigatingEventArgs(CurrentState, target));
-        lock (_stack)
-        {
-            _stack.Clear();
-            _stack.AddRange(stack);
-        }
-        CurrentState = target;
-        CurrentPage = page;
         if (page != null)
         {
             ApplyQuery(page, query);
             if (page.BindingContext is { } context)
                 ApplyQuery(context, query);
+        }
+        if (page != left)
+        {
+            left?.SendDisappearing();
+            page?.SendLoaded();
+            page?.SendAppearing();
         }
         return Task.CompletedTask;
     }

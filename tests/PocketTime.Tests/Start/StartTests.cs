@@ -1,0 +1,103 @@
+using Process = System.Diagnostics.Process;
+using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
+using Microsoft.Maui.Controls;
+using PocketTime.Model;
+using PocketTime.Model.Database.DatatypesApp;
+using PocketTime.Resources;
+using PocketTime.UserInterface;
+using TalriTia.Database.Grundlagen;
+using TalriTia.SettingsManager;
+
+namespace PocketTime.Tests.Start;
+
+/// <summary>The app's start as the MAUI host does it (examples/Start, in a process of its own on its own data folder),
+/// and the navigation that the shell follows.</summary>
+public class StartTests
+{
+    /// <summary>Starts the app with examples/Start on the data in <paramref name="appData"/>; returns what it printed.</summary>
+    static string StartApp(string appData)
+    {
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "Start.dll")]) { RedirectStandardOutput = true };
+        start.Environment["POCKETTIME_APPDATA"] = appData;
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output;
+    }
+
+    /// <summary>A copy of this app's data folder, as the device keeps it for the next start.</summary>
+    static TempFolder CopyOfAppData()
+    {
+        var copy = new TempFolder();
+        var appData = Environment.GetEnvironmentVariable("POCKETTIME_APPDATA")!;
+        foreach (var file in Directory.GetFiles(appData, "*", SearchOption.AllDirectories))
+        {
+            var target = copy.File(Path.GetRelativePath(appData, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+        return copy;
+    }
+
+    [Fact]
+    public void First_start_shows_the_login_page_with_the_demo_login_question()
+    {
+        using var appData = new TempFolder();
+        var output = StartApp(appData.Path);
+        Assert.Contains("shell: //LoginPage", output);
+        Assert.Contains("page: LoginPage", output);
+        Assert.Contains(LangRes.MessageDemoLoginText, output);
+    }
+
+    [Fact]
+    public async Task Start_with_a_stored_company_logs_the_user_in_on_the_main_page()
+    {
+        await TestApp.LoginOnLoginPage();
+        using var appData = CopyOfAppData();
+        var output = StartApp(appData.Path);
+        Assert.Contains("shell: //Erfassung", output);
+        Assert.Contains("page: ErfassungPage", output);
+    }
+
+    [Fact]
+    public async Task Start_in_terminal_mode_shows_the_terminal()
+    {
+        await TestApp.LoginOnLoginPage();
+        await Shell.Current.GoToAsync("//LoginPage");
+        var settings = (await TestApp.Shown<LoginPage>()).FindByName<Grid>("GridSettingsApp");
+        var terminalActive = settings.Children.OfType<Switch>().Select(s => ((Binding)s.Bindings[Switch.IsToggledProperty]).Source)
+            .OfType<SettingItem<bool, IGrundlagen>>().Single(s => s.Name == LangRes.SettingsTerminalActive);
+        terminalActive.Value = true;
+        try
+        {
+            Assert.True(await TestApp.Eventually(() => TestApp.Get<IGrundlagen>().ReadAsync(terminalActive.GrundlagenKey, false)));
+            using var appData = CopyOfAppData();
+            Assert.Contains("page: Terminal", StartApp(appData.Path));
+        }
+        finally
+        {
+            terminalActive.Value = false;
+        }
+    }
+
+    [Fact]
+    public async Task An_object_chosen_on_the_object_selection_page_comes_back_into_the_booking()
+    {
+        var main = await TestApp.LoginOnLoginPage();
+        await ((ViewModelErfassungPage)main.BindingContext).ErfassungCommand.ExecuteAsync(null);
+        var editor = (ViewModelEditErfassung)(await TestApp.Shown<EditErfassungPage>()).BindingContext!;
+        Assert.True(await TestApp.Eventually(() => Task.FromResult(editor.EditModeEnabled)));
+
+        await editor.TypSelectCommand.ExecuteAsync(ObjectType.Projekt);
+        var selection = await TestApp.Shown<ObjectSelectionPage>();
+        var projects = (ViewModelObjectSelection<Projekt>)selection.BindingContext!;
+        Assert.True(await TestApp.Eventually(() => Task.FromResult(projects.Objects.Count > 0)));
+        var project = projects.Objects[3];
+        await TestApp.Tap(selection, "ListViewObjects_ItemTapped", new ItemTappedEventArgs(project));
+
+        Assert.Same(editor, (await TestApp.Shown<EditErfassungPage>()).BindingContext);
+        Assert.True(await TestApp.Eventually(() => Task.FromResult(editor.SelectedItem.PRO_ID == project.PRO_ID)));
+        Assert.Equal("//Erfassung/EditErfassungPage", Shell.Current.CurrentState.ToString());
+        await Shell.Current.GoToAsync("//Erfassung");
+    }
+}
