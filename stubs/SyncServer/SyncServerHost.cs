@@ -1,10 +1,13 @@
 // Stand-in replacement of the PocketTime cloud service: builds and starts the web host (127.0.0.1 only) with
-// the SignalR hub at /signalr and the REST endpoints under /api that the app calls.
+// the SignalR hub at /signalr and the REST endpoints under /api that the app calls (data, changes, files, updates).
+using System.IO.Compression;
+using System.Security.Cryptography;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.SignalR;
 using Newtonsoft.Json;
 using TalriTia.SignalR;
+using TalriTia.Update;
 
 namespace PocketTime.SyncServer;
 
@@ -50,6 +53,10 @@ public static class SyncServerHost
         app.MapGet("/api/data/{from:long}/{count:int}", GetData);
         app.MapPost("/api/change", PostChange);
         app.MapPost("/api/files/uploadApp", UploadFile);
+        app.MapGet("/api/update/latest/{proId:int}", (int proId) => Json(store.LatestVersion(proId) is { } version
+            ? new VersionCloud { Ver_Name = version.Name, Ver_Autoupdate = version.AutoUpdate } : null));
+        app.MapGet("/api/update/download/{proId:int}", (int proId) =>
+            store.LatestVersion(proId) is { } version ? Json(Download(version)) : Results.NotFound());
         app.MapPost("/api/admin/command/{mandantId:int}/{key}", (int mandantId, string key) =>
             store.FindMandant(mandantId) == null ? Results.NotFound() : Results.Ok(store.AddCommand(mandantId, key)));
         app.MapPost("/api/admin/entity/{mandantId:int}/{type}", async (int mandantId, string type, HttpRequest request) =>
@@ -86,7 +93,22 @@ public static class SyncServerHost
         var (rows, remaining) = store.GetPage(mandantId, from, Math.Min(count, 10000), request.Headers["SpecificType"].ToString(),
             excludeDeleted, newestOnly);
         response.Headers["X-remainingData"] = remaining.ToString();
-        return Results.Text(JsonConvert.SerializeObject(rows), "application/json");
+        return Json(rows);
+    }
+
+    /// <summary>A JSON body as the app reads it (Newtonsoft, property names as declared).</summary>
+    private static IResult Json(object? value) => Results.Text(JsonConvert.SerializeObject(value), "application/json");
+
+    /// <summary>What update/download sends (the app's UpdateDownload): a zip made here that holds the version's
+    /// installer file (a small text file), named after it, and the zip's MD5 in hex.</summary>
+    private static object Download(UpdateVersion version)
+    {
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create))
+        using (var installer = new StreamWriter(archive.CreateEntry(version.File).Open()))
+            installer.Write($"Installer of product {version.ProId}, version {version.Name} (stand-in sync server)");
+        var data = zip.ToArray();
+        return new { FileName = version.File + ".zip", Md5 = Convert.ToHexStringLower(MD5.HashData(data)), Data = data };
     }
 
     private static async Task<IResult> PostChange(HttpRequest request, SyncStore store)

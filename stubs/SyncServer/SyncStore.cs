@@ -1,10 +1,11 @@
-// Stand-in replacement of the PocketTime cloud service: the in-memory state (mandants, Data rows, changes, files)
-// and the loading of the JSON data file. Entity values are encrypted with the project's own AesHelper.
+// Stand-in replacement of the PocketTime cloud service: the in-memory state (mandants, Data rows, changes, files,
+// app versions) and the loading of the JSON data file. Entity values are encrypted with the project's own AesHelper.
 using CloudService.Model.Database.Datatypes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TalriTia;
 using TalriTia.Crypto;
+using TalriTia.Update;
 
 namespace PocketTime.SyncServer;
 
@@ -21,6 +22,9 @@ public sealed class MandantInfo
     /// <summary>Key of the entity values, as the app builds it: mandant password + crypto key.</summary>
     public string EncryptionPassword => Password + CryptoKey;
 }
+
+/// <summary>A released version of a product (the app is product 84) and the name of its installer file.</summary>
+public sealed record UpdateVersion(int ProId, string Name, AutoUpdateOption AutoUpdate, string File);
 
 public sealed record UploadedFile(int MandantId, string Type, string FileName, byte[] Content, DateTime Received);
 
@@ -45,6 +49,7 @@ public sealed class SyncStore
     private readonly List<Data> _rows = new();
     private readonly List<Change> _changes = new();
     private readonly List<UploadedFile> _files = new();
+    private readonly List<UpdateVersion> _versions = new();
     private readonly Dictionary<string, int> _connections = new();
     private long _lastDatId, _lastQueId;
 
@@ -68,7 +73,8 @@ public sealed class SyncStore
     public static SyncStore LoadFile(string path) => Load(File.ReadAllText(path));
 
     /// <summary>Reads a data file: { "mandants": [ { id, pin, password, cryptoKey, firma, inactive?,
-    /// data: { Dat_Typ: [entity, ...] }, generateProjects?, commands?: [ { key, timeStamp? } ] } ] }.</summary>
+    /// data: { Dat_Typ: [entity, ...] }, generateProjects?, commands?: [ { key, timeStamp? } ] } ],
+    /// "versions"?: [ { proId, name, autoUpdate?, file } ] }.</summary>
     public static SyncStore Load(string json)
     {
         var store = new SyncStore();
@@ -93,6 +99,9 @@ public sealed class SyncStore
                 store.AddCommand(mandant.Id, (string)c["key"]!, ts == null ? null : DateTimeOffset.Parse(ts).LocalDateTime, notify: false);
             }
         }
+        foreach (JObject v in root["versions"] ?? new JArray())
+            store.AddVersion(new UpdateVersion((int)v["proId"]!, (string)v["name"]!, (AutoUpdateOption)((int?)v["autoUpdate"] ?? 0),
+                (string)v["file"]!));
         return store;
     }
 
@@ -229,6 +238,19 @@ public sealed class SyncStore
 
     public string Encrypt(int mandantId, string json) =>
         AesHelper.EncryptToBase64(FindMandant(mandantId)!.EncryptionPassword, json);
+
+    // ---- app versions ----------------------------------------------------------------------------------
+
+    public void AddVersion(UpdateVersion version) { lock (_lock) _versions.Add(version); }
+
+    public bool RemoveVersion(UpdateVersion version) { lock (_lock) return _versions.Remove(version); }
+
+    /// <summary>The highest version of the product (by its numbers; a suffix after '-' or '+' is left out), or null.</summary>
+    public UpdateVersion? LatestVersion(int proId)
+    {
+        lock (_lock)
+            return _versions.Where(v => v.ProId == proId).MaxBy(v => Version.Parse(v.Name.Split('-', '+')[0]));
+    }
 
     // ---- SignalR connections ---------------------------------------------------------------------------
 
