@@ -42,11 +42,13 @@ public sealed class SyncHub(SyncStore store, ILogger<SyncHub> log) : Hub
             log.LogInformation("Login of mandant {Id} on connection {Connection}", mandant.Id, Context.ConnectionId);
 
             var stats = $"Mandant {mandant.Id}|Rows {store.GetRows(mandant.Id).Count}|Connections {store.GetConnections(mandant.Id).Count}";
+            var message = mandant.Message ?? new LoginMessage("", SignalRMessageOption.None, "", "");
             return new LoginResult(mandant.Id, LoginStatus.Success, mandant.Firma, AdapterModus.None, mandant.CryptoCheckString)
             {
                 ConnectionID = Context.ConnectionId,
                 // DateTime.Now has Kind Local, so it goes on the wire with its offset
-                ServerResponse = new LoginResult.ResponseMessage("", SignalRMessageOption.None, "", DateTime.Now, stats, "", 0),
+                ServerResponse = new LoginResult.ResponseMessage(message.Html, message.Option, message.AppVersion, DateTime.Now, stats,
+                    message.Platform, 0),
             };
         }
         catch (Exception e)

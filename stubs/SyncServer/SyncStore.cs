@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TalriTia;
 using TalriTia.Crypto;
+using TalriTia.SignalR;
 using TalriTia.Update;
 
 namespace PocketTime.SyncServer;
@@ -19,9 +20,15 @@ public sealed class MandantInfo
     public bool Inactive { get; init; }
     /// <summary>AesHelper.GetCryptoCheckString(CryptoKey), computed at load; returned by Login.</summary>
     public string CryptoCheckString { get; init; } = "";
+    /// <summary>The message sent with the login answer (null: none).</summary>
+    public LoginMessage? Message { get; init; }
     /// <summary>Key of the entity values, as the app builds it: mandant password + crypto key.</summary>
     public string EncryptionPassword => Password + CryptoKey;
 }
+
+/// <summary>A message for the app after login: HTML text, when to show it, on which platforms ("android", "ios", "win")
+/// and up to which app version (empty: all).</summary>
+public sealed record LoginMessage(string Html, SignalRMessageOption Option, string Platform, string AppVersion);
 
 /// <summary>A released version of a product (the app is product 84) and the name of its installer file.</summary>
 public sealed record UpdateVersion(int ProId, string Name, AutoUpdateOption AutoUpdate, string File);
@@ -73,8 +80,8 @@ public sealed class SyncStore
     public static SyncStore LoadFile(string path) => Load(File.ReadAllText(path));
 
     /// <summary>Reads a data file: { "mandants": [ { id, pin, password, cryptoKey, firma, inactive?,
-    /// data: { Dat_Typ: [entity, ...] }, generateProjects?, commands?: [ { key, timeStamp? } ] } ],
-    /// "versions"?: [ { proId, name, autoUpdate?, file } ] }.</summary>
+    /// message?: { html, option?, platform?, appVersion? }, data: { Dat_Typ: [entity, ...] }, generateProjects?,
+    /// commands?: [ { key, timeStamp? } ] } ], "versions"?: [ { proId, name, autoUpdate?, file } ] }.</summary>
     public static SyncStore Load(string json)
     {
         var store = new SyncStore();
@@ -87,6 +94,8 @@ public sealed class SyncStore
                 Id = (int)m["id"]!, Pin = (int)m["pin"]!, Password = (string?)m["password"] ?? "",
                 CryptoKey = cryptoKey, Firma = (string?)m["firma"] ?? "", Inactive = (bool?)m["inactive"] ?? false,
                 CryptoCheckString = AesHelper.GetCryptoCheckString(cryptoKey),
+                Message = m["message"] is JObject msg ? new LoginMessage((string?)msg["html"] ?? "",
+                    (SignalRMessageOption)((int?)msg["option"] ?? 0), (string?)msg["platform"] ?? "", (string?)msg["appVersion"] ?? "") : null,
             };
             store._mandants.Add(mandant);
             foreach (var (type, list) in (JObject?)m["data"] ?? new JObject())

@@ -1,15 +1,18 @@
+using CommunityToolkit.Maui.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
+using PocketTime.Model.Database.Mandanten;
 using PocketTime.Resources;
 using PocketTime.ViewModel;
 
 namespace PocketTime.Tests.Sync;
 
-/// <summary>Jobs that rest on what the stand-in cloud service serves from its data file: update check.</summary>
+/// <summary>Jobs that rest on what the stand-in cloud service serves from its data file: update check, message after
+/// login.</summary>
 public class CloudServiceJobsTests
 {
-    const int PocketTimeProduct = 84;
+    const int Demo = 2001, PocketTimeProduct = 84;
 
     /// <summary>The app as the host starts it: its Application, whose MainPage is the AppShell.</summary>
     static Application App => TestApp.Services.GetRequiredService<Application>();
@@ -49,5 +52,25 @@ public class CloudServiceJobsTests
         Assert.Contains(PageDialogs.Asked.Skip(askedBefore), d => d.Title == LangRes.MessageTitleUpdateAvailable);
         File.Delete(unpacked);
         File.Delete(unpacked + ".zip");
+    }
+
+    [Fact]
+    public async Task The_company_message_pops_up_once_after_login_and_not_on_a_platform_it_is_not_for()
+    {
+        _ = App;
+        var mandant = TestApp.Get<IMandant>();
+        async Task<IReadOnlyList<Popup>> PopupsAfterLogin()
+        {
+            var (popups, answer) = (PopupExtensions.OpenPopups, mandant.LastServerResponse);
+            await CloudSyncTests.LoginCompany();
+            Assert.True(await TestApp.Eventually(() => Task.FromResult(!ReferenceEquals(mandant.LastServerResponse, answer))));
+            return PopupExtensions.OpenPopups.Except(popups).ToList();
+        }
+
+        var popup = Assert.Single(await PopupsAfterLogin()); // demo.json: for Android, the stand-in's default platform
+        Assert.Equal(TestApp.Cloud.FindMandant(Demo)!.Message!.Html, ((HtmlWebViewSource)((WebView)popup.Content!).Source!).Html);
+        popup.Close();
+
+        await OnPlatform("iOS", async () => Assert.Empty(await PopupsAfterLogin()));
     }
 }

@@ -15,7 +15,7 @@ public class CloudSyncTests
 {
     const int Demo = 2001;
 
-    static async Task<ViewModelLogin> LoginCompany(string password = "demo", string cryptoKey = "demo123")
+    internal static async Task<ViewModelLogin> LoginCompany(string password = "demo", string cryptoKey = "demo123")
     {
         var login = TestApp.Get<ViewModelLogin>();
         login.FillDemoLogin();
