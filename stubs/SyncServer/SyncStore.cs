@@ -117,11 +117,14 @@ public sealed class SyncStore
     private void GenerateProjects(int mandantId, int count)
     {
         for (var i = 1; i <= count; i++)
+        {
+            var (nr, name) = ($"G-{i:0000}", $"Generated project {i}");
             AddEntity(mandantId, "PT2_Projekt", new JObject
             {
-                ["PRO_ID"] = 10000 + i, ["PRO_Nr"] = $"G-{i:0000}", ["PRO_Bezeichnung"] = $"Generated project {i}",
-                ["Filter"] = $"G-{i:0000}", ["PRO_Abgeschlossen"] = false,
+                ["PRO_ID"] = 10000 + i, ["PRO_Nr"] = nr, ["PRO_Bezeichnung"] = name, ["Filter"] = nr, ["PRO_Abgeschlossen"] = false,
+                ["ListHeader"] = $"{nr} {name}", ["ListDetail"] = "offen", // as the cloud service fills the object list
             }, notify: false);
+        }
     }
 
     // ---- writing rows ----------------------------------------------------------------------------------

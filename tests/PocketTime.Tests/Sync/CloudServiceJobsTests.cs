@@ -2,14 +2,17 @@ using CommunityToolkit.Maui.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
+using PocketTime.Model;
+using PocketTime.Model.Database.DatatypesApp;
 using PocketTime.Model.Database.Mandanten;
 using PocketTime.Resources;
+using PocketTime.UserInterface;
 using PocketTime.ViewModel;
 
 namespace PocketTime.Tests.Sync;
 
 /// <summary>Jobs that rest on what the stand-in cloud service serves from its data file: update check, message after
-/// login.</summary>
+/// login, object search.</summary>
 public class CloudServiceJobsTests
 {
     const int Demo = 2001, PocketTimeProduct = 84;
@@ -72,5 +75,22 @@ public class CloudServiceJobsTests
         popup.Close();
 
         await OnPlatform("iOS", async () => Assert.Empty(await PopupsAfterLogin()));
+    }
+
+    [Fact]
+    public async Task The_object_search_narrows_the_projects_to_a_number_or_a_name()
+    {
+        await CloudSyncTests.LoginDemoUser();
+        Assert.True(await TestApp.Eventually(async () => await CloudSyncTests.Local.Query<Projekt>().CountAsync() == 123));
+        await Shell.Current.GoToAsync(nameof(ObjectSelectionPage),
+            new Dictionary<string, object> { ["ObjectType"] = ObjectType.Projekt, ["PredefinedFilter"] = new List<string>() });
+        var search = (ViewModelObjectSelection<Projekt>)Shell.Current.CurrentPage!.BindingContext!;
+        Assert.True(await TestApp.Eventually(() => Task.FromResult(search.Objects.Count == 123))); // before the search: all
+
+        foreach (var query in new[] { "p-002", "Lager" })
+        {
+            search.PerformSearch.Execute(query);
+            Assert.True(await TestApp.Eventually(() => Task.FromResult(search.Objects.Select(p => p.PRO_Nr).SequenceEqual(["P-002"]))));
+        }
     }
 }

@@ -25,7 +25,7 @@ public class CloudSyncTests
         return login;
     }
 
-    static async Task<IMandant> LoginDemoUser()
+    internal static async Task<IMandant> LoginDemoUser()
     {
         var login = await LoginCompany();
         Assert.Equal(MandantLoginState.Success, login.MandantLoginStatus);
@@ -33,7 +33,7 @@ public class CloudSyncTests
         return TestApp.Get<IMandant>();
     }
 
-    static IRepository Local => TestApp.Get<IRepositoryFactory>().CreateUnfilteredRepository(Demo);
+    internal static IRepository Local => TestApp.Get<IRepositoryFactory>().CreateUnfilteredRepository(Demo);
 
     [Fact]
     public async Task Company_login_needs_the_right_password_and_crypto_key()
