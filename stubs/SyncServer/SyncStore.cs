@@ -1,10 +1,12 @@
-// Stand-in replacement of the PocketTime cloud service: the in-memory state (mandants, Data rows, changes, files)
-// and the loading of the JSON data file. Entity values are encrypted with the project's own AesHelper.
+// Stand-in replacement of the PocketTime cloud service: the in-memory state (mandants, Data rows, changes, files,
+// app versions) and the loading of the JSON data file. Entity values are encrypted with the project's own AesHelper.
 using CloudService.Model.Database.Datatypes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TalriTia;
 using TalriTia.Crypto;
+using TalriTia.SignalR;
+using TalriTia.Update;
 
 namespace PocketTime.SyncServer;
 
@@ -18,9 +20,18 @@ public sealed class MandantInfo
     public bool Inactive { get; init; }
     /// <summary>AesHelper.GetCryptoCheckString(CryptoKey), computed at load; returned by Login.</summary>
     public string CryptoCheckString { get; init; } = "";
+    /// <summary>The message sent with the login answer (null: none).</summary>
+    public LoginMessage? Message { get; init; }
     /// <summary>Key of the entity values, as the app builds it: mandant password + crypto key.</summary>
     public string EncryptionPassword => Password + CryptoKey;
 }
+
+/// <summary>A message for the app after login: HTML text, when to show it, on which platforms ("android", "ios", "win")
+/// and up to which app version (empty: all).</summary>
+public sealed record LoginMessage(string Html, SignalRMessageOption Option, string Platform, string AppVersion);
+
+/// <summary>A released version of a product (the app is product 84) and the name of its installer file.</summary>
+public sealed record UpdateVersion(int ProId, string Name, AutoUpdateOption AutoUpdate, string File);
 
 public sealed record UploadedFile(int MandantId, string Type, string FileName, byte[] Content, DateTime Received);
 
@@ -45,6 +56,7 @@ public sealed class SyncStore
     private readonly List<Data> _rows = new();
     private readonly List<Change> _changes = new();
     private readonly List<UploadedFile> _files = new();
+    private readonly List<UpdateVersion> _versions = new();
     private readonly Dictionary<string, int> _connections = new();
     private long _lastDatId, _lastQueId;
 
@@ -68,7 +80,8 @@ public sealed class SyncStore
     public static SyncStore LoadFile(string path) => Load(File.ReadAllText(path));
 
     /// <summary>Reads a data file: { "mandants": [ { id, pin, password, cryptoKey, firma, inactive?,
-    /// data: { Dat_Typ: [entity, ...] }, generateProjects?, commands?: [ { key, timeStamp? } ] } ] }.</summary>
+    /// message?: { html, option?, platform?, appVersion? }, data: { Dat_Typ: [entity, ...] }, generateProjects?,
+    /// commands?: [ { key, timeStamp? } ] } ], "versions"?: [ { proId, name, autoUpdate?, file } ] }.</summary>
     public static SyncStore Load(string json)
     {
         var store = new SyncStore();
@@ -81,6 +94,8 @@ public sealed class SyncStore
                 Id = (int)m["id"]!, Pin = (int)m["pin"]!, Password = (string?)m["password"] ?? "",
                 CryptoKey = cryptoKey, Firma = (string?)m["firma"] ?? "", Inactive = (bool?)m["inactive"] ?? false,
                 CryptoCheckString = AesHelper.GetCryptoCheckString(cryptoKey),
+                Message = m["message"] is JObject msg ? new LoginMessage((string?)msg["html"] ?? "",
+                    (SignalRMessageOption)((int?)msg["option"] ?? 0), (string?)msg["platform"] ?? "", (string?)msg["appVersion"] ?? "") : null,
             };
             store._mandants.Add(mandant);
             foreach (var (type, list) in (JObject?)m["data"] ?? new JObject())
@@ -93,17 +108,23 @@ public sealed class SyncStore
                 store.AddCommand(mandant.Id, (string)c["key"]!, ts == null ? null : DateTimeOffset.Parse(ts).LocalDateTime, notify: false);
             }
         }
+        foreach (JObject v in root["versions"] ?? new JArray())
+            store.AddVersion(new UpdateVersion((int)v["proId"]!, (string)v["name"]!, (AutoUpdateOption)((int?)v["autoUpdate"] ?? 0),
+                (string)v["file"]!));
         return store;
     }
 
     private void GenerateProjects(int mandantId, int count)
     {
         for (var i = 1; i <= count; i++)
+        {
+            var (nr, name) = ($"G-{i:0000}", $"Generated project {i}");
             AddEntity(mandantId, "PT2_Projekt", new JObject
             {
-                ["PRO_ID"] = 10000 + i, ["PRO_Nr"] = $"G-{i:0000}", ["PRO_Bezeichnung"] = $"Generated project {i}",
-                ["Filter"] = $"G-{i:0000}", ["PRO_Abgeschlossen"] = false,
+                ["PRO_ID"] = 10000 + i, ["PRO_Nr"] = nr, ["PRO_Bezeichnung"] = name, ["Filter"] = nr, ["PRO_Abgeschlossen"] = false,
+                ["ListHeader"] = $"{nr} {name}", ["ListDetail"] = "offen", // as the cloud service fills the object list
             }, notify: false);
+        }
     }
 
     // ---- writing rows ----------------------------------------------------------------------------------
@@ -229,6 +250,19 @@ public sealed class SyncStore
 
     public string Encrypt(int mandantId, string json) =>
         AesHelper.EncryptToBase64(FindMandant(mandantId)!.EncryptionPassword, json);
+
+    // ---- app versions ----------------------------------------------------------------------------------
+
+    public void AddVersion(UpdateVersion version) { lock (_lock) _versions.Add(version); }
+
+    public bool RemoveVersion(UpdateVersion version) { lock (_lock) return _versions.Remove(version); }
+
+    /// <summary>The highest version of the product (by its numbers; a suffix after '-' or '+' is left out), or null.</summary>
+    public UpdateVersion? LatestVersion(int proId)
+    {
+        lock (_lock)
+            return _versions.Where(v => v.ProId == proId).MaxBy(v => Version.Parse(v.Name.Split('-', '+')[0]));
+    }
 
     // ---- SignalR connections ---------------------------------------------------------------------------
 
