@@ -361,7 +361,7 @@ public partial class ViewModelErfassungList : ObservableObject,
             var offset = CurrentTimeFilter switch
             {
                 ErfassungTimeFilters.Week => direction * 7,
-                ErfassungTimeFilters.Month => direction * 28,
+                ErfassungTimeFilters.Month => SelectedDate.AddMonths(direction).DayNumber - SelectedDate.DayNumber,
                 _ => direction,
             };
             SelectedDate = SelectedDate.AddDays(offset);
