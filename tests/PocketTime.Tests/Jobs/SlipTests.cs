@@ -17,6 +17,15 @@ namespace PocketTime.Tests.Jobs;
 /// <summary>Slips seen when running the jobs (issue 10), each through the app's own pages.</summary>
 public class SlipTests
 {
+    /// <summary>The booking editor as the main page's "Erfassung" button opens it: a new booking, or the running one.</summary>
+    static async Task<ViewModelEditErfassung> OpenBookingEditor(ErfassungPage main)
+    {
+        await ((ViewModelErfassungPage)main.BindingContext!).ErfassungCommand.ExecuteAsync(null);
+        var editor = (ViewModelEditErfassung)(await TestApp.Shown<EditErfassungPage>()).BindingContext!;
+        Assert.True(await TestApp.Eventually(() => Task.FromResult(editor.ViewIsActive)));
+        return editor;
+    }
+
     [Fact]
     public async Task Forward_in_the_month_view_moves_by_a_month()
     {
@@ -41,6 +50,34 @@ public class SlipTests
             await page.DateNavigationCommand.ExecuteAsync("0");
             await list.SwitchErfassungView(ErfassungViews.Erfassung, filter, grouping);
             await list.SwitchErfassungView(view);
+        }
+    }
+
+    [Fact]
+    public async Task The_object_selection_lists_as_many_objects_as_the_initial_load_setting_says()
+    {
+        await TestApp.LoginOnLoginPage();
+        Assert.True(await TestApp.Eventually(async () => await CloudSyncTests.Local.Query<Projekt>().CountAsync() == 123));
+        await Shell.Current.GoToAsync("//LoginPage");
+        var settings = (await TestApp.Shown<LoginPage>()).FindByName<Grid>("GridSettingsMandant");
+        var initialLoad = settings.Children.OfType<Picker>().Select(p => ((Binding)p.Bindings[Picker.SelectedItemProperty]).Source)
+            .OfType<SettingItem<int, IGrundlagen>>().Single(s => s.Name == LangRes.SettingObjectSelectionInitialLoad);
+        var before = initialLoad.Value;
+        initialLoad.Value = 10;
+        try
+        {
+            Assert.True(await TestApp.Eventually(async () =>
+                await TestApp.Get<IMandant>().GrundlagenMandant!.ReadAsync(initialLoad.GrundlagenKey, 0, true) == 10));
+            await Shell.Current.GoToAsync("//Erfassung");
+            var editor = await OpenBookingEditor(await TestApp.Shown<ErfassungPage>());
+            await editor.TypSelectCommand.ExecuteAsync(ObjectType.Projekt);
+            var projects = (ViewModelObjectSelection<Projekt>)(await TestApp.Shown<ObjectSelectionPage>()).BindingContext!;
+            Assert.True(await TestApp.Eventually(() => Task.FromResult(projects.Objects.Count == 10)), $"{projects.Objects.Count}");
+        }
+        finally
+        {
+            initialLoad.Value = before;
+            await Shell.Current.GoToAsync("//Erfassung");
         }
     }
 }

@@ -85,7 +85,7 @@ public class CloudServiceJobsTests
         await Shell.Current.GoToAsync(nameof(ObjectSelectionPage),
             new Dictionary<string, object> { ["ObjectType"] = ObjectType.Projekt, ["PredefinedFilter"] = new List<string>() });
         var search = (ViewModelObjectSelection<Projekt>)Shell.Current.CurrentPage!.BindingContext!;
-        Assert.True(await TestApp.Eventually(() => Task.FromResult(search.Objects.Count == 123))); // before the search: all
+        Assert.True(await TestApp.Eventually(() => Task.FromResult(search.Objects.Count == 100))); // before the search: the initial load
 
         foreach (var query in new[] { "p-002", "Lager" })
         {

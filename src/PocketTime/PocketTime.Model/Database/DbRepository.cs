@@ -41,7 +41,7 @@ public class DbRepository : IRepository
 
         if (string.IsNullOrEmpty(whereClause))
         {
-            var result = await _connection.Table<Ttable>().ToListAsync();
+            var result = await _connection.QueryAsync<Ttable>($"Select * from {tableName} {sqlEnd}", sqlParameter);
             return result;
         }
         else
