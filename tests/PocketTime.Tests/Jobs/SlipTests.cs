@@ -80,4 +80,27 @@ public class SlipTests
             await Shell.Current.GoToAsync("//Erfassung");
         }
     }
+
+    [Fact]
+    public async Task Deleting_another_company_keeps_the_current_one_for_the_next_start()
+    {
+        await TestApp.LoginOnLoginPage();
+        var appSettings = TestApp.Get<IAppSettings>();
+        await appSettings.SaveMandant(new MandantLogin { MandantId = 3001, MandantPin = 3001, MandantFirma = "Muster GmbH" });
+        await appSettings.RememberLastUser(new UserLogin { MandantId = 3001, UserKurz = "muster" }, 3001);
+        await Shell.Current.GoToAsync("//LoginPage");
+        var page = await TestApp.Shown<LoginPage>();
+        var login = (ViewModelLogin)page.BindingContext!;
+
+        await TestApp.Tap(page, "ButtonMandantSelectionClicked");
+        Assert.True(await TestApp.Eventually(() => Task.FromResult(PopupExtensions.OpenPopups.OfType<MandantSelectionPopup>().Any()
+            && login.MandantWithUser.Any(m => m.Mandant.MandantId == 3001))));
+        PageDialogs.Answers.Enqueue(true); // delete? yes
+        await login.DeleteMandantCommand.ExecuteAsync(login.MandantWithUser.Single(m => m.Mandant.MandantId == 3001).User.Id);
+        PopupExtensions.OpenPopups.OfType<MandantSelectionPopup>().Single().Close();
+
+        Assert.DoesNotContain(await appSettings.GetMandanten(), m => m.MandantId == 3001);
+        using var appData = StartTests.CopyOfAppData();
+        Assert.Contains("page: ErfassungPage", StartTests.StartApp(appData.Path));
+    }
 }

@@ -248,7 +248,8 @@ public class SqLiteAppSettings : IAppSettings
             return;
 
         await connection.DeleteAsync<MandantLogin>(userToDelete.MandantId);
-        await _grundlagen.WriteAsync(KeyNameAppSettings.LastMandantId, 0);
+        if (await _grundlagen.ReadAsync<int>(KeyNameAppSettings.LastMandantId, true) == userToDelete.MandantId)
+            await _grundlagen.WriteAsync(KeyNameAppSettings.LastMandantId, 0);
     }
 }
 
