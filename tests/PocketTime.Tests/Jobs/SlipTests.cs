@@ -103,4 +103,22 @@ public class SlipTests
         using var appData = StartTests.CopyOfAppData();
         Assert.Contains("page: ErfassungPage", StartTests.StartApp(appData.Path));
     }
+
+    [Fact]
+    public async Task A_wrong_company_password_is_told_to_check_PIN_and_password()
+    {
+        var login = TestApp.Get<ViewModelLogin>();
+        await Shell.Current.GoToAsync("//LoginPage");
+        (login.MandantPin, login.MandantPassword, login.CryptoKey) = ("2001", "wrong", "demo123");
+        try
+        {
+            await TestApp.Tap(await TestApp.Shown<LoginPage>(), "OnButtonUserLoginClick");
+            Assert.True(await TestApp.Eventually(() => Task.FromResult(login.ErrorText != "")));
+            Assert.Contains("PIN und Passwort prüfen", login.ErrorText);
+        }
+        finally
+        {
+            await TestApp.LoginOnLoginPage();
+        }
+    }
 }
