@@ -194,6 +194,7 @@ public partial class LoginPage : ContentPage, IRecipient<MandantSelectedMessage>
         IEnumerable<RowDefinition> rows =
             Enumerable.Repeat(new RowDefinition(GridLength.Auto), settingsManager.NumberOfSettings);
         grid.RowDefinitions = new RowDefinitionCollection(rows.ToArray());
+        grid.Children.Clear();
 
         int gridIndex = 0;
         foreach (var setting in settingsManager.SettingsBool)
@@ -256,6 +257,7 @@ public partial class LoginPage : ContentPage, IRecipient<MandantSelectedMessage>
 
     public void Receive(MandantSelectedMessage message)
     {
+        _settingsMandantFilled = false; // the settings of the company now selected
         MainThread.BeginInvokeOnMainThread(PopulateMandantSettingsGrid);
     }
 
