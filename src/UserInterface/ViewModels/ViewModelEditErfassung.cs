@@ -83,6 +83,8 @@ public partial class ViewModelEditErfassung : ObservableObject, IQueryAttributab
 
   public bool FakturaVisible => _permissions.Fakturierung != GroupPermission.Hide;
 
+  public bool PicturesVisible => _permissions.FotosAktivieren && !IsNewItem;
+
   public string CurrentUserRufname => _mandant.LoggedInUser?.USR_Kurz ?? "";
 
   [ObservableProperty]
@@ -112,6 +114,7 @@ public partial class ViewModelEditErfassung : ObservableObject, IQueryAttributab
     OnPropertyChanged(nameof(ShowLabelFastSelectionVon));
     OnPropertyChanged(nameof(ShowTimePickerBis));
     OnPropertyChanged(nameof(ShowLabelFastSelectionBis));
+    OnPropertyChanged(nameof(PicturesVisible));
   }
 
   public void SetEditMode(bool editModeEnabled)
@@ -258,6 +261,14 @@ public partial class ViewModelEditErfassung : ObservableObject, IQueryAttributab
       ["ObjectType"] = objectType,
       ["PredefinedFilter"] = new List<string>()
     });
+  }
+
+  [RelayCommand]
+  private Task Pictures()
+  {
+    // die Seite verschwindet nur kurz, nicht fragen ob gespeichert werden soll
+    AskToSaveOnNextExit = false;
+    return Shell.Current.GoToAsync(nameof(PicturePage), new Dictionary<string, object> { ["ZER_Guid"] = SelectedItem.Guid });
   }
 
   private async Task ApplyObject(ObjectType objectType, string dbKey)

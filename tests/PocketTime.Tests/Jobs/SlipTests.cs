@@ -121,4 +121,35 @@ public class SlipTests
             await TestApp.LoginOnLoginPage();
         }
     }
+
+    [Fact]
+    public async Task A_photo_taken_from_a_saved_booking_is_stored_with_it()
+    {
+        var main = await TestApp.LoginOnLoginPage();
+        var editor = await OpenBookingEditor(main);
+        Assert.False(editor.PicturesVisible); // a new booking: photos once it is saved
+        await editor.NewSaveErfassungCommand.ExecuteAsync(null);
+        var booking = editor.SelectedItem.Guid;
+        Assert.True(await TestApp.Eventually(() => Task.FromResult(TestApp.Get<ViewModelErfassungToday>().GetOpenEntity()?.Guid == booking)));
+
+        editor = await OpenBookingEditor(await TestApp.Shown<ErfassungPage>());
+        Assert.Equal(booking, editor.SelectedItem.Guid);
+        Assert.True(editor.PicturesVisible); // demo group: photos on, resized to 1600 px
+        await editor.PicturesCommand.ExecuteAsync(null);
+        var pictures = (ViewModelPictures)(await TestApp.Shown<PicturePage>()).BindingContext!;
+        var photo = Path.Combine(Path.GetTempPath(), $"{booking}.jpg");
+        await File.WriteAllBytesAsync(photo, Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray());
+        MediaPicker.Photos.Enqueue(photo);
+        await pictures.TakePictureCommand.ExecuteAsync(null);
+
+        var stored = Assert.Single(await CloudSyncTests.Local.Select<Dateien>("ZER_Guid=?", null, booking));
+        // System.Drawing runs only on Windows: here ImageResize throws and the picture is stored as taken
+        Assert.Equal(await File.ReadAllBytesAsync(photo), await File.ReadAllBytesAsync(Path.Combine(Constants.PicturePath, stored.DAT_FileName)));
+        File.Delete(photo);
+
+        await pictures.ViewToggleCommand.ExecuteAsync(null);
+        PageDialogs.Answers.Enqueue(true); // delete the booking? yes
+        await editor.DeleteErfassungCommand.ExecuteAsync(null);
+        await TestApp.Shown<ErfassungPage>();
+    }
 }

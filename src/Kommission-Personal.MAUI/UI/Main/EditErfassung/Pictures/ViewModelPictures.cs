@@ -18,16 +18,16 @@ namespace PocketTime.UserInterface;
 /// </summary>
 public partial class ViewModelPictures : ObservableObject, IQueryAttributable, IRecipient<AppStatusUpdateMessage>
 {
-    private const int MaxPictureSize = 1600;
-
     private readonly IMandant _mandant;
     private readonly IRepositoryFactory _repositoryFactory;
+    private readonly ActiveUserPermissions _permissions;
     private Guid _zerGuid;
 
-    public ViewModelPictures(IMandant mandant, IRepositoryFactory repositoryFactory)
+    public ViewModelPictures(IMandant mandant, IRepositoryFactory repositoryFactory, ActiveUserPermissions permissions)
     {
         _mandant = mandant;
         _repositoryFactory = repositoryFactory;
+        _permissions = permissions;
         WeakReferenceMessenger.Default.Register<AppStatusUpdateMessage>(this);
     }
 
@@ -94,7 +94,7 @@ public partial class ViewModelPictures : ObservableObject, IQueryAttributable, I
     }
 
     /// <summary>
-    /// legt das Bild verkleinert unter Constants.PicturePath ab und speichert es als Datei der Erfassung
+    /// legt das Bild auf die Grösse der Gruppe verkleinert (0: wie aufgenommen) unter Constants.PicturePath ab und speichert es als Datei der Erfassung
     /// </summary>
     private async Task AddPicture(FileResult? photo)
     {
@@ -116,7 +116,8 @@ public partial class ViewModelPictures : ObservableObject, IQueryAttributable, I
             bool resized;
             try
             {
-                resized = ImageResize.ResizeImage(photo.FullPath, targetPath, MaxPictureSize, MaxPictureSize);
+                var size = _permissions.FotosResizeToPixel;
+                resized = size > 0 && ImageResize.ResizeImage(photo.FullPath, targetPath, size, size);
             }
             catch (Exception e)
             {
