@@ -50,7 +50,8 @@ public static class TestApp
     {
         var services = MauiProgram.CreateMauiApp().Services;
         services.GetRequiredService<Application>().SendStart();
-        SpinWait.SpinUntil(() => PageDialogs.Asked.Any(d => d.Message == LangRes.MessageDemoLoginText), TimeSpan.FromSeconds(10));
+        if (!SpinWait.SpinUntil(() => PageDialogs.Asked.Any(d => d.Message == LangRes.MessageDemoLoginText), TimeSpan.FromSeconds(60)))
+            throw new TimeoutException("the first start did not settle on the login page's demo question");
         return services;
     }
 

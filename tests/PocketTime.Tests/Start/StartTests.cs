@@ -25,18 +25,32 @@ public class StartTests
         return output;
     }
 
-    /// <summary>A copy of this app's data folder, as the device keeps it for the next start.</summary>
+    /// <summary>A copy of this app's data folder, as the device keeps it for the next start: taken again while a
+    /// database is being written (its journal is there, or it changed during the copy).</summary>
     internal static TempFolder CopyOfAppData()
     {
-        var copy = new TempFolder();
         var appData = Environment.GetEnvironmentVariable("POCKETTIME_APPDATA")!;
-        foreach (var file in Directory.GetFiles(appData, "*", SearchOption.AllDirectories))
+        for (;; Thread.Sleep(100))
         {
-            var target = copy.File(Path.GetRelativePath(appData, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
+            var files = Directory.GetFiles(appData, "*", SearchOption.AllDirectories);
+            var databases = files.Where(f => f.EndsWith(".db")).ToDictionary(f => f, File.GetLastWriteTimeUtc);
+            if (files.Any(f => f.EndsWith("-journal")))
+                continue;
+            var copy = new TempFolder();
+            try
+            {
+                foreach (var file in files)
+                {
+                    var target = copy.File(Path.GetRelativePath(appData, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    File.Copy(file, target);
+                }
+                if (databases.All(db => File.GetLastWriteTimeUtc(db.Key) == db.Value))
+                    return copy;
+            }
+            catch (IOException) { }
+            copy.Dispose();
         }
-        return copy;
     }
 
     [Fact]
