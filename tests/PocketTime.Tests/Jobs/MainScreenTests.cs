@@ -1,0 +1,94 @@
+using Microsoft.Maui.Controls;
+using PocketTime.Model;
+using PocketTime.Model.Database.DatatypesApp;
+using PocketTime.Resources;
+using PocketTime.UserInterface;
+using TalriTia.DateTimeHelper;
+using static PocketTime.Tests.Jobs.Job;
+
+namespace PocketTime.Tests.Jobs;
+
+/// <summary>The jobs of the main page: clocking in and out, starting and pausing a booking, today's totals, the list.</summary>
+public class MainScreenTests
+{
+    [Fact]
+    public async Task Clock_in_pause_resume_and_clock_out()
+    {
+        var (_, main) = await MainPage();
+        var overview = TestApp.Get<ViewModelOverview>();
+        await Clear(DateTime.Today);
+        await Until(() => (main.PresenceButtonText, overview.StringPresenceStatus) == (LangRes.Kommen, "T Ausgestempelt"));
+
+        await main.PresenceCommand.ExecuteAsync(null); // Kommen
+        var first = (await Rows<TypeZPraesenzzeitApp>(DateTime.Today, r => r is [{ ZPZ_Von: not null, ZPZ_Bis: null }])).Single().Guid;
+        await Until(() => main.PresenceButtonText == LangRes.Gehen && overview.StringPresenceStatus.StartsWith("T Eingestempelt seit"));
+
+        await main.PauseCommand.ExecuteAsync(null);
+        await Rows<TypeZPraesenzzeitApp>(DateTime.Today, r => r is [{ ZPZ_Bis: not null }]);
+        await Until(() => main.PauseButtonText == LangRes.PauseEnd && overview.StringPresenceStatus == "T Ausgestempelt");
+
+        await main.PauseCommand.ExecuteAsync(null); // Pause beenden
+        await Rows<TypeZPraesenzzeitApp>(DateTime.Today, r => r.Count == 2 && r.Single(p => p.Guid != first).ZPZ_Bis == null);
+        await Until(() => main.PauseButtonText == LangRes.PauseStart && main.PresenceButtonText == LangRes.Gehen);
+
+        await main.PresenceCommand.ExecuteAsync(null); // Gehen
+        var rows = await Rows<TypeZPraesenzzeitApp>(DateTime.Today, r => r.Count == 2 && r.All(p => p.ZPZ_Bis != null));
+        var total = TimeSpan.FromHours(rows.Sum(p => p.ZPZ_Std100)).FormatAsDecimal(LangRes.DimensionHoursShort);
+        await Until(() => (main.PresenceButtonText, overview.StringPresenceStatus, overview.StringPresenceToday) == (LangRes.Kommen, "T Ausgestempelt", total));
+        await Clear(DateTime.Today);
+    }
+
+    [Fact]
+    public async Task Start_a_booking_on_a_project_pause_it_and_resume_it_on_the_same_project()
+    {
+        var (_, main) = await MainPage();
+        await Clear(DateTime.Today);
+
+        await main.ErfassungCommand.ExecuteAsync(null); // Neu
+        var editor = await Editor();
+        Assert.Equal((DateOnly.FromDateTime(DateTime.Today), true, false), (editor.SelectedItem.EntityDate, editor.IsNewItem, editor.SelectedItem.HasEnd));
+        Assert.InRange((editor.SelectedItem.TimeStart!.Value - DateTime.Now.TimeOfDay).TotalMinutes, -8, 8); // now, rounded
+        await Choose<Projekt>(() => editor.TypSelectCommand.ExecuteAsync(ObjectType.Projekt), "P-001");
+        await Until(() => editor.SelectedItem.PRO_ID == 1);
+        editor.SelectedItem.Text = "Konzept";
+        await editor.NewSaveErfassungCommand.ExecuteAsync(null);
+        Assert.Equal("//Erfassung", Shell.Current.CurrentState.ToString());
+        var booking = (await Rows<TypeZErfassungApp>(DateTime.Today, r => r is [{ ZER_Bis: null }])).Single();
+        Assert.Equal((1, "Konzept"), (booking.ZER_PRO, booking.ZER_Text));
+        await Until(() => main.ErfassungButtonText == LangRes.Erfassung);
+
+        await main.PauseCommand.ExecuteAsync(null);
+        await Rows<TypeZErfassungApp>(DateTime.Today, r => r is [{ ZER_Bis: not null }]);
+        await Until(() => main.ErfassungButtonText == LangRes.New);
+
+        await main.PauseCommand.ExecuteAsync(null); // Pause beenden
+        var rows = await Rows<TypeZErfassungApp>(DateTime.Today, r => r.Count == 2);
+        var resumed = rows.Single(b => b.Guid != booking.Guid);
+        Assert.Equal((1, "Konzept", null), (resumed.ZER_PRO, resumed.ZER_Text, resumed.ZER_Bis));
+        await Until(() => main.ErfassungButtonText == LangRes.Erfassung);
+        await Clear(DateTime.Today);
+    }
+
+    [Fact]
+    public async Task Todays_totals_and_the_share_of_the_bookings_in_the_presence()
+    {
+        await MainPage();
+        await Clear(DateTime.Today);
+        var overview = TestApp.Get<ViewModelOverview>();
+        var presence = new TypeZPraesenzzeitApp
+        {
+            Guid = Guid.NewGuid(), ZPZ_LPE_ID = DemoLpe, ZPZ_Datum = DateTime.Today, ZPZ_Von = DateTime.Today.AddMinutes(45),
+            ZPZ_Bis = DateTime.Today.AddMinutes(165), ZPZ_Std100 = 2,
+        };
+        FromCloud(presence);
+        foreach (var hours in new[] { 1.0, 0.5 })
+            FromCloud(new TypeZErfassungApp { Guid = Guid.NewGuid(), ZER_LPE = DemoLpe, ZER_Datum = DateTime.Today, ZER_Std100 = hours });
+        await Until(() => (overview.StringPresenceToday, overview.StringErfassungToday, overview.StringErfassungPercentageToday,
+            overview.StringErfassungDifferenceToday) == ("2.00 Std.", "1.50 Std.", "75 %", "0.50"));
+
+        FromCloud(presence, deleted: true);
+        await Until(() => (overview.StringPresenceToday, overview.StringErfassungToday, overview.StringErfassungPercentageToday)
+            == ("0.00 Std.", "1.50 Std.", "0 %"));
+        await Clear(DateTime.Today);
+    }
+}
