@@ -91,4 +91,60 @@ public class MainScreenTests
             == ("0.00 Std.", "1.50 Std.", "0 %"));
         await Clear(DateTime.Today);
     }
+
+    [Fact]
+    public async Task The_list_switches_views_ranges_and_grouping_navigates_and_shows_a_saved_booking()
+    {
+        var (page, main) = await MainPage();
+        var list = TestApp.Get<ViewModelErfassungList>();
+        var before = (list.CurrentView, list.CurrentTimeFilterPresence, list.CurrentTimeFilterErfassung, list.CurrentGrouping);
+        await Clear(DateTime.Today);
+        var today = DateTime.Today;
+        FromCloud(new TypeZPraesenzzeitApp { Guid = Guid.NewGuid(), ZPZ_LPE_ID = DemoLpe, ZPZ_Datum = today, ZPZ_Von = today.AddHours(1), ZPZ_Bis = today.AddHours(3), ZPZ_Std100 = 2 });
+        FromCloud(new TypeZErfassungApp { Guid = Guid.NewGuid(), ZER_LPE = DemoLpe, ZER_Datum = today, ZER_PRO = 1, Zeile1 = "P-001 - Website Relaunch", ZER_Std100 = 1 });
+        FromCloud(new TypeZErfassungApp { Guid = Guid.NewGuid(), ZER_LPE = DemoLpe, ZER_Datum = today, ZER_PRO = 2, Zeile1 = "P-002 - Umbau Lager", ZER_Std100 = 0.5 });
+        await Rows<TypeZErfassungApp>(today, r => r.Count == 2);
+        await Rows<TypeZPraesenzzeitApp>(today, r => r.Count == 1);
+        async Task Leave(ErfassungViews view, ErfassungTimeFilters presence, ErfassungTimeFilters erfassung, ErfassungGrouping grouping)
+        {
+            await main.SwitchErfassungView(ErfassungViews.Erfassung, erfassung, grouping);
+            await main.SwitchErfassungView(ErfassungViews.Presence, presence);
+            await main.SwitchErfassungView(view);
+        }
+        await Leave(ErfassungViews.Presence, ErfassungTimeFilters.Day, ErfassungTimeFilters.Day, ErfassungGrouping.ByTime); // as a user left it
+        try
+        {
+            string[] Groups() => list.EntitiesExpandable.Select(g => $"{g.HeaderText} {g.HeaderSum}").ToArray();
+            await Until(() => Groups().SequenceEqual([$"{today:dd.MM.yyyy} 2"]) && main.StringButtonSwitchView == LangRes.Erfassung
+                && (main.StringPresenceInTimeRange, main.StringErfassungInTimeRange, main.StringErfassungDifference) == ("2.00 Std.", "1.50 Std.", "0.50"));
+
+            await TestApp.Tap(page, "ButtonErfassungPresenceViewClicked");
+            await Until(() => main.CurrentView == ErfassungViews.Erfassung && Groups().SequenceEqual([$"{today:dd.MM.yyyy} 1.5"]));
+            PageDialogs.Answers.Enqueue(LangRes.ViewErfassungWeekObject);
+            await TestApp.Tap(page, "ButtonTimeFilterClicked");
+            await Until(() => Groups().SequenceEqual(["P-002 - Umbau Lager 0.5", "P-001 - Website Relaunch 1"]));
+            Assert.Equal($"{LangRes.CalendarweekShort}{System.Globalization.ISOWeek.GetWeekOfYear(today):00}", main.CurrentTimeRange);
+            Assert.Equal(LangRes.ViewErfassungDay.ToUpper(), PageDialogs.Asked[^1].Buttons[2]); // the range it was on
+
+            foreach (var (step, groups) in new[] { ("-1", 0), ("0", 2), ("1", 0), ("0", 2) })
+            {
+                await (step == "0" ? TestApp.Tap(page, "NavigateToToday", new TappedEventArgs()) : main.DateNavigationCommand.ExecuteAsync(step));
+                await Until(() => list.EntitiesExpandable.Count == groups && main.StringErfassungInTimeRange == (groups == 0 ? "0.00 Std." : "1.50 Std."), step);
+            }
+
+            await main.ErfassungCommand.ExecuteAsync(null); // Neu
+            var editor = await Editor();
+            await Choose<Projekt>(() => editor.TypSelectCommand.ExecuteAsync(ObjectType.Projekt), "P-001");
+            await Until(() => editor.SelectedItem.PRO_ID == 1);
+            editor.SelectedItem.TimeEnd = editor.SelectedItem.TimeStart + TimeSpan.FromMinutes(30);
+            await editor.NewSaveErfassungCommand.ExecuteAsync(null);
+            await Until(() => Groups().Contains("P-001 - Website Relaunch 1.5") && main.StringErfassungInTimeRange == "2.00 Std.");
+        }
+        finally
+        {
+            await Leave(before.CurrentView, before.CurrentTimeFilterPresence, before.CurrentTimeFilterErfassung, before.CurrentGrouping);
+            await main.DateNavigation("0");
+        }
+        await Clear(DateTime.Today);
+    }
 }
