@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.Maui.Controls;
 using Newtonsoft.Json;
 using PocketTime.Model.Database.DatatypesApp;
@@ -72,6 +73,38 @@ static class Job
         }, number);
         await TestApp.Tap(selection, "ListViewObjects_ItemTapped", new ItemTappedEventArgs(objects.Objects[0]));
         await TestApp.Shown<EditErfassungPage>();
+    }
+
+    /// <summary>Shows the list of a view by day, as a user may have left it, for the job; then puts back the views,
+    /// ranges and grouping it had and goes back to today.</summary>
+    internal static async Task OnList(ViewModelErfassungPage main, ErfassungViews view, Func<Task> job)
+    {
+        async Task Leave(ErfassungViews view, ErfassungTimeFilters presence, ErfassungTimeFilters erfassung, ErfassungGrouping grouping)
+        {
+            await main.SwitchErfassungView(ErfassungViews.Erfassung, erfassung, grouping);
+            await main.SwitchErfassungView(ErfassungViews.Presence, presence);
+            await main.SwitchErfassungView(view);
+        }
+        var list = TestApp.Get<ViewModelErfassungList>();
+        var before = (list.CurrentView, list.CurrentTimeFilterPresence, list.CurrentTimeFilterErfassung, list.CurrentGrouping);
+        await Leave(view, ErfassungTimeFilters.Day, ErfassungTimeFilters.Day, ErfassungGrouping.ByTime);
+        try { await job(); }
+        finally
+        {
+            await Leave(before.CurrentView, before.CurrentTimeFilterPresence, before.CurrentTimeFilterErfassung, before.CurrentGrouping);
+            await main.DateNavigation("0");
+        }
+    }
+
+    /// <summary>Taps the entry in the main page's list: the handler of the entry's button, which it is sent.</summary>
+    internal static async Task TapInList(ErfassungPage page, Guid guid)
+    {
+        ITimeEntityViewExpandable? entry = null;
+        await Until(() => (entry = TestApp.Get<ViewModelErfassungList>().EntitiesExpandable.SelectMany(g => g.Children ?? [])
+            .FirstOrDefault(e => e.Guid == guid)) != null, $"{guid} in the list");
+        var list = page.FindByName<Grid>("GridMain").Children.OfType<ErfassungExpanderView>().Single();
+        typeof(ErfassungExpanderView).GetMethod("ListViewItemClicked", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(list, [new Button { CommandParameter = entry!.DbIdentifier }, EventArgs.Empty]);
     }
 
     /// <summary>The demo user logged in on the login page, on the main page.</summary>

@@ -97,7 +97,6 @@ public class MainScreenTests
     {
         var (page, main) = await MainPage();
         var list = TestApp.Get<ViewModelErfassungList>();
-        var before = (list.CurrentView, list.CurrentTimeFilterPresence, list.CurrentTimeFilterErfassung, list.CurrentGrouping);
         await Clear(DateTime.Today);
         var today = DateTime.Today;
         FromCloud(new TypeZPraesenzzeitApp { Guid = Guid.NewGuid(), ZPZ_LPE_ID = DemoLpe, ZPZ_Datum = today, ZPZ_Von = today.AddHours(1), ZPZ_Bis = today.AddHours(3), ZPZ_Std100 = 2 });
@@ -105,14 +104,7 @@ public class MainScreenTests
         FromCloud(new TypeZErfassungApp { Guid = Guid.NewGuid(), ZER_LPE = DemoLpe, ZER_Datum = today, ZER_PRO = 2, Zeile1 = "P-002 - Umbau Lager", ZER_Std100 = 0.5 });
         await Rows<TypeZErfassungApp>(today, r => r.Count == 2);
         await Rows<TypeZPraesenzzeitApp>(today, r => r.Count == 1);
-        async Task Leave(ErfassungViews view, ErfassungTimeFilters presence, ErfassungTimeFilters erfassung, ErfassungGrouping grouping)
-        {
-            await main.SwitchErfassungView(ErfassungViews.Erfassung, erfassung, grouping);
-            await main.SwitchErfassungView(ErfassungViews.Presence, presence);
-            await main.SwitchErfassungView(view);
-        }
-        await Leave(ErfassungViews.Presence, ErfassungTimeFilters.Day, ErfassungTimeFilters.Day, ErfassungGrouping.ByTime); // as a user left it
-        try
+        await OnList(main, ErfassungViews.Presence, async () =>
         {
             string[] Groups() => list.EntitiesExpandable.Select(g => $"{g.HeaderText} {g.HeaderSum}").ToArray();
             await Until(() => Groups().SequenceEqual([$"{today:dd.MM.yyyy} 2"]) && main.StringButtonSwitchView == LangRes.Erfassung
@@ -139,12 +131,7 @@ public class MainScreenTests
             editor.SelectedItem.TimeEnd = editor.SelectedItem.TimeStart + TimeSpan.FromMinutes(30);
             await editor.NewSaveErfassungCommand.ExecuteAsync(null);
             await Until(() => Groups().Contains("P-001 - Website Relaunch 1.5") && main.StringErfassungInTimeRange == "2.00 Std.");
-        }
-        finally
-        {
-            await Leave(before.CurrentView, before.CurrentTimeFilterPresence, before.CurrentTimeFilterErfassung, before.CurrentGrouping);
-            await main.DateNavigation("0");
-        }
+        });
         await Clear(DateTime.Today);
     }
 }
