@@ -1,6 +1,8 @@
 using Microsoft.Maui.Controls;
+using Newtonsoft.Json;
 using PocketTime.Model;
 using PocketTime.Model.Database.DatatypesApp;
+using PocketTime.Model.Database.Interfaces;
 using PocketTime.Resources;
 using PocketTime.UserInterface;
 using static PocketTime.Tests.Jobs.Job;
@@ -64,5 +66,46 @@ public class EditorTests
             await Rows<TypeZErfassungApp>(Today, r => r.Count == 0);
             Assert.Contains(TestApp.Cloud.GetRows(Demo), r => r.Dat_Guid == booking.Guid && r.Dat_Geloescht);
         });
+    }
+
+    [Fact]
+    public async Task New_bookings_of_yesterday_with_cost_type_cost_centre_and_Faktura_on_an_order_and_on_a_project()
+    {
+        var (_, main) = await MainPage();
+        await Clear(Yesterday);
+        await OnList(main, ErfassungViews.Erfassung, async () =>
+        {
+            await main.DateNavigationCommand.ExecuteAsync("-1");
+            async Task<Guid> Book<T>(ObjectType type, string number, string costType, string? costCentre, string faktura, string? hours)
+                where T : IAppTypeBase, IObjectSelectionType, new()
+            {
+                await main.ErfassungCommand.ExecuteAsync(null); // Neu, on the day shown
+                var editor = await Editor();
+                var page = (EditErfassungPage)Shell.Current.CurrentPage!;
+                Assert.Equal((DateOnly.FromDateTime(Yesterday), 1.0), (editor.SelectedItem.EntityDate, editor.SelectedItem.Duration));
+                await Choose<T>(() => editor.TypSelectCommand.ExecuteAsync(type), number, () => editor.SelectedItem.ObjectPretty.StartsWith(number));
+                await Choose<Kostenart>(() => editor.ArtSelectCommand.ExecuteAsync(ObjectType.Kostenart), costType, () => editor.SelectedItem.Kostenart == costType);
+                if (costCentre != null)
+                    await Choose<Kostenstelle>(() => TestApp.Tap(page, "KostenStelleTap", new TappedEventArgs()), costCentre, () => editor.SelectedItem.Kostenstelle == costCentre);
+                editor.FakturaTypes.Single(f => f.Code == faktura).FakturaSelectCommand.Execute(null);
+                if (hours != null)
+                {
+                    page.FindByName<Entry>("EntryDuration").Focus();
+                    await TestApp.Tap(page, "Entry_TextChanged", new TextChangedEventArgs("1", hours));
+                }
+                await editor.NewSaveErfassungCommand.ExecuteAsync(null);
+                return editor.SelectedItem.Guid;
+            }
+            var order = await Book<Auftrag>(ObjectType.Auftrag, "A-1001", "REISE", "100", "N", null); // REISE: duration only
+            var project = await Book<Projekt>(ObjectType.Projekt, "P-002", "STD", null, "G", "2.5"); // cost centre of the project
+
+            var rows = await Rows<TypeZErfassungApp>(Yesterday, r => r.Count == 2);
+            var server = TestApp.Cloud.GetRows(Demo).Where(r => r.Dat_Guid == order || r.Dat_Guid == project)
+                .Select(r => JsonConvert.DeserializeObject<TypeZErfassungApp>(TestApp.Cloud.Decrypt(Demo, r.Dat_Value!)!)!);
+            foreach (var booked in new[] { rows, server })
+                Assert.Equal([(order, 1, 0, "REISE", "100", "N", 1.0), (project, 0, 2, "STD", "200", "G", 2.5)], booked
+                    .Select(b => (b.Guid, b.ZER_RKA_ID_A, b.ZER_PRO, b.ZER_ZKA, b.ZER_ZKS, b.Verrechnen, b.ZER_Std100)).OrderBy(b => b.ZER_Std100));
+        });
+        await Clear(Yesterday);
     }
 }

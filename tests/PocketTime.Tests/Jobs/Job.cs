@@ -58,8 +58,8 @@ static class Job
     }
 
     /// <summary>Taps an editor's button for a kind of object, searches the number on the object selection page and taps
-    /// the object found; back in the editor.</summary>
-    internal static async Task Choose<T>(Func<Task> button, string number) where T : IAppTypeBase, IObjectSelectionType, new()
+    /// the object found; back in the editor, waits until the editor has taken it.</summary>
+    internal static async Task Choose<T>(Func<Task> button, string number, Func<bool> taken) where T : IAppTypeBase, IObjectSelectionType, new()
     {
         await button();
         var selection = await TestApp.Shown<ObjectSelectionPage>();
@@ -73,6 +73,7 @@ static class Job
         }, number);
         await TestApp.Tap(selection, "ListViewObjects_ItemTapped", new ItemTappedEventArgs(objects.Objects[0]));
         await TestApp.Shown<EditErfassungPage>();
+        await Until(taken, $"{number} taken");
     }
 
     /// <summary>Shows the list of a view by day, as a user may have left it, for the job; then puts back the views,

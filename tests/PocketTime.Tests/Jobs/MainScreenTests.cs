@@ -48,8 +48,7 @@ public class MainScreenTests
         var editor = await Editor();
         Assert.Equal((DateOnly.FromDateTime(DateTime.Today), true, false), (editor.SelectedItem.EntityDate, editor.IsNewItem, editor.SelectedItem.HasEnd));
         Assert.InRange((editor.SelectedItem.TimeStart!.Value - DateTime.Now.TimeOfDay).TotalMinutes, -8, 8); // now, rounded
-        await Choose<Projekt>(() => editor.TypSelectCommand.ExecuteAsync(ObjectType.Projekt), "P-001");
-        await Until(() => editor.SelectedItem.PRO_ID == 1);
+        await Choose<Projekt>(() => editor.TypSelectCommand.ExecuteAsync(ObjectType.Projekt), "P-001", () => editor.SelectedItem.PRO_ID == 1);
         editor.SelectedItem.Text = "Konzept";
         await editor.NewSaveErfassungCommand.ExecuteAsync(null);
         Assert.Equal("//Erfassung", Shell.Current.CurrentState.ToString());
@@ -126,8 +125,7 @@ public class MainScreenTests
 
             await main.ErfassungCommand.ExecuteAsync(null); // Neu
             var editor = await Editor();
-            await Choose<Projekt>(() => editor.TypSelectCommand.ExecuteAsync(ObjectType.Projekt), "P-001");
-            await Until(() => editor.SelectedItem.PRO_ID == 1);
+            await Choose<Projekt>(() => editor.TypSelectCommand.ExecuteAsync(ObjectType.Projekt), "P-001", () => editor.SelectedItem.PRO_ID == 1);
             editor.SelectedItem.TimeEnd = editor.SelectedItem.TimeStart + TimeSpan.FromMinutes(30);
             await editor.NewSaveErfassungCommand.ExecuteAsync(null);
             await Until(() => Groups().Contains("P-001 - Website Relaunch 1.5") && main.StringErfassungInTimeRange == "2.00 Std.");
