@@ -108,4 +108,45 @@ public class EditorTests
         });
         await Clear(Yesterday);
     }
+
+    [Fact]
+    public async Task A_new_back_dated_presence_with_its_end_changed_a_duration_typed_and_its_deletion_confirmed()
+    {
+        var (page, main) = await MainPage();
+        await Clear(Yesterday);
+        await OnList(main, ErfassungViews.Presence, async () =>
+        {
+            static async Task<(EditPresencePage, ViewModelEditPraesenz)> PresenceEditor()
+            {
+                var page = await TestApp.Shown<EditPresencePage>();
+                var editor = (ViewModelEditPraesenz)page.BindingContext!;
+                await Until(() => editor.TeamMembers.Any()); // set last
+                return (page, editor);
+            }
+            await main.DateNavigationCommand.ExecuteAsync("-1");
+            await main.PresenceCommand.ExecuteAsync(null); // on a past day: a new presence of an hour in the editor
+            var (editorPage, editor) = await PresenceEditor();
+            Assert.Equal((DateOnly.FromDateTime(Yesterday), editor.SelectedItem.TimeStart + TimeSpan.FromHours(1)), (editor.SelectedItem.EntityDate, editor.SelectedItem.TimeEnd));
+            editor.SelectedItem.TimeStart = TimeSpan.FromHours(8);
+            editor.SelectedItem.TimeEnd = TimeSpan.FromHours(10);
+            Assert.Equal(2.0, editor.SelectedItem.Duration);
+            editorPage.FindByName<Entry>("EntryDuration").Focus();
+            await TestApp.Tap(editorPage, "Entry_TextChanged", new TextChangedEventArgs("2", "1.5"));
+            Assert.Equal(TimeSpan.FromHours(9.5), editor.SelectedItem.TimeEnd);
+            await editor.SavePresenceCommand.ExecuteAsync(null);
+            var presence = (await Rows<TypeZPraesenzzeitApp>(Yesterday, r => r.Count == 1)).Single();
+            Assert.Equal((8.0, 9.5, 1.5), (presence.ZPZ_Von!.Value.TimeOfDay.TotalHours, presence.ZPZ_Bis!.Value.TimeOfDay.TotalHours, presence.ZPZ_Std100));
+
+            await TapInList(page, presence.Guid);
+            (_, editor) = await PresenceEditor();
+            PageDialogs.Answers.Enqueue(false);
+            await editor.DeletePresenceCommand.ExecuteAsync(null);
+            Assert.Equal(LangRes.MessageDeleteEntity, PageDialogs.Asked[^1].Message);
+            Assert.Single(await Rows<TypeZPraesenzzeitApp>(Yesterday));
+            PageDialogs.Answers.Enqueue(true);
+            await editor.DeletePresenceCommand.ExecuteAsync(null);
+            await Rows<TypeZPraesenzzeitApp>(Yesterday, r => r.Count == 0);
+            Assert.Equal("//Erfassung", Shell.Current.CurrentState.ToString());
+        });
+    }
 }
