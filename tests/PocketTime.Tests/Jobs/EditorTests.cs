@@ -1,3 +1,4 @@
+using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
 using Newtonsoft.Json;
 using PocketTime.Model;
@@ -148,5 +149,39 @@ public class EditorTests
             await Rows<TypeZPraesenzzeitApp>(Yesterday, r => r.Count == 0);
             Assert.Equal("//Erfassung", Shell.Current.CurrentState.ToString());
         });
+    }
+
+    [Fact]
+    public async Task The_quick_time_selection_offers_the_groups_hours_and_minute_steps_cancel_keeps_the_time_a_choice_sets_it()
+    {
+        var (_, main) = await MainPage();
+        await Clear(Today);
+        await main.ErfassungCommand.ExecuteAsync(null); // Neu
+        var editor = await Editor();
+        var page = (EditErfassungPage)Shell.Current.CurrentPage!;
+        var start = editor.SelectedItem.TimeStart;
+        Assert.True(editor.ShowLabelFastSelectionVon);
+        async Task<(PopupTimeSelection, ViewModelTimeSelection)> TapStart()
+        {
+            await TestApp.Tap(page, "LabelTimeStartTapped", new TappedEventArgs());
+            var popup = PopupExtensions.OpenPopups.OfType<PopupTimeSelection>().Single();
+            return (popup, (ViewModelTimeSelection)popup.BindingContext!);
+        }
+
+        var (popup, times) = await TapStart();
+        Assert.Equal(Enumerable.Range(6, 15).Select(h => $"{h}"), times.HoursToDisplay.Select(h => h.DisplayString.Trim())); // the group's 6 to 20
+        Assert.Equal(["0", "15", "30", "45"], times.MinutesToDisplay.Select(m => m.DisplayString.Trim())); // rounding 15
+        await TestApp.Tap(popup, "ButtonCancelClicked");
+        await Task.Delay(200);
+        Assert.Equal(start, editor.SelectedItem.TimeStart);
+
+        (popup, times) = await TapStart();
+        await TestApp.Tap(popup, "HoursSelectionChanged", new SelectionChangedEventArgs([], [times.HoursToDisplay.Single(h => h.DisplayString.Trim() == "8")]));
+        await TestApp.Tap(popup, "MinutesSelectionChanged", new SelectionChangedEventArgs([], [times.MinutesToDisplay.Single(m => m.DisplayString.Trim() == "30")]));
+        await Until(() => editor.SelectedItem.TimeStart == new TimeSpan(8, 30, 0));
+        Assert.DoesNotContain(popup, PopupExtensions.OpenPopups);
+        PageDialogs.Answers.Enqueue(LangRes.No);
+        await Shell.Current.GoToAsync("..");
+        Assert.Empty(await Rows<TypeZErfassungApp>(Today));
     }
 }
