@@ -1,6 +1,7 @@
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using PocketTime.Model;
 using PocketTime.Model.Database.DatatypesApp;
 using PocketTime.Model.Database.Interfaces;
@@ -183,5 +184,61 @@ public class EditorTests
         PageDialogs.Answers.Enqueue(LangRes.No);
         await Shell.Current.GoToAsync("..");
         Assert.Empty(await Rows<TypeZErfassungApp>(Today));
+    }
+
+    /// <summary>Changes the demo user's group on the server for the job, as the back office does, and puts it back.</summary>
+    static async Task WithGroup(string change, Func<ActiveUserPermissions, bool> applied, Func<Task> job)
+    {
+        var permissions = TestApp.Get<ActiveUserPermissions>();
+        var group = TestApp.Cloud.GetRows(Demo).Single(r => r.Dat_Typ == "PT2_Gruppen" && r.Dat_Key == "1");
+        var original = TestApp.Cloud.Decrypt(Demo, group.Dat_Value!)!;
+        var changed = JObject.Parse(original);
+        changed.Merge(JObject.Parse(change));
+        TestApp.Cloud.AddEntity(Demo, "PT2_Gruppen", changed.ToString());
+        await Until(() => applied(permissions), change);
+        try { await job(); }
+        finally
+        {
+            TestApp.Cloud.AddEntity(Demo, "PT2_Gruppen", original);
+            await Until(() => !applied(permissions), original);
+        }
+    }
+
+    [Fact]
+    public async Task A_booking_lock_or_too_few_changeable_days_make_an_old_booking_read_only_a_read_only_group_books_nothing()
+    {
+        var (page, main) = await MainPage();
+        await Clear(Yesterday);
+        var booking = Booking(Yesterday);
+        FromCloud(booking);
+        await Rows<TypeZErfassungApp>(Yesterday, r => r.Count == 1);
+        await OnList(main, ErfassungViews.Erfassung, async () =>
+        {
+            await main.DateNavigationCommand.ExecuteAsync("-1");
+            foreach (var change in new[] { $"{{'BER_Buchungssperre': '{Yesterday:s}'}}", "{'BER_TageVeraenderbar': 0}" })
+                await WithGroup(change, p => !p.UserIsAllowedToEditThisDate(DateOnly.FromDateTime(Yesterday), out _), async () =>
+                {
+                    await TapInList(page, booking.Guid);
+                    var editor = await Editor();
+                    Assert.False(editor.EditModeEnabled);
+                    await editor.NewSaveErfassungCommand.ExecuteAsync(null);
+                    Assert.Equal(LangRes.MessageNotInEditMode, PageDialogs.Asked[^1].Message);
+                    await Shell.Current.GoToAsync("..");
+                });
+            Assert.Equal("alt", (await Rows<TypeZErfassungApp>(Yesterday)).Single().ZER_Text);
+
+            await WithGroup("{'BER_ZERnurAnsicht': 1}", p => p.ZerNurAnsicht, async () =>
+            {
+                Assert.False(main.ErfassungButtonVisible);
+                foreach (var tap in new Func<Task>[] { () => TestApp.Tap(page, "KeyboardNewErfassung"), () => TapInList(page, booking.Guid) })
+                {
+                    var asked = PageDialogs.Asked.Count;
+                    await tap();
+                    await Until(() => PageDialogs.Asked.Skip(asked).Any(d => d.Message == LangRes.MessageNoPermission));
+                    Assert.Equal("//Erfassung", Shell.Current.CurrentState.ToString());
+                }
+            });
+        });
+        await Clear(Yesterday);
     }
 }
