@@ -17,18 +17,12 @@ public class EditorTests
 {
     static readonly DateTime Today = DateTime.Today, Yesterday = DateTime.Today.AddDays(-1);
 
-    static TypeZErfassungApp Booking(DateTime day) => new()
-    {
-        Guid = Guid.NewGuid(), ZER_LPE = DemoLpe, ZER_Datum = day, ZER_Von = day.AddHours(1), ZER_Bis = day.AddHours(2), ZER_Std100 = 1,
-        ZER_PRO = 1, Zeile1 = "P-001 - Website Relaunch", ZER_Text = "alt",
-    };
-
     [Fact]
     public async Task Edit_a_booking_save_or_not_on_leaving_and_delete_it_after_the_confirmation()
     {
         var (page, main) = await MainPage();
         await Clear(Today);
-        var booking = Booking(Today);
+        var booking = Booking(Today, 1);
         FromCloud(booking);
         await Rows<TypeZErfassungApp>(Today, r => r.Count == 1);
         await OnList(main, ErfassungViews.Erfassung, async () =>
@@ -209,7 +203,7 @@ public class EditorTests
     {
         var (page, main) = await MainPage();
         await Clear(Yesterday);
-        var booking = Booking(Yesterday);
+        var booking = Booking(Yesterday, 1);
         FromCloud(booking);
         await Rows<TypeZErfassungApp>(Yesterday, r => r.Count == 1);
         await OnList(main, ErfassungViews.Erfassung, async () =>

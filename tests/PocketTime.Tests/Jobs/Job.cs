@@ -45,6 +45,17 @@ static class Job
         await Rows<TypeZErfassungApp>(day, r => r.Count == 0);
     }
 
+    internal static TypeZPraesenzzeitApp Presence(DateTime day, double from, double to) => new()
+    {
+        Guid = Guid.NewGuid(), ZPZ_LPE_ID = DemoLpe, ZPZ_Datum = day, ZPZ_Von = day.AddHours(from), ZPZ_Bis = day.AddHours(to), ZPZ_Std100 = to - from,
+    };
+
+    internal static TypeZErfassungApp Booking(DateTime day, double hours, int project = 1, string name = "P-001 - Website Relaunch") => new()
+    {
+        Guid = Guid.NewGuid(), ZER_LPE = DemoLpe, ZER_Datum = day, ZER_Von = day.AddHours(1), ZER_Bis = day.AddHours(1 + hours),
+        ZER_Std100 = hours, ZER_PRO = project, Zeile1 = name, ZER_Text = "alt",
+    };
+
     /// <summary>A presence or booking that comes from the cloud, as from another device, or its deletion.</summary>
     internal static void FromCloud(IEditableType entity, bool deleted = false) => TestApp.Cloud.AddChange(Demo, entity.TableName,
         entity.Guid, deleted ? null : TestApp.Cloud.Encrypt(Demo, JsonConvert.SerializeObject(entity)));
@@ -100,10 +111,10 @@ static class Job
     /// <summary>Taps the entry in the main page's list: the handler of the entry's button, which it is sent.</summary>
     internal static async Task TapInList(ErfassungPage page, Guid guid)
     {
-        ITimeEntityViewExpandable? entry = null;
-        await Until(() => (entry = TestApp.Get<ViewModelErfassungList>().EntitiesExpandable.SelectMany(g => g.Children ?? [])
-            .FirstOrDefault(e => e.Guid == guid)) != null, $"{guid} in the list");
         var list = page.FindByName<Grid>("GridMain").Children.OfType<ErfassungExpanderView>().Single();
+        ITimeEntityViewExpandable? entry = null;
+        await Until(() => (entry = ((ViewModelErfassungList)list.BindingContext!).EntitiesExpandable.SelectMany(g => g.Children ?? [])
+            .FirstOrDefault(e => e.Guid == guid)) != null, $"{guid} in the list");
         typeof(ErfassungExpanderView).GetMethod("ListViewItemClicked", BindingFlags.Instance | BindingFlags.NonPublic)!
             .Invoke(list, [new Button { CommandParameter = entry!.DbIdentifier }, EventArgs.Empty]);
     }

@@ -1,6 +1,7 @@
 using Microsoft.Maui.Controls;
 using PocketTime.Model;
 using PocketTime.Model.Database.DatatypesApp;
+using PocketTime.Model.Database.Interfaces;
 using PocketTime.Resources;
 using PocketTime.UserInterface;
 using TalriTia.DateTimeHelper;
@@ -74,14 +75,9 @@ public class MainScreenTests
         await MainPage();
         await Clear(DateTime.Today);
         var overview = TestApp.Get<ViewModelOverview>();
-        var presence = new TypeZPraesenzzeitApp
-        {
-            Guid = Guid.NewGuid(), ZPZ_LPE_ID = DemoLpe, ZPZ_Datum = DateTime.Today, ZPZ_Von = DateTime.Today.AddMinutes(45),
-            ZPZ_Bis = DateTime.Today.AddMinutes(165), ZPZ_Std100 = 2,
-        };
-        FromCloud(presence);
-        foreach (var hours in new[] { 1.0, 0.5 })
-            FromCloud(new TypeZErfassungApp { Guid = Guid.NewGuid(), ZER_LPE = DemoLpe, ZER_Datum = DateTime.Today, ZER_Std100 = hours });
+        var presence = Presence(DateTime.Today, 0.75, 2.75);
+        foreach (var row in new IEditableType[] { presence, Booking(DateTime.Today, 1), Booking(DateTime.Today, 0.5) })
+            FromCloud(row);
         await Until(() => (overview.StringPresenceToday, overview.StringErfassungToday, overview.StringErfassungPercentageToday,
             overview.StringErfassungDifferenceToday) == ("2.00 Std.", "1.50 Std.", "75 %", "0.50"));
 
@@ -98,9 +94,8 @@ public class MainScreenTests
         var list = TestApp.Get<ViewModelErfassungList>();
         await Clear(DateTime.Today);
         var today = DateTime.Today;
-        FromCloud(new TypeZPraesenzzeitApp { Guid = Guid.NewGuid(), ZPZ_LPE_ID = DemoLpe, ZPZ_Datum = today, ZPZ_Von = today.AddHours(1), ZPZ_Bis = today.AddHours(3), ZPZ_Std100 = 2 });
-        FromCloud(new TypeZErfassungApp { Guid = Guid.NewGuid(), ZER_LPE = DemoLpe, ZER_Datum = today, ZER_PRO = 1, Zeile1 = "P-001 - Website Relaunch", ZER_Std100 = 1 });
-        FromCloud(new TypeZErfassungApp { Guid = Guid.NewGuid(), ZER_LPE = DemoLpe, ZER_Datum = today, ZER_PRO = 2, Zeile1 = "P-002 - Umbau Lager", ZER_Std100 = 0.5 });
+        foreach (var row in new IEditableType[] { Presence(today, 1, 3), Booking(today, 1), Booking(today, 0.5, 2, "P-002 - Umbau Lager") })
+            FromCloud(row);
         await Rows<TypeZErfassungApp>(today, r => r.Count == 2);
         await Rows<TypeZPraesenzzeitApp>(today, r => r.Count == 1);
         await OnList(main, ErfassungViews.Presence, async () =>
