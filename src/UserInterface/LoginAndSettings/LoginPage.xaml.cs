@@ -256,7 +256,13 @@ public partial class LoginPage : ContentPage, IRecipient<MandantSelectedMessage>
 
     public void Receive(MandantSelectedMessage message)
     {
-        MainThread.BeginInvokeOnMainThread(PopulateMandantSettingsGrid);
+        MainThread.BeginInvokeOnMainThread(() =>
+        {
+            // the settings of the company now selected
+            _settingsMandantFilled = false;
+            GridSettingsMandant.Children.Clear();
+            PopulateMandantSettingsGrid();
+        });
     }
 
     private async void ButtonResetMandant(object? sender, EventArgs e)
