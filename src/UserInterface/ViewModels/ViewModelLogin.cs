@@ -250,6 +250,7 @@ public partial class ViewModelLogin : ObservableObject
 
   private async void OnSignalRLogin(object? sender, SignalRConnectedAndLoggedInEventArgs e)
   {
+    _signalRClient.OnLogin -= OnSignalRLogin;
     try
     {
       if (e.LoginResult.LoginStatus != LoginStatus.Success)
@@ -275,7 +276,6 @@ public partial class ViewModelLogin : ObservableObject
       if (MandantLoginStatus == MandantLoginState.Running)
         MandantLoginStatus = MandantLoginState.Error;
       SignalRLoginInProgress = false;
-      _signalRClient.OnLogin -= OnSignalRLogin;
     }
   }
 
