@@ -34,7 +34,8 @@ public class StartTests
         {
             var target = copy.File(Path.GetRelativePath(appData, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
+            try { File.Copy(file, target); }
+            catch (FileNotFoundException) { } // a journal that SQLite removed meanwhile
         }
         return copy;
     }
