@@ -15,7 +15,7 @@ namespace PocketTime.Tests.Start;
 public class StartTests
 {
     /// <summary>Starts the app with examples/Start on the data in <paramref name="appData"/>; returns what it printed.</summary>
-    static string StartApp(string appData)
+    internal static string StartApp(string appData)
     {
         var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "Start.dll")]) { RedirectStandardOutput = true };
         start.Environment["POCKETTIME_APPDATA"] = appData;
@@ -26,7 +26,7 @@ public class StartTests
     }
 
     /// <summary>A copy of this app's data folder, as the device keeps it for the next start.</summary>
-    static TempFolder CopyOfAppData()
+    internal static TempFolder CopyOfAppData()
     {
         var copy = new TempFolder();
         var appData = Environment.GetEnvironmentVariable("POCKETTIME_APPDATA")!;
