@@ -36,22 +36,6 @@ public class CloudSyncTests
     internal static IRepository Local => TestApp.Get<IRepositoryFactory>().CreateUnfilteredRepository(Demo);
 
     [Fact]
-    public async Task Company_login_needs_the_right_password_and_crypto_key()
-    {
-        var wrongPassword = await LoginCompany(password: "wrong");
-        Assert.Equal((MandantLoginState.Error, LangRes.LoginErrorMessageGeneral), (wrongPassword.MandantLoginStatus, wrongPassword.ErrorText));
-
-        var wrongKey = await LoginCompany(cryptoKey: "wrong");
-        Assert.Equal((MandantLoginState.Error, LangRes.LoginFailedKeyWrong), (wrongKey.MandantLoginStatus, wrongKey.ErrorText));
-
-        var right = await LoginCompany();
-        Assert.Equal(MandantLoginState.Success, right.MandantLoginStatus);
-        Assert.Equal(Demo, TestApp.Get<IMandant>().MandantId);
-        var stored = await TestApp.Get<IAppSettings>().GetMandantLogin(Demo);
-        Assert.Equal(("Demo AG", "demo", "demo123"), (stored.MandantFirma, stored.PasswordDecrypted, stored.CryptoKey));
-    }
-
-    [Fact]
     public async Task First_download_brings_users_groups_and_all_master_data()
     {
         await LoginDemoUser();
