@@ -30,7 +30,7 @@ public class StartTests
     internal static TempFolder CopyOfAppData()
     {
         var appData = Environment.GetEnvironmentVariable("POCKETTIME_APPDATA")!;
-        for (;; Thread.Sleep(100))
+        for (var tries = 0; tries < 300; tries++, Thread.Sleep(100))
         {
             var files = Directory.GetFiles(appData, "*", SearchOption.AllDirectories);
             var databases = files.Where(f => f.EndsWith(".db")).ToDictionary(f => f, File.GetLastWriteTimeUtc);
@@ -51,6 +51,7 @@ public class StartTests
             catch (IOException) { }
             copy.Dispose();
         }
+        throw new TimeoutException("the app's databases were being written for 30 s");
     }
 
     [Fact]
