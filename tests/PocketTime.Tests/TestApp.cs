@@ -10,6 +10,9 @@ using PocketTime.Resources;
 using PocketTime.UserInterface;
 using Microsoft.Maui.Controls;
 using PocketTime.Model.Database.Interfaces;
+using PocketTime.Model.Database.Mandanten;
+using TalriTia.Database.Grundlagen;
+using TalriTia.SettingsManager;
 using TalriTia.Crypto;
 using SyncServer::PocketTime.SyncServer;
 
@@ -69,14 +72,34 @@ public static class TestApp
         page.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!
             .Invoke(page, [null, args ?? EventArgs.Empty]) as Task ?? Task.CompletedTask;
 
+    /// <summary>The login page through the flyout. When it appears with a company selected, it fills in that company's
+    /// last login, the user's password last: the user types after that.</summary>
+    public static async Task<LoginPage> ShowLoginPage()
+    {
+        if (Shell.Current.CurrentPage is not LoginPage)
+        {
+            var login = Get<ViewModelLogin>();
+            login.UserPassword = "";
+            await Shell.Current.GoToAsync("//LoginPage");
+            if (Get<IMandant>().MandantId > 0)
+                Assert.True(await Eventually(() => Task.FromResult(login.UserPassword != "")), "the last login filled in");
+        }
+        return await Shown<LoginPage>();
+    }
+
+    /// <summary>The setting that a switch or picker of the login page's settings grid is bound to.</summary>
+    public static SettingItem<T, IGrundlagen> Setting<T>(LoginPage page, string grid, string name) =>
+        page.FindByName<Grid>(grid).Children.OfType<BindableObject>().SelectMany(c => c.Bindings.Values).OfType<Binding>()
+            .Select(b => b.Source).OfType<SettingItem<T, IGrundlagen>>().First(s => s.Name == name);
+
     /// <summary>Goes to the login page through the flyout, types the demo company and a user, taps login and waits for
     /// the main page.</summary>
     public static async Task<ErfassungPage> LoginOnLoginPage(string user = "demo", string password = "demo")
     {
-        await Shell.Current.GoToAsync("//LoginPage");
+        var page = await ShowLoginPage();
         var login = Get<ViewModelLogin>();
         (login.MandantPin, login.MandantPassword, login.CryptoKey, login.UserKurz, login.UserPassword) = ("2001", "demo", "demo123", user, password);
-        await Tap(await Shown<LoginPage>(), "OnButtonUserLoginClick");
+        await Tap(page, "OnButtonUserLoginClick");
         return await Shown<ErfassungPage>();
     }
 

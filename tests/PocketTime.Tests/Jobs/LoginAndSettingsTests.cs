@@ -14,7 +14,6 @@ using PocketTime.Tests.Start;
 using PocketTime.Tests.Sync;
 using PocketTime.UserInterface;
 using TalriTia.Database.Grundlagen;
-using TalriTia.SettingsManager;
 
 namespace PocketTime.Tests.Jobs;
 
@@ -24,27 +23,9 @@ public class LoginAndSettingsTests
     static ViewModelLogin Login => TestApp.Get<ViewModelLogin>();
     static IMandant Mandant => TestApp.Get<IMandant>();
 
-    /// <summary>The login page through the flyout; when it appears, it fills in the last login, the user's password last,
-    /// before the user types.</summary>
-    internal static async Task<LoginPage> ShowLoginPage()
-    {
-        if (Shell.Current.CurrentPage is not LoginPage)
-        {
-            Login.UserPassword = "";
-            await Shell.Current.GoToAsync("//LoginPage");
-            Assert.True(await TestApp.Eventually(() => Task.FromResult(Login.UserPassword != "")));
-        }
-        return await TestApp.Shown<LoginPage>();
-    }
-
-    /// <summary>The setting that a switch or picker of the login page's settings grid is bound to.</summary>
-    internal static SettingItem<T, IGrundlagen> Setting<T>(LoginPage page, string grid, string name) =>
-        page.FindByName<Grid>(grid).Children.OfType<BindableObject>().SelectMany(c => c.Bindings.Values).OfType<Binding>()
-            .Select(b => b.Source).OfType<SettingItem<T, IGrundlagen>>().First(s => s.Name == name);
-
     static async Task TypeAndTapLogin(string pin, string password, string key, string user, string userPassword)
     {
-        var page = await ShowLoginPage();
+        var page = await TestApp.ShowLoginPage();
         (Login.MandantPin, Login.MandantPassword, Login.CryptoKey, Login.UserKurz, Login.UserPassword) = (pin, password, key, user, userPassword);
         await TestApp.Tap(page, "OnButtonUserLoginClick");
     }
@@ -81,7 +62,7 @@ public class LoginAndSettingsTests
         await TestApp.Shown<ErfassungPage>();
         Assert.Equal((2002, "max"), (Mandant.MandantId, Mandant.LoggedInUser?.USR_Kurz));
 
-        await TestApp.Tap(await ShowLoginPage(), "ButtonMandantSelectionClicked");
+        await TestApp.Tap(await TestApp.ShowLoginPage(), "ButtonMandantSelectionClicked");
         var popup = PopupExtensions.OpenPopups.OfType<MandantSelectionPopup>().Single();
         var companies = (ViewModelLogin)popup.BindingContext!; // its list and delete buttons bind MandantWithUser and DeleteMandantCommand
         MandantWithUser? Listed(string heading) => companies.MandantWithUser.SingleOrDefault(m => m.Heading == heading);
@@ -98,7 +79,7 @@ public class LoginAndSettingsTests
 
         await CloudSyncTests.Local.InsertOrReplace(new Projekt { PRO_ID = 9999, PRO_Nr = "P-LOCAL" });
         PageDialogs.Answers.Enqueue(true);
-        await TestApp.Tap(await ShowLoginPage(), "ButtonResetMandant");
+        await TestApp.Tap(await TestApp.ShowLoginPage(), "ButtonResetMandant");
         await TestApp.Shown<ErfassungPage>();
         Assert.True(await TestApp.Eventually(async () => await CloudSyncTests.Local.Query<Projekt>().CountAsync() == 123));
         Assert.Null(await CloudSyncTests.Local.SelectSingle<Projekt, int>(9999));
@@ -109,10 +90,10 @@ public class LoginAndSettingsTests
     public async Task Settings_changed_on_the_login_page_are_kept_after_a_restart_and_the_theme_setting_sets_the_theme()
     {
         await TestApp.LoginOnLoginPage();
-        var page = await ShowLoginPage();
-        var stayInMask = Setting<bool>(page, "GridSettingsMandant", LangRes.SettingStayInEditMask);
-        var timeout = Setting<int>(page, "GridSettingsApp", LangRes.SettingsTerminalTimeout);
-        var theme = Setting<int>(page, "GridSettingsMandant", LangRes.Theme);
+        var page = await TestApp.ShowLoginPage();
+        var stayInMask = TestApp.Setting<bool>(page, "GridSettingsMandant", LangRes.SettingStayInEditMask);
+        var timeout = TestApp.Setting<int>(page, "GridSettingsApp", LangRes.SettingsTerminalTimeout);
+        var theme = TestApp.Setting<int>(page, "GridSettingsMandant", LangRes.Theme);
         var found = (mask: stayInMask.Value, timeout: timeout.Value, theme: theme.Value);
         try
         {
@@ -139,7 +120,7 @@ public class LoginAndSettingsTests
     public async Task The_log_folder_is_shared_and_mailed_and_the_database_folder_shared_zipped()
     {
         await TestApp.LoginOnLoginPage();
-        await TestApp.Tap(await ShowLoginPage(), "ButtonInfoClicked");
+        await TestApp.Tap(await TestApp.ShowLoginPage(), "ButtonInfoClicked");
         var info = (ViewModelLogin)(await TestApp.Shown<SettingsInfoPage>()).BindingContext!;
         await info.LogfileShareCommand.ExecuteAsync(null);
         await info.LogfileEmailCommand.ExecuteAsync(null);

@@ -9,8 +9,6 @@ using PocketTime.Resources;
 using PocketTime.Tests.Start;
 using PocketTime.Tests.Sync;
 using PocketTime.UserInterface;
-using TalriTia.Database.Grundlagen;
-using TalriTia.SettingsManager;
 
 namespace PocketTime.Tests.Jobs;
 
@@ -58,10 +56,7 @@ public class SlipTests
     {
         await TestApp.LoginOnLoginPage();
         Assert.True(await TestApp.Eventually(async () => await CloudSyncTests.Local.Query<Projekt>().CountAsync() == 123));
-        await Shell.Current.GoToAsync("//LoginPage");
-        var settings = (await TestApp.Shown<LoginPage>()).FindByName<Grid>("GridSettingsMandant");
-        var initialLoad = settings.Children.OfType<Picker>().Select(p => ((Binding)p.Bindings[Picker.SelectedItemProperty]).Source)
-            .OfType<SettingItem<int, IGrundlagen>>().Single(s => s.Name == LangRes.SettingObjectSelectionInitialLoad);
+        var initialLoad = TestApp.Setting<int>(await TestApp.ShowLoginPage(), "GridSettingsMandant", LangRes.SettingObjectSelectionInitialLoad);
         var before = initialLoad.Value;
         initialLoad.Value = 10;
         try
@@ -88,8 +83,7 @@ public class SlipTests
         var appSettings = TestApp.Get<IAppSettings>();
         await appSettings.SaveMandant(new MandantLogin { MandantId = 3001, MandantPin = 3001, MandantFirma = "Muster GmbH" });
         await appSettings.RememberLastUser(new UserLogin { MandantId = 3001, UserKurz = "muster" }, 3001);
-        await Shell.Current.GoToAsync("//LoginPage");
-        var page = await TestApp.Shown<LoginPage>();
+        var page = await TestApp.ShowLoginPage();
         var login = (ViewModelLogin)page.BindingContext!;
 
         await TestApp.Tap(page, "ButtonMandantSelectionClicked");
@@ -108,11 +102,11 @@ public class SlipTests
     public async Task A_wrong_company_password_is_told_to_check_PIN_and_password()
     {
         var login = TestApp.Get<ViewModelLogin>();
-        await Shell.Current.GoToAsync("//LoginPage");
+        var page = await TestApp.ShowLoginPage();
         (login.MandantPin, login.MandantPassword, login.CryptoKey) = ("2001", "wrong", "demo123");
         try
         {
-            await TestApp.Tap(await TestApp.Shown<LoginPage>(), "OnButtonUserLoginClick");
+            await TestApp.Tap(page, "OnButtonUserLoginClick");
             Assert.True(await TestApp.Eventually(() => Task.FromResult(login.ErrorText != "")));
             Assert.Contains("PIN und Passwort prüfen", login.ErrorText);
         }

@@ -125,7 +125,7 @@ public class TeamBarcodeTerminalTests
     public async Task On_the_terminal_a_personnel_number_and_password_log_in_and_the_terminal_locks_again_after_the_timeout()
     {
         await TestApp.LoginOnLoginPage();
-        var terminalActive = LoginAndSettingsTests.Setting<bool>(await LoginAndSettingsTests.ShowLoginPage(), "GridSettingsApp", LangRes.SettingsTerminalActive);
+        var terminalActive = TestApp.Setting<bool>(await TestApp.ShowLoginPage(), "GridSettingsApp", LangRes.SettingsTerminalActive);
         terminalActive.Value = true;
         try
         {
@@ -156,7 +156,7 @@ public class TeamBarcodeTerminalTests
         }
         finally
         {
-            await LoginAndSettingsTests.ShowLoginPage();
+            await TestApp.ShowLoginPage();
             terminalActive.Value = false;
             await Shell.Current.GoToAsync("//Erfassung"); // switching the terminal off logs its user out
             await TestApp.LoginOnLoginPage();

@@ -1,12 +1,10 @@
-using Process = System.Diagnostics.Process;
-using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
+using System.Diagnostics;
 using Microsoft.Maui.Controls;
 using PocketTime.Model;
 using PocketTime.Model.Database.DatatypesApp;
 using PocketTime.Resources;
 using PocketTime.UserInterface;
 using TalriTia.Database.Grundlagen;
-using TalriTia.SettingsManager;
 
 namespace PocketTime.Tests.Start;
 
@@ -78,10 +76,7 @@ public class StartTests
     public async Task Start_in_terminal_mode_shows_the_terminal()
     {
         await TestApp.LoginOnLoginPage();
-        await Shell.Current.GoToAsync("//LoginPage");
-        var settings = (await TestApp.Shown<LoginPage>()).FindByName<Grid>("GridSettingsApp");
-        var terminalActive = settings.Children.OfType<Switch>().Select(s => ((Binding)s.Bindings[Switch.IsToggledProperty]).Source)
-            .OfType<SettingItem<bool, IGrundlagen>>().Single(s => s.Name == LangRes.SettingsTerminalActive);
+        var terminalActive = TestApp.Setting<bool>(await TestApp.ShowLoginPage(), "GridSettingsApp", LangRes.SettingsTerminalActive);
         terminalActive.Value = true;
         try
         {
