@@ -17,13 +17,11 @@ public class TeamBarcodeTerminalTests
 {
     const int Demo = 2001;
 
-    static Task<bool> Eventually(Func<bool> condition) => TestApp.Eventually(() => Task.FromResult(condition()));
-
     static async Task ChooseOnTeamPage(string colleague)
     {
         await Shell.Current.GoToAsync("//TeamSelection");
         var team = (ViewModelTeamSelection)(await TestApp.Shown<TeamSelectionPage>()).BindingContext!;
-        Assert.True(await Eventually(() => team.TeamMembersLight.Any(u => u.UserName == colleague)));
+        await Job.Until(() => team.TeamMembersLight.Any(u => u.UserName == colleague));
         team.SelectedUser = team.TeamMembersLight.Single(u => u.UserName == colleague);
         await team.SelectionTeamLightChangedCommand.ExecuteAsync(null);
         await TestApp.Shown<ErfassungPage>();
@@ -43,7 +41,7 @@ public class TeamBarcodeTerminalTests
         try
         {
             await ChooseOnTeamPage("Anna Muster");
-            Assert.True(await Eventually(() => Listed().SequenceEqual([annas.Guid])));
+            await Job.Until(() => Listed().SequenceEqual([annas.Guid]));
             Assert.Equal(TimeSpan.FromHours(2).FormatAsDecimal(LangRes.DimensionHoursShort), main.StringPresenceInTimeRange);
         }
         finally
@@ -55,14 +53,14 @@ public class TeamBarcodeTerminalTests
         await main.ErfassungCommand.ExecuteAsync(null);
         var editorPage = await TestApp.Shown<EditErfassungPage>();
         var editor = (ViewModelEditErfassung)editorPage.BindingContext!;
-        Assert.True(await Eventually(() => editor.EditModeEnabled && editor.TeamMembers.Any()));
+        await Job.Until(() => editor.EditModeEnabled && editor.TeamMembers.Any());
         await TestApp.Tap(editorPage, "ButtonTeamClicked");
         PopupTeamSelection? popup = null;
-        Assert.True(await Eventually(() => (popup = PopupExtensions.OpenPopups.OfType<PopupTeamSelection>().SingleOrDefault()) != null));
+        await Job.Until(() => (popup = PopupExtensions.OpenPopups.OfType<PopupTeamSelection>().SingleOrDefault()) != null);
         foreach (var member in popup!.TeamSelections)
             member.UserSelected = true;
         await TestApp.Tap(popup, "ButtonOkClicked");
-        Assert.True(await Eventually(() => editor.ShowTeamString));
+        await Job.Until(() => editor.ShowTeamString);
         editor.SelectedItem.TimeEnd = editor.SelectedItem.TimeStart; // ended, so that no booking stays open
         await editor.NewSaveErfassungCommand.ExecuteAsync(null);
 
@@ -87,28 +85,28 @@ public class TeamBarcodeTerminalTests
                 wedge.Text += c;
                 await TestApp.Tap(mainPage, "EditoBarcode_TextChanged", new TextChangedEventArgs(before, wedge.Text));
             }
-            Assert.True(await Eventually(() => wedge.Text == ""));
+            await Job.Until(() => wedge.Text == "");
         }
 
         await Type("$P-001");
         var editor = (ViewModelEditErfassung)(await TestApp.Shown<EditErfassungPage>()).BindingContext!;
-        Assert.True(await Eventually(() => editor.SelectedItem.PRO_ID == 1));
+        await Job.Until(() => editor.SelectedItem.PRO_ID == 1);
         await editor.NewSaveErfassungCommand.ExecuteAsync(null);
         await TestApp.Shown<ErfassungPage>();
         await Type("ENDE");
         Assert.True(await TestApp.Eventually(async () => (await CloudSyncTests.Local.SelectSingle<TypeZErfassungApp>(editor.SelectedItem.DbItem.Guid))?.ZER_Bis != null));
 
         await Type("KOMMT");
-        Assert.True(await Eventually(() => main.PresenceButtonText == LangRes.Gehen));
+        await Job.Until(() => main.PresenceButtonText == LangRes.Gehen);
         await Type("PAUSE");
-        Assert.True(await Eventually(() => main.PauseIsActive && main.PresenceButtonText == LangRes.Kommen));
+        await Job.Until(() => main.PauseIsActive && main.PresenceButtonText == LangRes.Kommen);
         var (toasts, asked) = (Toast.Shown.Count, PageDialogs.Asked.Count);
         await Type("GEHT");
-        Assert.True(await Eventually(() => Toast.Shown.Skip(toasts).Contains(LangRes.AlertBarcodeCommandNotAllowed)));
+        await Job.Until(() => Toast.Shown.Skip(toasts).Contains(LangRes.AlertBarcodeCommandNotAllowed));
         await Type("PAUSE");
-        Assert.True(await Eventually(() => !main.PauseIsActive && main.PresenceButtonText == LangRes.Gehen));
+        await Job.Until(() => !main.PauseIsActive && main.PresenceButtonText == LangRes.Gehen);
         await Type("GEHT");
-        Assert.True(await Eventually(() => main.PresenceButtonText == LangRes.Kommen));
+        await Job.Until(() => main.PresenceButtonText == LangRes.Kommen);
         await Type("hello");
         Assert.Contains(PageDialogs.Asked.Skip(asked), d => d.Message == LangRes.AlertBarcodeInvalid);
 
@@ -116,7 +114,7 @@ public class TeamBarcodeTerminalTests
         var scan = await TestApp.Shown<BarcodeScanPage>();
         await TestApp.Tap(scan, "CameraView_OnDetectionFinished", new OnDetectionFinishedEventArg { BarcodeResults = [new() { RawValue = "hello" }, new() { RawValue = "$P-002" }] });
         editor = (ViewModelEditErfassung)(await TestApp.Shown<EditErfassungPage>()).BindingContext!;
-        Assert.True(await Eventually(() => editor.SelectedItem.PRO_ID == 2));
+        await Job.Until(() => editor.SelectedItem.PRO_ID == 2);
         Assert.Contains($"{LangRes.AlertBarcodeInvalid}: hello; $P-002", Toast.Shown.Skip(toasts));
         await Shell.Current.GoToAsync("//Erfassung");
     }
