@@ -14,6 +14,7 @@ using PocketTime.Tests.Start;
 using PocketTime.Tests.Sync;
 using PocketTime.UserInterface;
 using TalriTia.Database.Grundlagen;
+using TalriTia.SignalR.Client;
 
 namespace PocketTime.Tests.Jobs;
 
@@ -84,6 +85,30 @@ public class LoginAndSettingsTests
         Assert.True(await TestApp.Eventually(async () => await CloudSyncTests.Local.Query<Projekt>().CountAsync() == 123));
         Assert.Null(await CloudSyncTests.Local.SelectSingle<Projekt, int>(9999));
         Assert.Equal("demo", Mandant.LoggedInUser?.USR_Kurz);
+    }
+
+    [Fact]
+    public async Task A_wrong_key_for_a_second_company_is_answered_once_without_a_login_loop_and_the_right_key_logs_in()
+    {
+        await TestApp.LoginOnLoginPage();
+        var logins = 0;
+        void Count(object? sender, SignalRConnectedAndLoggedInEventArgs e) => Interlocked.Increment(ref logins);
+        TestApp.Get<ISignalRClient>().OnLogin += Count;
+        try
+        {
+            await TypeAndTapLogin("2002", "muster", "falsch", "max", "max");
+            Assert.True(await TestApp.Eventually(() => Task.FromResult(Login.ErrorText == LangRes.LoginFailedKeyWrong)), Login.ErrorText);
+            await Task.Delay(3000);
+            Assert.InRange(logins, 1, 3);
+            Assert.Equal(2001, Mandant.MandantId);
+        }
+        finally
+        {
+            TestApp.Get<ISignalRClient>().OnLogin -= Count;
+        }
+        await TypeAndTapLogin("2002", "muster", "muster123", "max", "max");
+        await TestApp.Shown<ErfassungPage>();
+        Assert.Equal((2002, "max"), (Mandant.MandantId, Mandant.LoggedInUser?.USR_Kurz));
     }
 
     [Fact]

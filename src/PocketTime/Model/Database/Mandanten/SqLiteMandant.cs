@@ -396,7 +396,7 @@ public class SqLiteMandant : SqLiteBase, IMandant,
         LoginResult.ResponseMessage? lastServerResponse = eventArgs.LoginResult.ServerResponse;
         WeakReferenceMessenger.Default.Send(new SignalRLoginMessage(lastServerResponse));
         LastServerResponse = lastServerResponse;
-        if (MandantId != 0)
+        if (MandantId != 0 && MandantId == eventArgs.LoginResult.MandantID)
         {
             await ProcessLocalChanges();
             _cloudCommunication.AddTask(new CloudCommunicationGetDataFromCloud(DataTypes.All));
