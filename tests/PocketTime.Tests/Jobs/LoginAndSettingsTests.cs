@@ -38,11 +38,11 @@ public class LoginAndSettingsTests
         foreach (var (password, key, error) in new[] { ("wrong", "demo123", LangRes.LoginErrorMessageGeneral), ("demo", "wrong", LangRes.LoginFailedKeyWrong) })
         {
             await TypeAndTapLogin("2001", password, key, "demo", "demo");
-            Assert.True(await TestApp.Eventually(() => Task.FromResult(Login.ErrorText == error)), Login.ErrorText);
+            await Job.Until(() => Login.ErrorText == error, Login.ErrorText);
         }
         var asked = PageDialogs.Asked.Count;
         await TypeAndTapLogin("2001", "demo", "demo123", "demo", "wrong");
-        Assert.True(await TestApp.Eventually(() => Task.FromResult(PageDialogs.Asked.Skip(asked).Any(d => d.Message == LangRes.LoginUserErrorPasswordWrong))));
+        await Job.Until(() => PageDialogs.Asked.Skip(asked).Any(d => d.Message == LangRes.LoginUserErrorPasswordWrong));
         Assert.IsType<LoginPage>(Shell.Current.CurrentPage);
 
         var toasts = Toast.Shown.Count;
@@ -52,7 +52,7 @@ public class LoginAndSettingsTests
         Assert.Contains(PageDialogs.Asked.Skip(asked), d => d.Message == LangRes.MessageDemoLoginText);
         Assert.Equal("//Erfassung", Shell.Current.CurrentState.ToString());
         Assert.Equal((2001, "demo"), (Mandant.MandantId, Mandant.LoggedInUser?.USR_Kurz));
-        Assert.True(await TestApp.Eventually(() => Task.FromResult(Toast.Shown.Skip(toasts).Contains($"{LangRes.Welcome} Demo User"))));
+        await Job.Until(() => Toast.Shown.Skip(toasts).Contains($"{LangRes.Welcome} Demo User"));
     }
 
     [Fact]
@@ -97,7 +97,7 @@ public class LoginAndSettingsTests
         try
         {
             await TypeAndTapLogin("2002", "muster", "falsch", "max", "max");
-            Assert.True(await TestApp.Eventually(() => Task.FromResult(Login.ErrorText == LangRes.LoginFailedKeyWrong)), Login.ErrorText);
+            await Job.Until(() => Login.ErrorText == LangRes.LoginFailedKeyWrong, Login.ErrorText);
             await Task.Delay(3000);
             Assert.InRange(logins, 1, 3);
             Assert.Equal(2001, Mandant.MandantId);

@@ -20,7 +20,7 @@ public class SlipTests
     {
         await ((ViewModelErfassungPage)main.BindingContext!).ErfassungCommand.ExecuteAsync(null);
         var editor = (ViewModelEditErfassung)(await TestApp.Shown<EditErfassungPage>()).BindingContext!;
-        Assert.True(await TestApp.Eventually(() => Task.FromResult(editor.ViewIsActive)));
+        await Job.Until(() => editor.ViewIsActive);
         return editor;
     }
 
@@ -34,7 +34,7 @@ public class SlipTests
         await TestApp.Tap(main, "ButtonTimeFilterClicked");
         try
         {
-            Assert.True(await TestApp.Eventually(() => Task.FromResult(list.CurrentTimeFilter == ErfassungTimeFilters.Month)));
+            await Job.Until(() => list.CurrentTimeFilter == ErfassungTimeFilters.Month);
             await page.DateNavigationCommand.ExecuteAsync("0");
             for (var i = 0; i < 3; i++)
             {
@@ -67,7 +67,7 @@ public class SlipTests
             var editor = await OpenBookingEditor(await TestApp.Shown<ErfassungPage>());
             await editor.TypSelectCommand.ExecuteAsync(ObjectType.Projekt);
             var projects = (ViewModelObjectSelection<Projekt>)(await TestApp.Shown<ObjectSelectionPage>()).BindingContext!;
-            Assert.True(await TestApp.Eventually(() => Task.FromResult(projects.Objects.Count == 10)), $"{projects.Objects.Count}");
+            await Job.Until(() => projects.Objects.Count == 10, $"{projects.Objects.Count}");
         }
         finally
         {
@@ -87,8 +87,8 @@ public class SlipTests
         var login = (ViewModelLogin)page.BindingContext!;
 
         await TestApp.Tap(page, "ButtonMandantSelectionClicked");
-        Assert.True(await TestApp.Eventually(() => Task.FromResult(PopupExtensions.OpenPopups.OfType<MandantSelectionPopup>().Any()
-            && login.MandantWithUser.Any(m => m.Mandant.MandantId == 3001))));
+        await Job.Until(() => PopupExtensions.OpenPopups.OfType<MandantSelectionPopup>().Any()
+            && login.MandantWithUser.Any(m => m.Mandant.MandantId == 3001));
         PageDialogs.Answers.Enqueue(true); // delete? yes
         await login.DeleteMandantCommand.ExecuteAsync(login.MandantWithUser.Single(m => m.Mandant.MandantId == 3001).User.Id);
         PopupExtensions.OpenPopups.OfType<MandantSelectionPopup>().Single().Close();
@@ -107,7 +107,7 @@ public class SlipTests
         try
         {
             await TestApp.Tap(page, "OnButtonUserLoginClick");
-            Assert.True(await TestApp.Eventually(() => Task.FromResult(login.ErrorText != "")));
+            await Job.Until(() => login.ErrorText != "");
             Assert.Contains("PIN und Passwort prüfen", login.ErrorText);
         }
         finally
@@ -124,7 +124,7 @@ public class SlipTests
         Assert.False(editor.PicturesVisible); // a new booking: photos once it is saved
         await editor.NewSaveErfassungCommand.ExecuteAsync(null);
         var booking = editor.SelectedItem.Guid;
-        Assert.True(await TestApp.Eventually(() => Task.FromResult(TestApp.Get<ViewModelErfassungToday>().GetOpenEntity()?.Guid == booking)));
+        await Job.Until(() => TestApp.Get<ViewModelErfassungToday>().GetOpenEntity()?.Guid == booking);
 
         editor = await OpenBookingEditor(await TestApp.Shown<ErfassungPage>());
         Assert.Equal(booking, editor.SelectedItem.Guid);

@@ -5,6 +5,7 @@ using PocketTime.Model.Database.DatatypesApp;
 using PocketTime.Resources;
 using PocketTime.UserInterface;
 using TalriTia.Database.Grundlagen;
+using PocketTime.Tests.Jobs;
 
 namespace PocketTime.Tests.Start;
 
@@ -96,17 +97,17 @@ public class StartTests
         var main = await TestApp.LoginOnLoginPage();
         await ((ViewModelErfassungPage)main.BindingContext).ErfassungCommand.ExecuteAsync(null);
         var editor = (ViewModelEditErfassung)(await TestApp.Shown<EditErfassungPage>()).BindingContext!;
-        Assert.True(await TestApp.Eventually(() => Task.FromResult(editor.EditModeEnabled)));
+        await Job.Until(() => editor.EditModeEnabled);
 
         await editor.TypSelectCommand.ExecuteAsync(ObjectType.Projekt);
         var selection = await TestApp.Shown<ObjectSelectionPage>();
         var projects = (ViewModelObjectSelection<Projekt>)selection.BindingContext!;
-        Assert.True(await TestApp.Eventually(() => Task.FromResult(projects.Objects.Count > 0)));
+        await Job.Until(() => projects.Objects.Count > 0);
         var project = projects.Objects[3];
         await TestApp.Tap(selection, "ListViewObjects_ItemTapped", new ItemTappedEventArgs(project));
 
         Assert.Same(editor, (await TestApp.Shown<EditErfassungPage>()).BindingContext);
-        Assert.True(await TestApp.Eventually(() => Task.FromResult(editor.SelectedItem.PRO_ID == project.PRO_ID)));
+        await Job.Until(() => editor.SelectedItem.PRO_ID == project.PRO_ID);
         Assert.Equal("//Erfassung/EditErfassungPage", Shell.Current.CurrentState.ToString());
         await Shell.Current.GoToAsync("//Erfassung");
     }

@@ -8,6 +8,7 @@ using PocketTime.Model.Database.Mandanten;
 using PocketTime.Resources;
 using PocketTime.UserInterface;
 using PocketTime.ViewModel;
+using PocketTime.Tests.Jobs;
 
 namespace PocketTime.Tests.Sync;
 
@@ -50,7 +51,7 @@ public class CloudServiceJobsTests
         await OnPlatform("WinUI", async () =>
         {
             app.SendResume();
-            Assert.True(await TestApp.Eventually(() => Task.FromResult(File.Exists(unpacked) && File.ReadAllText(unpacked).Contains(newer.Name))));
+            await Job.Until(() => File.Exists(unpacked) && File.ReadAllText(unpacked).Contains(newer.Name));
         });
         Assert.Contains(PageDialogs.Asked.Skip(askedBefore), d => d.Title == LangRes.MessageTitleUpdateAvailable);
         File.Delete(unpacked);
@@ -66,7 +67,7 @@ public class CloudServiceJobsTests
         {
             var (popups, answer) = (PopupExtensions.OpenPopups, mandant.LastServerResponse);
             await CloudSyncTests.LoginCompany();
-            Assert.True(await TestApp.Eventually(() => Task.FromResult(!ReferenceEquals(mandant.LastServerResponse, answer))));
+            await Job.Until(() => !ReferenceEquals(mandant.LastServerResponse, answer));
             return PopupExtensions.OpenPopups.Except(popups).ToList();
         }
 
@@ -85,12 +86,12 @@ public class CloudServiceJobsTests
         await Shell.Current.GoToAsync(nameof(ObjectSelectionPage),
             new Dictionary<string, object> { ["ObjectType"] = ObjectType.Projekt, ["PredefinedFilter"] = new List<string>() });
         var search = (ViewModelObjectSelection<Projekt>)Shell.Current.CurrentPage!.BindingContext!;
-        Assert.True(await TestApp.Eventually(() => Task.FromResult(search.Objects.Count == 100))); // before the search: the initial load
+        await Job.Until(() => search.Objects.Count == 100); // before the search: the initial load
 
         foreach (var query in new[] { "p-002", "Lager" })
         {
             search.PerformSearch.Execute(query);
-            Assert.True(await TestApp.Eventually(() => Task.FromResult(search.Objects.Select(p => p.PRO_Nr).SequenceEqual(["P-002"]))));
+            await Job.Until(() => search.Objects.Select(p => p.PRO_Nr).SequenceEqual(["P-002"]));
         }
     }
 }

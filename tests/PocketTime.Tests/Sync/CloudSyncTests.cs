@@ -7,6 +7,7 @@ using PocketTime.Resources;
 using PocketTime.UserInterface;
 using TalriTia.Crypto;
 using TalriTia.Database;
+using PocketTime.Tests.Jobs;
 
 namespace PocketTime.Tests.Sync;
 
@@ -21,7 +22,7 @@ public class CloudSyncTests
         login.FillDemoLogin();
         (login.MandantPassword, login.CryptoKey) = (password, cryptoKey);
         Assert.True(login.LoginMandant());
-        Assert.True(await TestApp.Eventually(() => Task.FromResult(login.MandantLoginStatus != MandantLoginState.Running)));
+        await Job.Until(() => login.MandantLoginStatus != MandantLoginState.Running);
         return login;
     }
 
@@ -55,7 +56,7 @@ public class CloudSyncTests
         Assert.Contains(TestApp.Cloud.GetChanges(Demo), c => c.QUE_Guid == entry.Guid && c.QUE_Typ == "PT2_Erfassung");
 
         await mandant.DeleteData(await Local.SelectSingle<TypeZErfassungApp>(entry.Guid));
-        Assert.True(await TestApp.Eventually(() => Task.FromResult(TestApp.Cloud.GetRows(Demo).Any(r => r.Dat_Guid == entry.Guid && r.Dat_Geloescht))));
+        await Job.Until(() => TestApp.Cloud.GetRows(Demo).Any(r => r.Dat_Guid == entry.Guid && r.Dat_Geloescht));
         Assert.True(await TestApp.Eventually(async () => await Local.SelectSingle<TypeZErfassungApp>(entry.Guid) == null));
     }
 
@@ -80,7 +81,7 @@ public class CloudSyncTests
 
         await mandant.SaveData(photo);
 
-        Assert.True(await TestApp.Eventually(() => Task.FromResult(TestApp.Cloud.GetChanges(Demo).Any(c => c.QUE_Guid == photo.Guid))));
+        await Job.Until(() => TestApp.Cloud.GetChanges(Demo).Any(c => c.QUE_Guid == photo.Guid));
         var file = Assert.Single(TestApp.Cloud.GetFiles(Demo), f => f.FileName == photo.DAT_FileName);
         Assert.True(file.Received <= TestApp.Cloud.GetChanges(Demo).Single(c => c.QUE_Guid == photo.Guid).QUE_TimeStamp);
         var encrypted = Path.Combine(Constants.PicturePath, "uploaded.enc");
@@ -96,7 +97,7 @@ public class CloudSyncTests
 
         TestApp.Cloud.AddCommand(Demo, "TriggerAppsToResetAllData");
 
-        Assert.True(await TestApp.Eventually(() => Task.FromResult(mandant.MandantId == 0)));
+        await Job.Until(() => mandant.MandantId == 0);
         Assert.Equal(Demo, mandant.MandantIdBeforeReset);
         Assert.False(await new SQLite.SQLiteAsyncConnection(Path.Combine(Constants.DatabasePath, $"Time{Demo}.db")).TableExists("PT2_Projekt"));
     }
