@@ -124,6 +124,7 @@ public class SlipTests
         Assert.False(editor.PicturesVisible); // a new booking: photos once it is saved
         await editor.NewSaveErfassungCommand.ExecuteAsync(null);
         var booking = editor.SelectedItem.Guid;
+        await Job.Rows<TypeZErfassungApp>(DateTime.Today, rows => rows.Any(r => r.Guid == booking)); // synced: its deletion goes to the cloud too
         await Job.Until(() => TestApp.Get<ViewModelErfassungToday>().GetOpenEntity()?.Guid == booking);
 
         editor = await OpenBookingEditor(await TestApp.Shown<ErfassungPage>());
@@ -145,5 +146,6 @@ public class SlipTests
         PageDialogs.Answers.Enqueue(true); // delete the booking? yes
         await editor.DeleteErfassungCommand.ExecuteAsync(null);
         await TestApp.Shown<ErfassungPage>();
+        await Job.Rows<TypeZErfassungApp>(DateTime.Today, rows => rows.All(r => r.Guid != booking));
     }
 }

@@ -37,18 +37,20 @@ public class TeamBarcodeTerminalTests
         Assert.True(await TestApp.Eventually(async () => await CloudSyncTests.Local.SelectSingle<TypeZPraesenzzeitApp>(annas.Guid) != null));
         var list = TestApp.Get<ViewModelErfassungList>();
         IEnumerable<Guid> Listed() => list.EntitiesExpandable.SelectMany(g => g.Children!).Select(c => c.Guid);
-        await main.DateNavigationCommand.ExecuteAsync("-1");
-        try
+        await Job.OnList(main, ErfassungViews.Presence, async () =>
         {
-            await ChooseOnTeamPage("Anna Muster");
-            await Job.Until(() => Listed().SequenceEqual([annas.Guid]));
-            Assert.Equal(TimeSpan.FromHours(2).FormatAsDecimal(LangRes.DimensionHoursShort), main.StringPresenceInTimeRange);
-        }
-        finally
-        {
-            await ChooseOnTeamPage("Demo User");
-            await main.DateNavigationCommand.ExecuteAsync("0");
-        }
+            await main.DateNavigationCommand.ExecuteAsync("-1");
+            try
+            {
+                await ChooseOnTeamPage("Anna Muster");
+                await Job.Until(() => Listed().SequenceEqual([annas.Guid]));
+                Assert.Equal(TimeSpan.FromHours(2).FormatAsDecimal(LangRes.DimensionHoursShort), main.StringPresenceInTimeRange);
+            }
+            finally
+            {
+                await ChooseOnTeamPage("Demo User");
+            }
+        });
 
         await main.ErfassungCommand.ExecuteAsync(null);
         var editorPage = await TestApp.Shown<EditErfassungPage>();
