@@ -94,7 +94,8 @@ public class CloudCommunication
         if (task is CloudCommunicationGetUser || task is CloudCommunicationGetInitialData)
         {
             _currentRunningTask?.CancellationTokenSource.Cancel();
-            Queue.Clear();
+            while (Queue.TryDequeue(out var dropped))
+                dropped.TaskCompletionSource.TrySetCanceled();
         }
         Queue.Enqueue(task);
 

@@ -61,6 +61,21 @@ public class CloudSyncTests
     }
 
     [Fact]
+    public async Task A_task_waiting_while_the_app_sleeps_ends_when_a_user_download_is_queued_after_it()
+    {
+        await LoginDemoUser();
+        var app = TestApp.Get<Microsoft.Maui.Controls.Application>();
+        var cloud = TestApp.Get<CloudCommunication>();
+        app.SendSleep();
+        await Task.Delay(TimeSpan.FromSeconds(4)); // the sync pauses 3 s after the app went to sleep
+        var waiting = cloud.AddTaskAsync(new CloudCommunicationGetDataFromCloud());
+        var users = cloud.AddTaskAsync(new CloudCommunicationGetUser());
+        app.SendResume();
+
+        await Job.Until(() => waiting.IsCompleted && users.IsCompletedSuccessfully, $"waiting: {waiting.Status}, users: {users.Status}");
+    }
+
+    [Fact]
     public async Task A_change_from_another_device_arrives_through_the_push()
     {
         await LoginDemoUser();
