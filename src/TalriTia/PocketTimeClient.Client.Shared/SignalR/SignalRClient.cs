@@ -113,7 +113,15 @@ public class SignalRClient : ISignalRClient
             Log.logger.Trace($"{Environment.CurrentManagedThreadId} Dispose finished, start connecting with {loginData}"
             );
 
-            await ConnectAndLoginAsync(loginData, retry);
+            try
+            {
+                await ConnectAndLoginAsync(loginData, retry);
+            }
+            catch (Exception e)
+            {
+                Log.Error(e);
+                _connectingInProgress = false;
+            }
         });
     }
 
