@@ -212,7 +212,7 @@ public class SignalRClient : ISignalRClient
                 try
                 {
                     var connected = await ConnectSuccessful(Connection);
-                    retry = !connected;
+                    retry = !connected && _options.SignalRRetryInterval != TimeSpan.Zero;
                     if (!retryOverride)
                     {
                         retry = false;
@@ -221,7 +221,7 @@ public class SignalRClient : ISignalRClient
                 catch (HttpRequestException e)//Cant catch SignalR Connection Exception. Exception rises to consol
                 {
                     Log.Error("Connection error: " + e.Message);
-                    retry = true;
+                    retry = _options.SignalRRetryInterval != TimeSpan.Zero;
                 }
 
                 if (retry)
