@@ -65,7 +65,7 @@ public class DataProcessor : IDataProcessor
 
         long lastId = data.Max(x => x.Dat_ID);
 
-        bool moreDataToProcess = dataTypeToGet == DataTypes.All && data.Count == 100;
+        bool moreDataToProcess = dataTypeToGet == DataTypes.All && data.Count == batchSize;
 
         // Send message that we have done a refresh because this could be a background sync
         // This ensures that e.g. the zeiterfassung window is refreshed
