@@ -164,7 +164,7 @@ public class CloudCommunication
             }
             else
             {
-                _filesPending.Clear();
+                if (Queue.IsEmpty) _filesPending.Clear();
                 _processWaitTimeCTS.Dispose();
                 _processWaitTimeCTS = new CancellationTokenSource();
                 await Task.Delay(_processPause, _processWaitTimeCTS.Token).ContinueWith(_ =>
