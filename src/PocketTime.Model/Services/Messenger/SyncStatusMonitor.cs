@@ -67,7 +67,14 @@ public class SyncStatusMonitor : IRecipient<EntityChangedMessage<TypeZErfassungA
                 .Select(x => x.Value.entity);
             foreach (var item in problematicItems)
             {
-                await HandleProblematicEntity(item);
+                try
+                {
+                    await HandleProblematicEntity(item);
+                }
+                catch (Exception e)
+                {
+                    Log.Error(e);
+                }
             }
 
             await Task.Delay(_checkInterval);
