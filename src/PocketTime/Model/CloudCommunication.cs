@@ -94,7 +94,8 @@ public class CloudCommunication
         if (task is CloudCommunicationGetUser || task is CloudCommunicationGetInitialData)
         {
             _currentRunningTask?.CancellationTokenSource.Cancel();
-            Queue.Clear();
+            while (Queue.TryDequeue(out var dropped))
+                dropped.TaskCompletionSource.TrySetCanceled();
         }
         Queue.Enqueue(task);
 
@@ -163,7 +164,7 @@ public class CloudCommunication
             }
             else
             {
-                _filesPending.Clear();
+                if (Queue.IsEmpty) _filesPending.Clear();
                 _processWaitTimeCTS.Dispose();
                 _processWaitTimeCTS = new CancellationTokenSource();
                 await Task.Delay(_processPause, _processWaitTimeCTS.Token).ContinueWith(_ =>

@@ -113,7 +113,15 @@ public class SignalRClient : ISignalRClient
             Log.logger.Trace($"{Environment.CurrentManagedThreadId} Dispose finished, start connecting with {loginData}"
             );
 
-            await ConnectAndLoginAsync(loginData, retry);
+            try
+            {
+                await ConnectAndLoginAsync(loginData, retry);
+            }
+            catch (Exception e)
+            {
+                Log.Error(e);
+                _connectingInProgress = false;
+            }
         });
     }
 
@@ -204,7 +212,7 @@ public class SignalRClient : ISignalRClient
                 try
                 {
                     var connected = await ConnectSuccessful(Connection);
-                    retry = !connected;
+                    retry = !connected && _options.SignalRRetryInterval != TimeSpan.Zero;
                     if (!retryOverride)
                     {
                         retry = false;
@@ -213,7 +221,7 @@ public class SignalRClient : ISignalRClient
                 catch (HttpRequestException e)//Cant catch SignalR Connection Exception. Exception rises to consol
                 {
                     Log.Error("Connection error: " + e.Message);
-                    retry = true;
+                    retry = _options.SignalRRetryInterval != TimeSpan.Zero;
                 }
 
                 if (retry)
