@@ -131,7 +131,7 @@ public class EditorTests
             Assert.Equal(TimeSpan.FromHours(9.5), editor.SelectedItem.TimeEnd);
             await editor.SavePresenceCommand.ExecuteAsync(null);
             var presence = (await Rows<TypeZPraesenzzeitApp>(Yesterday, r => r.Count == 1)).Single();
-            Assert.Equal((8.0, 9.5, 1.5), (presence.ZPZ_Von!.Value.TimeOfDay.TotalHours, presence.ZPZ_Bis!.Value.TimeOfDay.TotalHours, presence.ZPZ_Std100));
+            Assert.Equal((Yesterday.AddHours(8), Yesterday.AddHours(9.5), 1.5), (presence.ZPZ_Von, presence.ZPZ_Bis, presence.ZPZ_Std100));
 
             await TapInList(page, presence.Guid);
             (_, editor) = await PresenceEditor();

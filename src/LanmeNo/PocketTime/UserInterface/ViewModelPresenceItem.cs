@@ -54,11 +54,11 @@ namespace PocketTime.UserInterface
                 var presenceItem = (_dbItem.Clone() as TypeZPraesenzzeitApp) ?? throw new InvalidOperationException($"DbItem {_dbItemOriginal} is not of TypeZErfassungApp");
                 if (this.TimeStart != null && TimeStart != TimeSpan.Zero)
                 {
-                    presenceItem.ZPZ_Von = DateTime.Today + this.TimeStart;
+                    presenceItem.ZPZ_Von = EntityDate.ToDateTime(TimeOnly.MinValue) + this.TimeStart;
                 }
                 if (this.TimeEnd != null && TimeEnd != TimeSpan.Zero)
                 {
-                    presenceItem.ZPZ_Bis = DateTime.Today + this.TimeEnd;
+                    presenceItem.ZPZ_Bis = EntityDate.ToDateTime(TimeOnly.MinValue) + this.TimeEnd;
                 }
                 return presenceItem;
             }
