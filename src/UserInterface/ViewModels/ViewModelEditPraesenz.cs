@@ -273,7 +273,8 @@ public partial class ViewModelEditPraesenz : ObservableObject, IQueryAttributabl
       }
 
       _askToSaveOnNextExit = false;
-      await Shell.Current.GoToAsync("..");
+      if (ViewIsActive) // not when saved on leaving the page
+        await Shell.Current.GoToAsync("..");
     }
     catch (Exception ex)
     {

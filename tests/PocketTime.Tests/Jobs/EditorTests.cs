@@ -133,6 +133,18 @@ public class EditorTests
             var presence = (await Rows<TypeZPraesenzzeitApp>(Yesterday, r => r.Count == 1)).Single();
             Assert.Equal((Yesterday.AddHours(8), Yesterday.AddHours(9.5), 1.5), (presence.ZPZ_Von, presence.ZPZ_Bis, presence.ZPZ_Std100));
 
+            await TapInList(page, presence.Guid); // its end changed, saved on the question when leaving: on its own day, back once
+            (_, editor) = await PresenceEditor();
+            editor.SelectedItem.TimeEnd = TimeSpan.FromHours(10);
+            var navigations = new List<string>();
+            void Navigating(object? sender, ShellNavigatingEventArgs e) => navigations.Add(e.Target.ToString());
+            Shell.Current.Navigating += Navigating;
+            PageDialogs.Answers.Enqueue(LangRes.Yes);
+            await Shell.Current.GoToAsync(".."); // back
+            presence = (await Rows<TypeZPraesenzzeitApp>(Yesterday, r => r is [{ ZPZ_Std100: 2.0 }])).Single();
+            Shell.Current.Navigating -= Navigating;
+            Assert.Equal((Yesterday.AddHours(8), Yesterday.AddHours(10), "//Erfassung"), (presence.ZPZ_Von, presence.ZPZ_Bis, string.Join(" ", navigations)));
+
             await TapInList(page, presence.Guid);
             (_, editor) = await PresenceEditor();
             PageDialogs.Answers.Enqueue(false);
