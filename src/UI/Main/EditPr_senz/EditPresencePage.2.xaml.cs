@@ -88,7 +88,7 @@ public partial class EditPresencePage
                 if (viewModelEditPresence.SelectedItem is UIProjectPresence proPresence)
                 {
                     foreach (UUID userId in proPresence.UserIdList)
-                        viewModelEditPresence.TeamMemberList.FirstOrDefault(n => n.User.ID == userId)!.Selected = true;
+                        viewModelEditPresence.TeamMemberList.FirstOrDefault(n => n.User.ID == userId)?.Selected = true;
                 }
 
                 if (await DisplayActionSelection.TeamSelection(viewModelEditPresence.TeamMemberList))
