@@ -245,7 +245,14 @@ public partial class LoginPage : ContentPage, IRecipient<MandantSelectedMessage>
         if (await this.ShowPopupAsync(popup) is MandantWithUser result)
         {
             _viewModelLogin.SetLoginData(result.Mandant, result.User.UserKurz, result.User.UserPasswordHash);
-            await this.Login(result.Mandant.MandantId);
+            try
+            {
+                await this.Login(result.Mandant.MandantId);
+            }
+            catch (Exception ex)
+            {
+                Log.logger.Error(ex);
+            }
         }
     }
 
@@ -263,7 +270,14 @@ public partial class LoginPage : ContentPage, IRecipient<MandantSelectedMessage>
 
     private async void ButtonResetMandant(object? sender, EventArgs e)
     {
-        await _viewModelLogin.ResetMandant();
-        await this.Login();
+        try
+        {
+            await _viewModelLogin.ResetMandant();
+            await this.Login();
+        }
+        catch (Exception ex)
+        {
+            Log.logger.Error(ex);
+        }
     }
 }
