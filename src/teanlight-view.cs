@@ -182,10 +182,10 @@ public partial class ViewModelTeamSelection : ObservableObject, IRecipient<Permi
 	#region Observable Properties---------------------------------------------------------------------------------------
 
 	[ObservableProperty]
-	private ConcurrentBag<TeamSelectionUser> _teamMembersLight = [];
+	private List<TeamSelectionUser> _teamMembersLight = [];
 
 	[ObservableProperty]
-	private ConcurrentBag<TeamSelectionUser> _teamMembersErfassung = [];
+	private List<TeamSelectionUser> _teamMembersErfassung = [];
 
 	public object? SelectedUser { get; set; }
 

@@ -22,6 +22,8 @@ public class TeamBarcodeTerminalTests
         await Shell.Current.GoToAsync("//TeamSelection");
         var team = (ViewModelTeamSelection)(await TestApp.Shown<TeamSelectionPage>()).BindingContext!;
         await Job.Until(() => team.TeamMembersLight.Any(u => u.UserName == colleague));
+        foreach (var members in new[] { team.TeamMembersLight, team.TeamMembersErfassung })
+            Assert.Equal(["Anna Muster", "Demo User"], members.Select(u => u.UserName)); // alphabetical
         team.SelectedUser = team.TeamMembersLight.Single(u => u.UserName == colleague);
         await team.SelectionTeamLightChangedCommand.ExecuteAsync(null);
         await TestApp.Shown<ErfassungPage>();
