@@ -249,7 +249,7 @@ public partial class ViewModelOverview : ObservableObject
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(PauseButtonText))]
-    [NotifyPropertyChangedFor(nameof(PresenceButtonVisible))]
+    [NotifyPropertyChangedFor(nameof(PauseButtonVisible))]
     [NotifyPropertyChangedFor(nameof(PauseButtonColor))]
     bool _pauseIsActive = false;
 
