@@ -119,7 +119,7 @@ public class TeamBarcodeTerminalTests
         await TestApp.Tap(scan, "CameraView_OnDetectionFinished", new OnDetectionFinishedEventArg { BarcodeResults = [new() { RawValue = "hello" }, new() { RawValue = "$P-002" }] });
         editor = (ViewModelEditErfassung)(await TestApp.Shown<EditErfassungPage>()).BindingContext!;
         await Job.Until(() => editor.SelectedItem.PRO_ID == 2);
-        Assert.Contains($"{LangRes.AlertBarcodeInvalid}: hello; $P-002", Toast.Shown.Skip(toasts));
+        Assert.DoesNotContain($"{LangRes.AlertBarcodeInvalid}: hello; $P-002", Toast.Shown.Skip(toasts)); // a code of the frame was handled
         await Shell.Current.GoToAsync("//Erfassung");
     }
 

@@ -53,16 +53,16 @@ public partial class BarcodeScanPage : ContentPage
                 });
 
                 if (handled)
-                    break;
+                    return;
             }
             catch (Exception exception)
             {
                 Log.Error("Could not send barcode to the calling page.");
                 Log.Error(exception);
             }
-
-            await ShowToast($"{LangRes.AlertBarcodeInvalid}: " + string.Join("; ", e.BarcodeResults.Select(x => x.RawValue)));
         }
+
+        await ShowToast($"{LangRes.AlertBarcodeInvalid}: " + string.Join("; ", e.BarcodeResults.Select(x => x.RawValue)));
     }
 
     private static async Task ShowToast(string text)
