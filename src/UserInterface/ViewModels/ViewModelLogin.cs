@@ -304,6 +304,7 @@ public partial class ViewModelLogin : ObservableObject
     catch (Exception ex)
     {
       logger.Error(ex);
+      return;
     }
     await _dialogService.DisplayAlert(LangRes.Info, LangRes.DialogMandantResetOkMessage, LangRes.OK);
   }
