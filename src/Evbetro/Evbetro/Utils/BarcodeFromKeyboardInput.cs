@@ -40,8 +40,10 @@ public class BarcodeFromKeyboardInput
 
             if(newChar == _finalChar)
             {
-                _onBarcodeComplete?.Invoke(Barcode);
+                if (IsValidBarcode)
+                    _onBarcodeComplete?.Invoke(Barcode);
                 _barcodeSB.Clear();
+                return;
             }
         }
         else
