@@ -136,8 +136,8 @@ public partial class TimeBarcode
     {
         if (!input.StartsWith(CodeFaktura))
             return;
-        if (input.Length > 2)
-            throw new System.IO.InvalidDataException("Got Barcode with Faktura-Code longer than 1: " + _barcode);
+        if (input.Length != 2)
+            throw new System.IO.InvalidDataException("Got Barcode with Faktura-Code not of length 1: " + _barcode);
 
         Faktura = input[1].ToString();
     }
