@@ -54,6 +54,7 @@ public partial class TerminalViewModel : ObservableObject
         catch (Exception e)
         {
             Log.Error(e);
+            ErrorText = LangRes.LoginUserErrorGeneral;
         }
     }
 
@@ -140,7 +141,7 @@ public partial class TerminalViewModel : ObservableObject
         {
             if (IsPasswordFocused && UserPassword.Length > 0)
                 UserPassword = UserPassword[..^1];
-            else if (PersonalNummer.Length > 0)
+            else if (!IsPasswordFocused && PersonalNummer.Length > 0)
                 PersonalNummer = PersonalNummer[..^1];
         }
         else if (param == "ENTER")
