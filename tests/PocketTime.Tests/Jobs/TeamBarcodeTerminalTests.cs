@@ -22,8 +22,8 @@ public class TeamBarcodeTerminalTests
         await Shell.Current.GoToAsync("//TeamSelection");
         var team = (ViewModelTeamSelection)(await TestApp.Shown<TeamSelectionPage>()).BindingContext!;
         await Job.Until(() => team.TeamMembersLight.Any(u => u.UserName == colleague));
-        foreach (var members in new[] { team.TeamMembersLight, team.TeamMembersErfassung })
-            Assert.Equal(["Anna Muster", "Demo User"], members.Select(u => u.UserName)); // alphabetical
+        string Names() => string.Join(", ", team.TeamMembersLight.Concat(team.TeamMembersErfassung).Select(u => u.UserName));
+        await Job.Until(() => Names() == "Anna Muster, Demo User, Anna Muster, Demo User", Names()); // both lists, alphabetical
         team.SelectedUser = team.TeamMembersLight.Single(u => u.UserName == colleague);
         await team.SelectionTeamLightChangedCommand.ExecuteAsync(null);
         await TestApp.Shown<ErfassungPage>();
