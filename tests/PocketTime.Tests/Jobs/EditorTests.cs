@@ -131,7 +131,19 @@ public class EditorTests
             Assert.Equal(TimeSpan.FromHours(9.5), editor.SelectedItem.TimeEnd);
             await editor.SavePresenceCommand.ExecuteAsync(null);
             var presence = (await Rows<TypeZPraesenzzeitApp>(Yesterday, r => r.Count == 1)).Single();
-            Assert.Equal((8.0, 9.5, 1.5), (presence.ZPZ_Von!.Value.TimeOfDay.TotalHours, presence.ZPZ_Bis!.Value.TimeOfDay.TotalHours, presence.ZPZ_Std100));
+            Assert.Equal((Yesterday.AddHours(8), Yesterday.AddHours(9.5), 1.5), (presence.ZPZ_Von, presence.ZPZ_Bis, presence.ZPZ_Std100));
+
+            await TapInList(page, presence.Guid); // its end changed, saved on the question when leaving: on its own day, back once
+            (_, editor) = await PresenceEditor();
+            editor.SelectedItem.TimeEnd = TimeSpan.FromHours(10);
+            var navigations = new List<string>();
+            void Navigating(object? sender, ShellNavigatingEventArgs e) => navigations.Add(e.Target.ToString());
+            Shell.Current.Navigating += Navigating;
+            PageDialogs.Answers.Enqueue(LangRes.Yes);
+            await Shell.Current.GoToAsync(".."); // back
+            presence = (await Rows<TypeZPraesenzzeitApp>(Yesterday, r => r is [{ ZPZ_Std100: 2.0 }])).Single();
+            Shell.Current.Navigating -= Navigating;
+            Assert.Equal((Yesterday.AddHours(8), Yesterday.AddHours(10), "//Erfassung"), (presence.ZPZ_Von, presence.ZPZ_Bis, string.Join(" ", navigations)));
 
             await TapInList(page, presence.Guid);
             (_, editor) = await PresenceEditor();

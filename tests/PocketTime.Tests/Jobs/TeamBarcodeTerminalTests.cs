@@ -22,6 +22,8 @@ public class TeamBarcodeTerminalTests
         await Shell.Current.GoToAsync("//TeamSelection");
         var team = (ViewModelTeamSelection)(await TestApp.Shown<TeamSelectionPage>()).BindingContext!;
         await Job.Until(() => team.TeamMembersLight.Any(u => u.UserName == colleague));
+        string Names() => string.Join(", ", team.TeamMembersLight.Concat(team.TeamMembersErfassung).Select(u => u.UserName));
+        await Job.Until(() => Names() == "Anna Muster, Demo User, Anna Muster, Demo User", Names()); // both lists, alphabetical
         team.SelectedUser = team.TeamMembersLight.Single(u => u.UserName == colleague);
         await team.SelectionTeamLightChangedCommand.ExecuteAsync(null);
         await TestApp.Shown<ErfassungPage>();
@@ -117,7 +119,7 @@ public class TeamBarcodeTerminalTests
         await TestApp.Tap(scan, "CameraView_OnDetectionFinished", new OnDetectionFinishedEventArg { BarcodeResults = [new() { RawValue = "hello" }, new() { RawValue = "$P-002" }] });
         editor = (ViewModelEditErfassung)(await TestApp.Shown<EditErfassungPage>()).BindingContext!;
         await Job.Until(() => editor.SelectedItem.PRO_ID == 2);
-        Assert.Contains($"{LangRes.AlertBarcodeInvalid}: hello; $P-002", Toast.Shown.Skip(toasts));
+        Assert.DoesNotContain($"{LangRes.AlertBarcodeInvalid}: hello; $P-002", Toast.Shown.Skip(toasts)); // a code of the frame was handled
         await Shell.Current.GoToAsync("//Erfassung");
     }
 
