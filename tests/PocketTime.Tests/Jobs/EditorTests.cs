@@ -232,6 +232,12 @@ public class EditorTests
                     Assert.Equal("//Erfassung", Shell.Current.CurrentState.ToString());
                 }
             });
+
+            await TapInList(page, booking.Guid); // the group as it was: the old booking is edited and keeps its day
+            var editor = await Editor();
+            editor.SelectedItem.TimeEnd = TimeSpan.FromHours(3);
+            await editor.NewSaveErfassungCommand.ExecuteAsync(null);
+            await Rows<TypeZErfassungApp>(Yesterday, r => r is [{ ZER_Std100: 2.0 } b] && (b.ZER_Von, b.ZER_Bis) == (Yesterday.AddHours(1), Yesterday.AddHours(3)));
         });
         await Clear(Yesterday);
     }

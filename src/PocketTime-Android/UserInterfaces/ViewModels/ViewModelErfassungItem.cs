@@ -94,13 +94,13 @@ public class ViewModelErfassungItem : ViewModelTimeItem, ITimeEntityViewExpandab
         if (_dbItem.Clone() is not TypeZErfassungApp zErfassungAppClone)
           throw new InvalidOperationException($"DbItem {_dbItem} is not of TypeZErfassungApp");
 
-        var today = DateTime.Today;
+        var day = EntityDate.ToDateTime(TimeOnly.MinValue);
 
         if (HasStart)
-          zErfassungAppClone.ZER_Von = TimeStart == null ? null : today + TimeStart.Value;
+          zErfassungAppClone.ZER_Von = TimeStart == null ? null : day + TimeStart.Value;
 
         if (HasEnd)
-          zErfassungAppClone.ZER_Bis = TimeEnd == null ? null : today + TimeEnd.Value;
+          zErfassungAppClone.ZER_Bis = TimeEnd == null ? null : day + TimeEnd.Value;
 
         return zErfassungAppClone;
       }
