@@ -71,7 +71,7 @@ public partial class ViewModelErfassungList : ObservableObject,
             ErfassungTimeFilters.Day => ($"{field}=?{statementParameters}", [filterDate]),
             ErfassungTimeFilters.Week => ($"{field}>=? and {field}<=?{statementParameters}", [DateTimeHelper.WeekStart(filterDate), DateTimeHelper.WeekEnd(filterDate)]),
             ErfassungTimeFilters.Month => ($"{field}>=? and {field}<=?{statementParameters}", [DateTimeHelper.MonthStart(filterDate), DateTimeHelper.MonthEnd(filterDate)]),
-            _ => ("1=1", [1]) // select all, used if other filters are null
+            _ => ($"1=1{statementParameters}", []) // select all, used if other filters are null
         };
     }
 
