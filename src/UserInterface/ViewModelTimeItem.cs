@@ -153,7 +153,6 @@ public abstract partial class ViewModelTimeItem : ObservableObject, IViewModelTi
                 {
                     logger.Warn($"EndTime {roundedValue} is smaller than StartTime {TimeStart}. Must be over Midnight");
                     TimeEndIsNextDay = true;
-                    return;
                 }
                 
                 EntityBis = DateTime.Today + roundedValue;

@@ -44,8 +44,8 @@ public class EditorTests
             }
 
             var editor = await Edit(1);
-            editor.SelectedItem.TimeEnd = TimeSpan.FromHours(0.5); // before the start: taken as over midnight, the end stays
-            Assert.Equal((TimeSpan.FromHours(2.75), 1.75), (editor.SelectedItem.TimeEnd, editor.SelectedItem.Duration));
+            editor.SelectedItem.TimeEnd = TimeSpan.FromHours(0.5); // before the start: over midnight, to 00:30 of the next day
+            Assert.Equal((TimeSpan.FromHours(0.5), 23.5), (editor.SelectedItem.TimeEnd, editor.SelectedItem.Duration));
             await Leave(LangRes.No);
             await Edit(1); // kept
             await Leave(LangRes.Yes);
