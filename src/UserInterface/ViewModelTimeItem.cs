@@ -177,6 +177,7 @@ public abstract partial class ViewModelTimeItem : ObservableObject, IViewModelTi
             else
                 EntityVon = DateTime.Today + value;
 
+            TimeEndIsNextDay = TimeStart > TimeEnd;
             SetDurationFromVonBis();
             OnChange?.Invoke();
         }
@@ -190,6 +191,7 @@ public abstract partial class ViewModelTimeItem : ObservableObject, IViewModelTi
             if(value.Length == 5 && TimeSpan.TryParse(value, out var resultTimeSpan))
             {
                 EntityVon = DateTime.Today + resultTimeSpan;
+                TimeEndIsNextDay = TimeStart > TimeEnd;
                 SetDurationFromVonBis();
             }
         }
@@ -203,6 +205,7 @@ public abstract partial class ViewModelTimeItem : ObservableObject, IViewModelTi
             if (value.Length == 5 && TimeSpan.TryParse(value, out var resultTimeSpan))
             {
                 EntityBis = DateTime.Today + resultTimeSpan;
+                TimeEndIsNextDay = TimeStart > TimeEnd;
                 SetDurationFromVonBis();
             }
         }

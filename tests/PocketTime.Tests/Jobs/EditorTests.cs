@@ -46,6 +46,8 @@ public class EditorTests
             var editor = await Edit(1);
             editor.SelectedItem.TimeEnd = TimeSpan.FromHours(0.5); // before the start: over midnight, to 00:30 of the next day
             Assert.Equal((TimeSpan.FromHours(0.5), 23.5), (editor.SelectedItem.TimeEnd, editor.SelectedItem.Duration));
+            editor.SelectedItem.TimeStart = TimeSpan.FromHours(0.25); // now before the end: the same day again
+            Assert.Equal(0.25, editor.SelectedItem.Duration);
             await Leave(LangRes.No);
             await Edit(1); // kept
             await Leave(LangRes.Yes);
