@@ -173,8 +173,9 @@ public partial class ViewModelErfassungList : ObservableObject,
     {
         if (_loadDataRunning)
         {
-            Log.logger.Warn("ErfassungListExpander: LoadData not allowed");
-            return;
+            Log.logger.Warn("ErfassungListExpander: LoadData waits for the running load");
+            while (_loadDataRunning)
+                await Task.Delay(10);
         }
 
         _loadDataRunning = true;

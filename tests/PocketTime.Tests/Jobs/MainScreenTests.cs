@@ -117,6 +117,10 @@ public class MainScreenTests
                 await (step == "0" ? TestApp.Tap(page, "NavigateToToday", new TappedEventArgs()) : main.DateNavigationCommand.ExecuteAsync(step));
                 await Until(() => list.EntitiesExpandable.Count == groups && main.StringErfassungInTimeRange == (groups == 0 ? "0.00 Std." : "1.50 Std."), step);
             }
+            var back = main.DateNavigationCommand.ExecuteAsync("-1");
+            await TestApp.Tap(page, "NavigateToToday", new TappedEventArgs()); // while the week before still loads
+            await back;
+            await Until(() => Groups().SequenceEqual(["P-002 - Umbau Lager 0.5", "P-001 - Website Relaunch 1"]) && main.StringErfassungInTimeRange == "1.50 Std.", "today");
 
             await main.ErfassungCommand.ExecuteAsync(null); // Neu
             var editor = await Editor();
