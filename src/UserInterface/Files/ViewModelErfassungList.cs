@@ -449,6 +449,7 @@ public partial class ViewModelErfassungList : ObservableObject,
             if (erfassungExpandable.HeaderText != GetExpandableHeader(temp))     // especially for grouped list and if the field which is used for the group was changed
             {
                 RemoveEntity(itemToUpdate, erfassungExpandable);
+                erfassungExpandable.HeaderSum = GetTotalHours(erfassungExpandable.Children);
                 break;
             }
 

@@ -94,7 +94,8 @@ public class MainScreenTests
         var list = TestApp.Get<ViewModelErfassungList>();
         await Clear(DateTime.Today);
         var today = DateTime.Today;
-        foreach (var row in new IEditableType[] { Presence(today, 1, 3), Booking(today, 1), Booking(today, 0.5, 2, "P-002 - Umbau Lager") })
+        var moved = Booking(today, 1);
+        foreach (var row in new IEditableType[] { Presence(today, 1, 3), moved, Booking(today, 0.5, 2, "P-002 - Umbau Lager") })
             FromCloud(row);
         await Rows<TypeZErfassungApp>(today, r => r.Count == 2);
         await Rows<TypeZPraesenzzeitApp>(today, r => r.Count == 1);
@@ -128,6 +129,10 @@ public class MainScreenTests
             editor.SelectedItem.TimeEnd = editor.SelectedItem.TimeStart + TimeSpan.FromMinutes(30);
             await editor.NewSaveErfassungCommand.ExecuteAsync(null);
             await Until(() => Groups().Contains("P-001 - Website Relaunch 1.5") && main.StringErfassungInTimeRange == "2.00 Std.");
+            await Rows<TypeZErfassungApp>(today, r => r.Count == 3);
+            (moved.ZER_PRO, moved.Zeile1) = (2, "P-002 - Umbau Lager"); // moved to the other project on another device
+            FromCloud(moved);
+            await Until(() => Groups().SequenceEqual(["P-002 - Umbau Lager 1.5", "P-001 - Website Relaunch 0.5"]) && main.StringErfassungInTimeRange == "2.00 Std.", "moved");
         });
         await Clear(DateTime.Today);
     }
