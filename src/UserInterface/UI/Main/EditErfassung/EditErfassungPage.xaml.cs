@@ -316,7 +316,7 @@ public partial class EditErfassungPage : ContentPage
                         viewModelEditErfassung.KmText = Customize.NotNull;
 
                         //logik that will only be ecited as something is not selected
-                        this.ArtSelectCommand(boardes.VM.VM.CommandParameter);
+                        viewModelEditErfassung.ArtSelectCommand.Execute(boardes.VM.VM.CommandParameter);
                         return;
                     }
                     break;
