@@ -139,7 +139,8 @@ public partial class EditErfassungPage : ContentPage
     {
         _lastSelectedItemKST = this._reuseable.ViewVmForBindingSelectedKST;
         this._reuseable.KostTrgVM.Kostentraeger.Enable();
-        this._reuseable.KostTrgVM.Kostentraeger.VM.SelectedItemChangedEvent += this.VM_SelectedItemChangedEvent;
+        this._reuseable.KostTrgVM.Kostentraeger.VM.SelectedItemChangedEvent -= this.VM_SelectedItemChangedEvent_KTR;
+        this._reuseable.KostTrgVM.Kostentraeger.VM.SelectedItemChangedEvent += this.VM_SelectedItemChangedEvent_KTR;
 
     }
 
