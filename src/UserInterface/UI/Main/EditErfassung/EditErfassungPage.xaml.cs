@@ -120,6 +120,7 @@ public partial class EditErfassungPage : ContentPage
         if (viewModelTimeItemSelectedIte.EntityKostTxtPretty.Equals(Kostenkategorien.ARBEIT))
         {
             // hier UI+INIT-Binding and style für Arbeit 
+            this._reuseable.KostMaterVM.Kostenstelle.VM.ValueChangedEvent -= this.VM_ValueChangedShowKST;
             this._reuseable.KostMaterVM.Kostenstelle.VM.ValueChangedEvent += this.VM_ValueChangedShowKST;
             this._reuseable.KostMaterVM.Kostenstelle.Enable();
         }
