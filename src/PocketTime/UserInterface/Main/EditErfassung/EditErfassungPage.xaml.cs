@@ -71,13 +71,13 @@ public partial class EditErfassungPage : ContentPage
             getter: static (ViewModelEditErfassung src) => src.InternColor,
             setter: static (ViewModelEditErfassung src, Color value) => src.InternColor = value,
             source: viewModelEditErfassung,
-            mode: BindingMode.OneWayToSource);
+            mode: BindingMode.OneWay);
 
         _ = ButtonIntern.Bind(Button.BorderColorProperty,
             getter: static (ViewModelEditErfassung src) => src.InternColor,
             setter: static (ViewModelEditErfassung src, Color value) => src.InternColor = value,
             source: viewModelEditErfassung,
-            mode: BindingMode.OneWayToSource);
+            mode: BindingMode.OneWay);
 
         _ = ButtonIntern.Bind(Button.CommandProperty,
             getter: static (ViewModelEditErfassung src) => src.TypSelectCommand,
@@ -121,13 +121,13 @@ public partial class EditErfassungPage : ContentPage
             getter: static (ViewModelEditErfassung src) => src.AddressColor,
             setter: static (ViewModelEditErfassung src, Color value) => src.AddressColor = value,
             source: viewModelEditErfassung,
-            mode: BindingMode.OneWayToSource);
+            mode: BindingMode.OneWay);
 
         _ = ButtonAdresse.Bind(Button.BorderColorProperty,
             getter: static (ViewModelEditErfassung src) => src.AddressColor,
             setter: static (ViewModelEditErfassung src, Color value) => src.AddressColor = value,
             source: viewModelEditErfassung,
-            mode: BindingMode.OneWayToSource);
+            mode: BindingMode.OneWay);
 
         _ = ButtonAdresse.Bind(Button.CommandProperty,
             getter: static (ViewModelEditErfassung src) => src.TypSelectCommand,
@@ -167,13 +167,13 @@ public partial class EditErfassungPage : ContentPage
             getter: static (ViewModelEditErfassung src) => src.AuftragColor,
             setter: static (ViewModelEditErfassung src, Color value) => src.AuftragColor = value,
             source: viewModelEditErfassung,
-            mode: BindingMode.OneWayToSource);
+            mode: BindingMode.OneWay);
 
         _ = ButtonAuftrag.Bind(Button.BorderColorProperty,
             getter: static (ViewModelEditErfassung src) => src.AuftragColor,
             setter: static (ViewModelEditErfassung src, Color value) => src.AuftragColor = value,
             source: viewModelEditErfassung,
-            mode: BindingMode.OneWayToSource);
+            mode: BindingMode.OneWay);
 
         _ = ButtonAuftrag.Bind(Button.CommandProperty,
             getter: static (ViewModelEditErfassung src) => src.TypSelectCommand,
@@ -213,13 +213,13 @@ public partial class EditErfassungPage : ContentPage
             getter: static (ViewModelEditErfassung src) => src.WerkauftragColor,
             setter: static (ViewModelEditErfassung src, Color value) => src.WerkauftragColor = value,
             source: viewModelEditErfassung,
-            mode: BindingMode.OneWayToSource);
+            mode: BindingMode.OneWay);
 
         _ = ButtonWerkauftrag.Bind(Button.BorderColorProperty,
             getter: static (ViewModelEditErfassung src) => src.WerkauftragColor,
             setter: static (ViewModelEditErfassung src, Color value) => src.WerkauftragColor = value,
             source: viewModelEditErfassung,
-            mode: BindingMode.OneWayToSource);
+            mode: BindingMode.OneWay);
 
         _ = ButtonWerkauftrag.Bind(Button.CommandProperty,
             getter: static (ViewModelEditErfassung src) => src.TypSelectCommand,
@@ -259,13 +259,13 @@ public partial class EditErfassungPage : ContentPage
             getter: static (ViewModelEditErfassung src) => src.ProjectColor,
             setter: static (ViewModelEditErfassung src, Color value) => src.ProjectColor = value,
             source: viewModelEditErfassung,
-            mode: BindingMode.OneWayToSource);
+            mode: BindingMode.OneWay);
 
         _ = ButtonProject.Bind(Button.BorderColorProperty,
             getter: static (ViewModelEditErfassung src) => src.ProjectColor,
             setter: static (ViewModelEditErfassung src, Color value) => src.ProjectColor = value,
             source: viewModelEditErfassung,
-            mode: BindingMode.OneWayToSource);
+            mode: BindingMode.OneWay);
 
         _ = ButtonProject.Bind(Button.CommandProperty,
             getter: static (ViewModelEditErfassung src) => src.TypSelectCommand,
@@ -325,13 +325,13 @@ public partial class EditErfassungPage : ContentPage
             getter: static (ViewModelEditErfassung src) => src.ArbColor,
             setter: static (ViewModelEditErfassung src, Color value) => src.ArbColor = value,
             source: viewModelEditErfassung,
-            mode: BindingMode.OneWayToSource);
+            mode: BindingMode.OneWay);
 
         _ = ButtonKind.Bind(Button.BorderColorProperty,
             getter: static (ViewModelEditErfassung src) => src.ArbColor,
             setter: static (ViewModelEditErfassung src, Color value) => src.ArbColor = value,
             source: viewModelEditErfassung,
-            mode: BindingMode.OneWayToSource);
+            mode: BindingMode.OneWay);
 
         _ = ButtonKind.Bind(Button.CommandProperty,
             getter: static (ViewModelEditErfassung src) => src.ArtSelectCommand,
