@@ -37,6 +37,7 @@ namespace PocketTime.UserInterface
                 MinutesToDisplay.Add(new(minute.ToString(), showSelection.Minutes == minute));
 
             _selectedHour = showSelection.Hours;
+            _selectedMinute = showSelection.Minutes;
         }
 
         [ObservableProperty]
