@@ -515,7 +515,7 @@ public partial class ViewModelErfassungList : ObservableObject,
         if (existingGroup is not null)
         {
             var existingChild = existingGroup.Children?.FirstOrDefault(x => x.OrderDateView < vmEntity.OrderDateView);
-            int insertAt = 0;
+            int insertAt = existingGroup.Children?.Count ?? 0;
             if (existingChild != null)
             {
                 insertAt = existingGroup.Children?.IndexOf(existingChild) ?? 0;
@@ -527,7 +527,7 @@ public partial class ViewModelErfassungList : ObservableObject,
 
         // no group found -> we need to add one
         ErfassungExpandable? nextGroup = EntitiesExpandable.FirstOrDefault(x => string.Compare(x.HeaderText, GetExpandableHeader(vmEntity)) < 0);
-        int insertIndex = nextGroup is not null ? EntitiesExpandable.IndexOf(nextGroup) : 0;
+        int insertIndex = nextGroup is not null ? EntitiesExpandable.IndexOf(nextGroup) : EntitiesExpandable.Count;
         // Add the child to the list
         var children = new List<ITimeEntityViewExpandable> { vmEntity };
         EntitiesExpandable.Insert(insertIndex, new ErfassungExpandable(entityHeader, GetTotalHours(children), new ObservableCollection<ITimeEntityViewExpandable>(children), true));
@@ -542,7 +542,7 @@ public partial class ViewModelErfassungList : ObservableObject,
             return true;
         if (filter == ErfassungTimeFilters.Week && DateTimeHelper.WeekStart(SelectedDate) <= entity.Date && entity.Date <= DateTimeHelper.WeekEnd(SelectedDate))
             return true;
-        return entity.Date == SelectedDate;
+        return filter is not (ErfassungTimeFilters.Day or ErfassungTimeFilters.Week or ErfassungTimeFilters.Month) || entity.Date == SelectedDate;
     }
 
     public void Receive(EntityChangedMessage<TypeZErfassungApp> message)
