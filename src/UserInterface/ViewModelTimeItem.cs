@@ -153,7 +153,6 @@ public abstract partial class ViewModelTimeItem : ObservableObject, IViewModelTi
                 {
                     logger.Warn($"EndTime {roundedValue} is smaller than StartTime {TimeStart}. Must be over Midnight");
                     TimeEndIsNextDay = true;
-                    return;
                 }
                 
                 EntityBis = DateTime.Today + roundedValue;
@@ -178,6 +177,7 @@ public abstract partial class ViewModelTimeItem : ObservableObject, IViewModelTi
             else
                 EntityVon = DateTime.Today + value;
 
+            TimeEndIsNextDay = TimeStart > TimeEnd;
             SetDurationFromVonBis();
             OnChange?.Invoke();
         }
@@ -191,6 +191,7 @@ public abstract partial class ViewModelTimeItem : ObservableObject, IViewModelTi
             if(value.Length == 5 && TimeSpan.TryParse(value, out var resultTimeSpan))
             {
                 EntityVon = DateTime.Today + resultTimeSpan;
+                TimeEndIsNextDay = TimeStart > TimeEnd;
                 SetDurationFromVonBis();
             }
         }
@@ -204,6 +205,7 @@ public abstract partial class ViewModelTimeItem : ObservableObject, IViewModelTi
             if (value.Length == 5 && TimeSpan.TryParse(value, out var resultTimeSpan))
             {
                 EntityBis = DateTime.Today + resultTimeSpan;
+                TimeEndIsNextDay = TimeStart > TimeEnd;
                 SetDurationFromVonBis();
             }
         }

@@ -71,7 +71,7 @@ public partial class ViewModelErfassungList : ObservableObject,
             ErfassungTimeFilters.Day => ($"{field}=?{statementParameters}", [filterDate]),
             ErfassungTimeFilters.Week => ($"{field}>=? and {field}<=?{statementParameters}", [DateTimeHelper.WeekStart(filterDate), DateTimeHelper.WeekEnd(filterDate)]),
             ErfassungTimeFilters.Month => ($"{field}>=? and {field}<=?{statementParameters}", [DateTimeHelper.MonthStart(filterDate), DateTimeHelper.MonthEnd(filterDate)]),
-            _ => ("1=1", [1]) // select all, used if other filters are null
+            _ => ($"1=1{statementParameters}", []) // select all, used if other filters are null
         };
     }
 
@@ -173,8 +173,9 @@ public partial class ViewModelErfassungList : ObservableObject,
     {
         if (_loadDataRunning)
         {
-            Log.logger.Warn("ErfassungListExpander: LoadData not allowed");
-            return;
+            Log.logger.Warn("ErfassungListExpander: LoadData waits for the running load");
+            while (_loadDataRunning)
+                await Task.Delay(10);
         }
 
         _loadDataRunning = true;
@@ -448,6 +449,7 @@ public partial class ViewModelErfassungList : ObservableObject,
             if (erfassungExpandable.HeaderText != GetExpandableHeader(temp))     // especially for grouped list and if the field which is used for the group was changed
             {
                 RemoveEntity(itemToUpdate, erfassungExpandable);
+                erfassungExpandable.HeaderSum = GetTotalHours(erfassungExpandable.Children);
                 break;
             }
 
@@ -513,7 +515,7 @@ public partial class ViewModelErfassungList : ObservableObject,
         if (existingGroup is not null)
         {
             var existingChild = existingGroup.Children?.FirstOrDefault(x => x.OrderDateView < vmEntity.OrderDateView);
-            int insertAt = 0;
+            int insertAt = existingGroup.Children?.Count ?? 0;
             if (existingChild != null)
             {
                 insertAt = existingGroup.Children?.IndexOf(existingChild) ?? 0;
@@ -525,7 +527,7 @@ public partial class ViewModelErfassungList : ObservableObject,
 
         // no group found -> we need to add one
         ErfassungExpandable? nextGroup = EntitiesExpandable.FirstOrDefault(x => string.Compare(x.HeaderText, GetExpandableHeader(vmEntity)) < 0);
-        int insertIndex = nextGroup is not null ? EntitiesExpandable.IndexOf(nextGroup) : 0;
+        int insertIndex = nextGroup is not null ? EntitiesExpandable.IndexOf(nextGroup) : EntitiesExpandable.Count;
         // Add the child to the list
         var children = new List<ITimeEntityViewExpandable> { vmEntity };
         EntitiesExpandable.Insert(insertIndex, new ErfassungExpandable(entityHeader, GetTotalHours(children), new ObservableCollection<ITimeEntityViewExpandable>(children), true));
@@ -540,7 +542,7 @@ public partial class ViewModelErfassungList : ObservableObject,
             return true;
         if (filter == ErfassungTimeFilters.Week && DateTimeHelper.WeekStart(SelectedDate) <= entity.Date && entity.Date <= DateTimeHelper.WeekEnd(SelectedDate))
             return true;
-        return entity.Date == SelectedDate;
+        return filter is not (ErfassungTimeFilters.Day or ErfassungTimeFilters.Week or ErfassungTimeFilters.Month) || entity.Date == SelectedDate;
     }
 
     public void Receive(EntityChangedMessage<TypeZErfassungApp> message)

@@ -44,8 +44,10 @@ public class EditorTests
             }
 
             var editor = await Edit(1);
-            editor.SelectedItem.TimeEnd = TimeSpan.FromHours(0.5); // before the start: taken as over midnight, the end stays
-            Assert.Equal((TimeSpan.FromHours(2.75), 1.75), (editor.SelectedItem.TimeEnd, editor.SelectedItem.Duration));
+            editor.SelectedItem.TimeEnd = TimeSpan.FromHours(0.5); // before the start: over midnight, to 00:30 of the next day
+            Assert.Equal((TimeSpan.FromHours(0.5), 23.5), (editor.SelectedItem.TimeEnd, editor.SelectedItem.Duration));
+            editor.SelectedItem.TimeStart = TimeSpan.FromHours(0.25); // now before the end: the same day again
+            Assert.Equal(0.25, editor.SelectedItem.Duration);
             await Leave(LangRes.No);
             await Edit(1); // kept
             await Leave(LangRes.Yes);
@@ -244,6 +246,12 @@ public class EditorTests
                     Assert.Equal("//Erfassung", Shell.Current.CurrentState.ToString());
                 }
             });
+
+            await TapInList(page, booking.Guid); // the group as it was: the old booking is edited and keeps its day
+            var editor = await Editor();
+            editor.SelectedItem.TimeEnd = TimeSpan.FromHours(3);
+            await editor.NewSaveErfassungCommand.ExecuteAsync(null);
+            await Rows<TypeZErfassungApp>(Yesterday, r => r is [{ ZER_Std100: 2.0 } b] && (b.ZER_Von, b.ZER_Bis) == (Yesterday.AddHours(1), Yesterday.AddHours(3)));
         });
         await Clear(Yesterday);
     }

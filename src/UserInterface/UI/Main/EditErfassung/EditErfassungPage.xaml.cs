@@ -120,6 +120,7 @@ public partial class EditErfassungPage : ContentPage
         if (viewModelTimeItemSelectedIte.EntityKostTxtPretty.Equals(Kostenkategorien.ARBEIT))
         {
             // hier UI+INIT-Binding and style für Arbeit 
+            this._reuseable.KostMaterVM.Kostenstelle.VM.ValueChangedEvent -= this.VM_ValueChangedShowKST;
             this._reuseable.KostMaterVM.Kostenstelle.VM.ValueChangedEvent += this.VM_ValueChangedShowKST;
             this._reuseable.KostMaterVM.Kostenstelle.Enable();
         }
@@ -139,7 +140,8 @@ public partial class EditErfassungPage : ContentPage
     {
         _lastSelectedItemKST = this._reuseable.ViewVmForBindingSelectedKST;
         this._reuseable.KostTrgVM.Kostentraeger.Enable();
-        this._reuseable.KostTrgVM.Kostentraeger.VM.SelectedItemChangedEvent += this.VM_SelectedItemChangedEvent;
+        this._reuseable.KostTrgVM.Kostentraeger.VM.SelectedItemChangedEvent -= this.VM_SelectedItemChangedEvent_KTR;
+        this._reuseable.KostTrgVM.Kostentraeger.VM.SelectedItemChangedEvent += this.VM_SelectedItemChangedEvent_KTR;
 
     }
 
@@ -316,7 +318,7 @@ public partial class EditErfassungPage : ContentPage
                         viewModelEditErfassung.KmText = Customize.NotNull;
 
                         //logik that will only be ecited as something is not selected
-                        this.ArtSelectCommand(boardes.VM.VM.CommandParameter);
+                        viewModelEditErfassung.ArtSelectCommand.Execute(boardes.VM.VM.CommandParameter);
                         return;
                     }
                     break;
