@@ -127,12 +127,12 @@ namespace TalriTia.Database.Grundlagen
                     Log.logger.Info("create Table {TableName}",_tableName);
                     await connection.ExecuteAsync($"Create Table {_tableName} (KeyValue VARCHAR(100) NOT NULL,IntValue int NULL,TxtValue text NULL);");
                 }
-                _tableCreated = true;
             }
             catch (Exception e)
             {
                 Log.Error(e);
             }
+            _tableCreated = true;
         }
 
 

@@ -42,6 +42,24 @@ public class SettingsStoreTests
     }
 
     [Fact]
+    public async Task A_store_opened_while_its_file_is_busy_reads_it_once_the_file_is_free()
+    {
+        using var temp = new TempFolder();
+        var db = temp.File("AppSettings.db");
+        await new GrundlagenSqLite(db).WriteAsync(IntKey, 42);
+
+        IGrundlagen store;
+        using (var writer = new SQLite.SQLiteConnection(db))
+        {
+            writer.Execute("BEGIN EXCLUSIVE");
+            store = new GrundlagenSqLite(db);
+            await Task.Delay(3000); // the store's table check gives up while another connection writes
+            writer.Execute("COMMIT");
+        }
+        Assert.Equal(42, await store.ReadAsync<int>(IntKey).WaitAsync(TimeSpan.FromSeconds(20)));
+    }
+
+    [Fact]
     public async Task SettingsManager_reads_and_writes_its_bool_and_int_settings()
     {
         using var temp = new TempFolder();
