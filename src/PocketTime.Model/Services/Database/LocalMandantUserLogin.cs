@@ -113,12 +113,12 @@ public class SqLiteAppSettings : IAppSettings
             TalriTia.Log.Trace("Init App Settings Manager");
             await _settingsManagerAppSettings.Initilize(_grundlagen);
             TalriTia.Log.Trace("Finished Init App Settings Manager");
-            AppSettingsManagerInitialized = true;
         }
         catch (Exception e)
         {
             TalriTia.Log.logger.Error(e);
         }
+        AppSettingsManagerInitialized = true; // also after an error: the settings missing then answer their defaults
     }
 
     private static async Task UpdateDatabaseByOneVersion(int currentDbVersion)
