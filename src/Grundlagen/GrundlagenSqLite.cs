@@ -17,7 +17,7 @@ namespace TalriTia.Database.Grundlagen
         {
             _dbPath = dbPath;
             _tableName = tableName;
-            CreateTableIfNotExists();
+            Task.Run(CreateTableIfNotExists);
         }
 
         public T Read<T>(GrundlagenKey key, bool useBufferIfPossible = true) { throw new NotImplementedException(); }
@@ -63,6 +63,10 @@ namespace TalriTia.Database.Grundlagen
 
         public T Write<T>(GrundlagenKey Key, T Value)
         {
+            while (!_tableCreated)
+            {
+                System.Threading.Thread.Sleep(1);
+            }
             var connection = new SQLiteConnection(_dbPath);
             var exists = connection.ExecuteScalar<bool>("select count(1) from "+_tableName+" where KeyValue=?", Key.ToString());
             var grundlagenType = IGrundlagen.GetGrundlagenType(typeof(T));

@@ -39,6 +39,10 @@ public class SettingsStoreTests
         Assert.Equal(0, await reopened.TryReadAsync<int>(missing));
         Assert.Equal(7, await reopened.ReadAsync(missing, 7));
         Assert.Equal(7, await new GrundlagenSqLite(db).ReadAsync<int>(missing)); // the default was written
+
+        IGrundlagen fresh = new GrundlagenSqLite(temp.File("Fresh.db"));
+        fresh.Write(IntKey, 5); // at once, on a new file
+        Assert.Equal(5, await fresh.ReadAsync<int>(IntKey));
     }
 
     [Fact]
