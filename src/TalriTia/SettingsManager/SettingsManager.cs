@@ -81,6 +81,16 @@ public class SettingsManager<Tstorage> where Tstorage : IAsyncGrundlagen
                 return (T?) System.Convert.ChangeType(itemLocal.Value, typeof(T));
             }
         }
+        if (typeof(T) == typeof(string))
+        {
+            SettingItem<string, Tstorage>? item = SettingsString.Find(x => x.GrundlagenKey == keyname);
+
+            if (item != null)
+            {
+                var itemLocal = (SettingItem<string, Tstorage>) item;
+                return (T?) System.Convert.ChangeType(itemLocal.Value, typeof(T));
+            }
+        }
 
         Log.logger.Trace($"SettingsManager: Could not find GrundlagenSetting {keyname}. Return false");
         return default;

@@ -64,7 +64,7 @@ public class SettingsStoreTests
     }
 
     [Fact]
-    public async Task SettingsManager_reads_and_writes_its_bool_and_int_settings()
+    public async Task SettingsManager_reads_and_writes_its_bool_int_and_string_settings()
     {
         using var temp = new TempFolder();
         var storage = new GrundlagenSqLite(temp.File("Time1.db"));
@@ -72,12 +72,13 @@ public class SettingsStoreTests
         SettingsManager<IGrundlagen> Create() => new(
             [new(BoolKey, true, "bool")],
             [new(IntKey, 100, "int", [new(10, "10"), new(100, "100")], v => changedTo = v)],
-            []);
+            [new(TextKey, "text", "string")]);
 
         var manager = Create();
         await manager.Initilize(storage);
         Assert.True(manager.ReadByName<bool>(BoolKey));
         Assert.Equal(100, manager.ReadByName<int>(IntKey));
+        Assert.Equal("text", manager.ReadByName<string>(TextKey));
         Assert.Equal("100", manager.SettingsInt[0].Item.Name);
 
         manager.SettingsBool[0].Value = false;
