@@ -180,8 +180,7 @@ public class Scheduler {
         } else if (_lastScheduleExecution.Date != DateTime.Now.Date) {
             TimeOnly currentTime = TimeOnly.FromDateTime(DateTime.Now);
             if (currentTime > _timeSchedule[0]) {
-                _lastScheduleExecution = DateTime.Now;
-                await ExecuteRegisteredActions();
+                await ExecuteActionsSchedule();
             }
 
             return;
@@ -190,8 +189,7 @@ public class Scheduler {
         IOrderedEnumerable<TimeOnly> remainingExecutionTimes = _timeSchedule
             .Where(x => x > TimeOnly.FromDateTime(_lastScheduleExecution)).OrderBy(x => x);
         if (remainingExecutionTimes.Any() && TimeOnly.FromDateTime(DateTime.Now) > remainingExecutionTimes.First()) {
-            _lastScheduleExecution = DateTime.Now;
-            await ExecuteRegisteredActions();
+            await ExecuteActionsSchedule();
         }
     }
 }

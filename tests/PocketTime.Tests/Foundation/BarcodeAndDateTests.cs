@@ -55,4 +55,22 @@ public class BarcodeAndDateTests
         Assert.Equal(t, t.RoundToMinutes(0));
         Assert.Equal(new TimeSpan(8, 5, 0), ((TimeSpan?)new TimeSpan(8, 4, 0)).RoundToMinutes(5));
     }
+
+    [Fact]
+    public async Task A_deactivated_scheduler_runs_a_passed_time_only_once_it_is_active_again()
+    {
+        var scheduler = new TalriTia.Scheduler.Scheduler(executeActionOnStart: false, executeOnStartIfAnyTimeIsInThePast: true);
+        scheduler.AddExecutionTime(TimeOnly.MinValue);
+        var runs = 0;
+        scheduler.RegisterAction(() => runs++);
+
+        scheduler.Activated = false;
+        await scheduler.Process();
+        Assert.Equal(0, runs);
+
+        scheduler.Activated = true;
+        await scheduler.Process();
+        await scheduler.Process();
+        Assert.Equal(1, runs);
+    }
 }
