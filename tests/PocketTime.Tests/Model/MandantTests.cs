@@ -131,4 +131,19 @@ public class MandantTests
         Assert.Equal(3, (await repo.Query<TypeZErfassungApp>(includeDeleted: true).ToListAsync()).Count);
         Assert.Equal(3, (await repo.Select<TypeZErfassungApp>("ZER_Datum >= ?", "", DateTime.MinValue)).Count(x => x.ZER_LPE == 1));
     }
+
+    [Fact]
+    public void Entries_that_compare_equal_hash_alike()
+    {
+        var start = new DateTime(2026, 3, 4, 8, 0, 10);
+        var booking = new TypeZErfassungApp { ZER_LPE = 1, ZER_Datum = new DateTime(1979, 1, 1), ZER_Von = start };
+        var sameBooking = new TypeZErfassungApp { ZER_LPE = 1, ZER_Datum = new DateTime(1979, 6, 1), ZER_Von = start.AddSeconds(20), ZER_ZKA = "" };
+        Assert.Equal(booking, sameBooking);
+        Assert.Equal(booking.GetHashCode(), sameBooking.GetHashCode());
+
+        var presence = new TypeZPraesenzzeitApp { Guid = Guid.NewGuid(), ZPZ_LPE_ID = 1, ZPZ_Datum = start.Date, ZPZ_Von = start, SyncStatus = SyncStatus.Synced };
+        var samePresence = new TypeZPraesenzzeitApp { Guid = Guid.NewGuid(), ZPZ_LPE_ID = 1, ZPZ_Datum = start.Date, ZPZ_Von = start.AddSeconds(20), SyncStatus = SyncStatus.Edit, ZPZ_MutUser = "Demo-PT2", ZPZ_MutDat = start };
+        Assert.Equal(presence, samePresence);
+        Assert.Equal(presence.GetHashCode(), samePresence.GetHashCode());
+    }
 }

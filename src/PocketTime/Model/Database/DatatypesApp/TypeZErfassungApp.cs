@@ -139,14 +139,12 @@ public class TypeZErfassungApp : TypeZErfassung, IEditableType, IDateTypeWithSta
 		var hash = new HashCode();
 		hash.Add(ZER_LPE);
 		hash.Add(ZER_PRO);
-		hash.Add(ZER_ZKA);
-		hash.Add(ZER_ZKS);
+		hash.Add(ZER_ZKA ?? "");
+		hash.Add(ZER_ZKS ?? "");
 		hash.Add(ZER_Type);
-		hash.Add(ZER_Datum);
-		hash.Add(ZER_Von);
-		hash.Add(ZER_Bis);
+		hash.Add(ZER_Datum < new DateTime(1980, 1, 1) ? DateTime.MinValue : ZER_Datum);
 		hash.Add(ZER_Std100);
-		hash.Add(ZER_Text);
+		hash.Add(ZER_Text ?? "");
 		hash.Add(ZER_Km);
 		hash.Add(ZER_Verrechnen);
 		hash.Add(ZER_MAT_ID);
@@ -158,7 +156,7 @@ public class TypeZErfassungApp : TypeZErfassung, IEditableType, IDateTypeWithSta
 		hash.Add(ZER_MPR_AuftragsNr);
 		hash.Add(ZER_MPR_LosNr);
 		hash.Add(ZER_MPR_Nr);
-		hash.Add(ZER_Bezeichnung);
+		hash.Add(ZER_Bezeichnung ?? "");
 		hash.Add(ZER_StdETyp);
 		hash.Add(Deleted);
 		return hash.ToHashCode();

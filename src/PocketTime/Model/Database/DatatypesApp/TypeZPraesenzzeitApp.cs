@@ -52,22 +52,8 @@ public class TypeZPraesenzzeitApp : TypeZPraesenzzeit, IEditableType, IDateTypeW
 		var hash = new HashCode();
 		hash.Add(ZPZ_LPE_ID);
 		hash.Add(ZPZ_Datum);
-		hash.Add(ZPZ_Von);
-		hash.Add(ZPZ_Bis);
 		hash.Add(ZPZ_Std100);
-		hash.Add(ZPZ_ErfDat);
-		hash.Add(ZPZ_ErfUser);
-		hash.Add(ZPZ_MutDat);
-		hash.Add(ZPZ_MutUser);
-		hash.Add(Guid);
-		hash.Add(SyncStatus);
-		hash.Add(DbKey);
 		hash.Add(Deleted);
-		hash.Add(IdColumnName);
-		hash.Add(MutUser);
-		hash.Add(ErfUser);
-		hash.Add(MutDat);
-		hash.Add(ErfDat);
 		return hash.ToHashCode();
 	}
 
