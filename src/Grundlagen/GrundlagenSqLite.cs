@@ -67,7 +67,7 @@ namespace TalriTia.Database.Grundlagen
             {
                 System.Threading.Thread.Sleep(1);
             }
-            var connection = new SQLiteConnection(_dbPath);
+            using var connection = new SQLiteConnection(_dbPath);
             var exists = connection.ExecuteScalar<bool>("select count(1) from "+_tableName+" where KeyValue=?", Key.ToString());
             var grundlagenType = IGrundlagen.GetGrundlagenType(typeof(T));
             if (exists)
