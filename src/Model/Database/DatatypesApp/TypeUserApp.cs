@@ -44,6 +44,7 @@ public class TypeUserApp : TimeUser, IAppTypeBase {
         if (!await conn.TableHasColumn(TableName, nameof(USR_Admin))) {
             logger.Info($"Add Column for Table PT2_User: {nameof(USR_Admin)}");
             await conn.ExecuteAsync($"ALTER TABLE PT2_User ADD COLUMN {nameof(USR_Admin)} INT default null");
+            hasAnythingChanged = true;
         }
         if (!await conn.TableHasColumn(TableName, "LPE_Nr")) {
             logger.Info("Add Column for Table PT2_User: LPE_Nr");
