@@ -40,7 +40,6 @@ public class TypeZPraesenzzeitApp : TypeZPraesenzzeit, IEditableType, IDateTypeW
 		}
 		return (vat
 			&& ZPZ_LPE_ID == item.ZPZ_LPE_ID
-			&& ZPZ_Datum == item.ZPZ_Datum
 			&& DateTimeHelper.IsTimeEqualIgnoreSeconds(ZPZ_Von, item.ZPZ_Von)
 			&& DateTimeHelper.IsTimeEqualIgnoreSeconds(ZPZ_Bis, item.ZPZ_Bis)
 			&& ZPZ_Std100 == item.ZPZ_Std100
@@ -51,7 +50,7 @@ public class TypeZPraesenzzeitApp : TypeZPraesenzzeit, IEditableType, IDateTypeW
 	{
 		var hash = new HashCode();
 		hash.Add(ZPZ_LPE_ID);
-		hash.Add(ZPZ_Datum);
+		hash.Add(ZPZ_Datum < new DateTime(1980, 1, 1) ? DateTime.MinValue : ZPZ_Datum);
 		hash.Add(ZPZ_Std100);
 		hash.Add(Deleted);
 		return hash.ToHashCode();
