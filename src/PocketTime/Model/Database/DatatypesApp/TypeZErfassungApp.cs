@@ -94,7 +94,7 @@ public class TypeZErfassungApp : TypeZErfassung, IEditableType, IDateTypeWithSta
 		if (ZER_MAT_ID > 0) return (ObjectType.Material, ZER_MAT_ID);
 		if (ZER_Type.In(ErfassungKostenartType.SpesenVerrechnen, ErfassungKostenartType.SpesenNichtVerrechnen)) return (ObjectType.Spesen, ZER_ZKA ?? "");
 		if (ZER_Type == ErfassungKostenartType.km) return (ObjectType.Km, ZER_ZKA ?? "");
-		if (ZER_ZKA != "") return (ObjectType.Kostenart, ZER_ZKA ?? "");
+		if (!string.IsNullOrEmpty(ZER_ZKA)) return (ObjectType.Kostenart, ZER_ZKA ?? "");
 		return (ObjectType.Default, 0);
 	}
 	public override bool Equals(object? obj)
