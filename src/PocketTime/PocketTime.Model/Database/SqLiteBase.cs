@@ -11,7 +11,7 @@ public class SqLiteBase
 
     public static void ResetDatabase(SQLiteAsyncConnection connection)
     {
-        var databasePath = connection.DatabasePath;
+        var databasePath = connection?.DatabasePath;
 
         try
         {
