@@ -368,7 +368,7 @@ public class ActiveUserPermissions : IRecipient<FullDataReloadMessage>, IRecipie
                 {
                     await TryLoadForUser();
                 }
-            });
+            }).Unwrap();
     }
 
     public TimeSpan? GetRoundedTime(TimeSpan? time)
