@@ -79,7 +79,7 @@ namespace PocketTime {
 			}
 			catch (Exception ex) {
 				Log.logger.Error(ex);
-				return builder.Build();
+				throw;
 			}
 		}
 		static async Task ReadDeviceGuid(IGrundlagen grundlagen) {
