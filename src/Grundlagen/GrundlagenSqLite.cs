@@ -17,7 +17,7 @@ namespace TalriTia.Database.Grundlagen
         {
             _dbPath = dbPath;
             _tableName = tableName;
-            CreateTableIfNotExists();
+            Task.Run(CreateTableIfNotExists);
         }
 
         public T Read<T>(GrundlagenKey key, bool useBufferIfPossible = true) { throw new NotImplementedException(); }
@@ -63,7 +63,11 @@ namespace TalriTia.Database.Grundlagen
 
         public T Write<T>(GrundlagenKey Key, T Value)
         {
-            var connection = new SQLiteConnection(_dbPath);
+            while (!_tableCreated)
+            {
+                System.Threading.Thread.Sleep(1);
+            }
+            using var connection = new SQLiteConnection(_dbPath);
             var exists = connection.ExecuteScalar<bool>("select count(1) from "+_tableName+" where KeyValue=?", Key.ToString());
             var grundlagenType = IGrundlagen.GetGrundlagenType(typeof(T));
             if (exists)
@@ -127,12 +131,12 @@ namespace TalriTia.Database.Grundlagen
                     Log.logger.Info("create Table {TableName}",_tableName);
                     await connection.ExecuteAsync($"Create Table {_tableName} (KeyValue VARCHAR(100) NOT NULL,IntValue int NULL,TxtValue text NULL);");
                 }
-                _tableCreated = true;
             }
             catch (Exception e)
             {
                 Log.Error(e);
             }
+            _tableCreated = true;
         }
 
 

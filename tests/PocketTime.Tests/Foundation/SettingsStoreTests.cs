@@ -39,10 +39,32 @@ public class SettingsStoreTests
         Assert.Equal(0, await reopened.TryReadAsync<int>(missing));
         Assert.Equal(7, await reopened.ReadAsync(missing, 7));
         Assert.Equal(7, await new GrundlagenSqLite(db).ReadAsync<int>(missing)); // the default was written
+
+        IGrundlagen fresh = new GrundlagenSqLite(temp.File("Fresh.db"));
+        fresh.Write(IntKey, 5); // at once, on a new file
+        Assert.Equal(5, await fresh.ReadAsync<int>(IntKey));
     }
 
     [Fact]
-    public async Task SettingsManager_reads_and_writes_its_bool_and_int_settings()
+    public async Task A_store_opened_while_its_file_is_busy_reads_it_once_the_file_is_free()
+    {
+        using var temp = new TempFolder();
+        var db = temp.File("AppSettings.db");
+        await new GrundlagenSqLite(db).WriteAsync(IntKey, 42);
+
+        IGrundlagen store;
+        using (var writer = new SQLite.SQLiteConnection(db))
+        {
+            writer.Execute("BEGIN EXCLUSIVE");
+            store = new GrundlagenSqLite(db);
+            await Task.Delay(3000); // the store's table check gives up while another connection writes
+            writer.Execute("COMMIT");
+        }
+        Assert.Equal(42, await store.ReadAsync<int>(IntKey).WaitAsync(TimeSpan.FromSeconds(20)));
+    }
+
+    [Fact]
+    public async Task SettingsManager_reads_and_writes_its_bool_int_and_string_settings()
     {
         using var temp = new TempFolder();
         var storage = new GrundlagenSqLite(temp.File("Time1.db"));
@@ -50,12 +72,13 @@ public class SettingsStoreTests
         SettingsManager<IGrundlagen> Create() => new(
             [new(BoolKey, true, "bool")],
             [new(IntKey, 100, "int", [new(10, "10"), new(100, "100")], v => changedTo = v)],
-            []);
+            [new(TextKey, "text", "string")]);
 
         var manager = Create();
         await manager.Initilize(storage);
         Assert.True(manager.ReadByName<bool>(BoolKey));
         Assert.Equal(100, manager.ReadByName<int>(IntKey));
+        Assert.Equal("text", manager.ReadByName<string>(TextKey));
         Assert.Equal("100", manager.SettingsInt[0].Item.Name);
 
         manager.SettingsBool[0].Value = false;

@@ -40,7 +40,6 @@ public class TypeZPraesenzzeitApp : TypeZPraesenzzeit, IEditableType, IDateTypeW
 		}
 		return (vat
 			&& ZPZ_LPE_ID == item.ZPZ_LPE_ID
-			&& ZPZ_Datum == item.ZPZ_Datum
 			&& DateTimeHelper.IsTimeEqualIgnoreSeconds(ZPZ_Von, item.ZPZ_Von)
 			&& DateTimeHelper.IsTimeEqualIgnoreSeconds(ZPZ_Bis, item.ZPZ_Bis)
 			&& ZPZ_Std100 == item.ZPZ_Std100
@@ -51,23 +50,9 @@ public class TypeZPraesenzzeitApp : TypeZPraesenzzeit, IEditableType, IDateTypeW
 	{
 		var hash = new HashCode();
 		hash.Add(ZPZ_LPE_ID);
-		hash.Add(ZPZ_Datum);
-		hash.Add(ZPZ_Von);
-		hash.Add(ZPZ_Bis);
+		hash.Add(ZPZ_Datum < new DateTime(1980, 1, 1) ? DateTime.MinValue : ZPZ_Datum);
 		hash.Add(ZPZ_Std100);
-		hash.Add(ZPZ_ErfDat);
-		hash.Add(ZPZ_ErfUser);
-		hash.Add(ZPZ_MutDat);
-		hash.Add(ZPZ_MutUser);
-		hash.Add(Guid);
-		hash.Add(SyncStatus);
-		hash.Add(DbKey);
 		hash.Add(Deleted);
-		hash.Add(IdColumnName);
-		hash.Add(MutUser);
-		hash.Add(ErfUser);
-		hash.Add(MutDat);
-		hash.Add(ErfDat);
 		return hash.ToHashCode();
 	}
 
