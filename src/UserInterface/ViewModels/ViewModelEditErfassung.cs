@@ -578,7 +578,8 @@ public partial class ViewModelEditErfassung : ObservableObject, IQueryAttributab
       }
 
       AskToSaveOnNextExit = false;
-      await Shell.Current.GoToAsync("..");
+      if (ViewIsActive) // not when saved on leaving the page
+        await Shell.Current.GoToAsync("..");
     }
     catch (Exception ex)
     {

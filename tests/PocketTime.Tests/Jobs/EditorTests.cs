@@ -50,8 +50,11 @@ public class EditorTests
             Assert.Equal(0.25, editor.SelectedItem.Duration);
             await Leave(LangRes.No);
             await Edit(1); // kept
-            await Leave(LangRes.Yes);
-            await Rows<TypeZErfassungApp>(Today, r => r is [{ ZER_Std100: 1.75, ZER_Text: "neu" }]);
+            Assert.Equal("//Erfassung", await Navigations(async () => // saved on leaving, back once
+            {
+                await Leave(LangRes.Yes);
+                await Rows<TypeZErfassungApp>(Today, r => r is [{ ZER_Std100: 1.75, ZER_Text: "neu" }]);
+            }));
 
             editor = await Edit(1.75);
             PageDialogs.Answers.Enqueue(false);
@@ -138,14 +141,13 @@ public class EditorTests
             await TapInList(page, presence.Guid); // its end changed, saved on the question when leaving: on its own day, back once
             (_, editor) = await PresenceEditor();
             editor.SelectedItem.TimeEnd = TimeSpan.FromHours(10);
-            var navigations = new List<string>();
-            void Navigating(object? sender, ShellNavigatingEventArgs e) => navigations.Add(e.Target.ToString());
-            Shell.Current.Navigating += Navigating;
-            PageDialogs.Answers.Enqueue(LangRes.Yes);
-            await Shell.Current.GoToAsync(".."); // back
-            presence = (await Rows<TypeZPraesenzzeitApp>(Yesterday, r => r is [{ ZPZ_Std100: 2.0 }])).Single();
-            Shell.Current.Navigating -= Navigating;
-            Assert.Equal((Yesterday.AddHours(8), Yesterday.AddHours(10), "//Erfassung"), (presence.ZPZ_Von, presence.ZPZ_Bis, string.Join(" ", navigations)));
+            var navigations = await Navigations(async () =>
+            {
+                PageDialogs.Answers.Enqueue(LangRes.Yes);
+                await Shell.Current.GoToAsync(".."); // back
+                presence = (await Rows<TypeZPraesenzzeitApp>(Yesterday, r => r is [{ ZPZ_Std100: 2.0 }])).Single();
+            });
+            Assert.Equal((Yesterday.AddHours(8), Yesterday.AddHours(10), "//Erfassung"), (presence.ZPZ_Von, presence.ZPZ_Bis, navigations));
 
             await TapInList(page, presence.Guid);
             (_, editor) = await PresenceEditor();

@@ -119,6 +119,17 @@ static class Job
             .Invoke(list, [new Button { CommandParameter = entry!.DbIdentifier }, EventArgs.Empty]);
     }
 
+    /// <summary>Where the shell is sent while a job runs, in order.</summary>
+    internal static async Task<string> Navigations(Func<Task> job)
+    {
+        var targets = new List<string>();
+        void Navigating(object? sender, ShellNavigatingEventArgs e) => targets.Add(e.Target.ToString());
+        Shell.Current.Navigating += Navigating;
+        try { await job(); }
+        finally { Shell.Current.Navigating -= Navigating; }
+        return string.Join(" ", targets);
+    }
+
     /// <summary>The demo user logged in on the login page, on the main page.</summary>
     internal static async Task<(ErfassungPage Page, ViewModelErfassungPage Main)> MainPage()
     {

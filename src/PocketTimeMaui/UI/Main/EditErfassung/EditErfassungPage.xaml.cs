@@ -42,6 +42,7 @@ public partial class EditErfassungPage : ContentPage
     protected override void OnAppearing()
     {
         _viewModel.AskToSaveOnNextExit = true;
+        _viewModel.ViewIsActive = _viewModel.SelectedItem.ViewIsLoaded; // again when back from the object selection or the photos
     }
 
     protected override async void OnDisappearing()
