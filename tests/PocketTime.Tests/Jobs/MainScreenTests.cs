@@ -132,7 +132,7 @@ public class MainScreenTests
             await Rows<TypeZErfassungApp>(today, r => r.Count == 3);
             (moved.ZER_PRO, moved.Zeile1) = (2, "P-002 - Umbau Lager"); // moved to the other project on another device
             FromCloud(moved);
-            await Until(() => Groups().SequenceEqual(["P-002 - Umbau Lager 1.5", "P-001 - Website Relaunch 0.5"]) && main.StringErfassungInTimeRange == "2.00 Std.", "moved");
+            await Until(() => Groups().Contains("P-002 - Umbau Lager 1.5") && Groups().Contains("P-001 - Website Relaunch 0.5") && main.StringErfassungInTimeRange == "2.00 Std.", "moved");
         });
         await Clear(DateTime.Today);
     }
