@@ -127,7 +127,7 @@ public class EditorTests
             await main.DateNavigationCommand.ExecuteAsync("-1");
             await main.PresenceCommand.ExecuteAsync(null); // on a past day: a new presence of an hour in the editor
             var (editorPage, editor) = await PresenceEditor();
-            Assert.Equal((DateOnly.FromDateTime(Yesterday), editor.SelectedItem.TimeStart + TimeSpan.FromHours(1)), (editor.SelectedItem.EntityDate, editor.SelectedItem.TimeEnd));
+            Assert.Equal((DateOnly.FromDateTime(Yesterday), TimeOnly.FromTimeSpan(editor.SelectedItem.TimeStart!.Value).AddHours(1).ToTimeSpan()), (editor.SelectedItem.EntityDate, editor.SelectedItem.TimeEnd)); // past midnight: the time of the next day
             editor.SelectedItem.TimeStart = TimeSpan.FromHours(8);
             editor.SelectedItem.TimeEnd = TimeSpan.FromHours(10);
             Assert.Equal(2.0, editor.SelectedItem.Duration);

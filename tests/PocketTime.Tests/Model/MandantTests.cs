@@ -50,10 +50,11 @@ public class MandantTests
         var mandant = await Company.SelectWithDemoUser(4103);
         var repo = TestApp.Get<IRepositoryFactory>().CreateUnfilteredRepository(4103);
 
-        var open = await mandant.SaveData(TypeZErfassungApp.InitializeNew(DateTime.Now.AddHours(-2), 1));
+        var noon = DateTime.Today.AddHours(12); // at whatever hour: an entry of today, no more than 12 hours old, so it is ended on its own day
+        var open = await mandant.SaveData(TypeZErfassungApp.InitializeNew(noon, 1));
         Assert.Equal(SyncStatus.New, (await repo.SelectSingle<TypeZErfassungApp>(open.Guid)).SyncStatus);
 
-        var ended = await mandant.EndLastOpenEntity<TypeZErfassungApp>(DateTime.Now, 1);
+        var ended = await mandant.EndLastOpenEntity<TypeZErfassungApp>(noon.AddHours(2), 1);
         Assert.Equal(open.Guid, ended!.Guid);
         var stored = await repo.SelectSingle<TypeZErfassungApp>(open.Guid);
         Assert.NotNull(stored.ZER_Bis);
@@ -62,7 +63,7 @@ public class MandantTests
         await mandant.DeleteData(stored); // never uploaded: gone at once
         Assert.Null(await repo.SelectSingle<TypeZErfassungApp>(open.Guid));
 
-        var presence = new TypeZPraesenzzeitApp { Guid = Guid.NewGuid(), ZPZ_LPE_ID = 1, ZPZ_Datum = DateTime.Today, ZPZ_Von = DateTime.Now.AddHours(-1), SyncStatus = SyncStatus.Synced };
+        var presence = new TypeZPraesenzzeitApp { Guid = Guid.NewGuid(), ZPZ_LPE_ID = 1, ZPZ_Datum = DateTime.Today, ZPZ_Von = noon, SyncStatus = SyncStatus.Synced };
         await mandant.SaveData(presence);
         Assert.Equal(SyncStatus.Edit, (await repo.SelectSingle<TypeZPraesenzzeitApp>(presence.Guid)).SyncStatus);
         await mandant.DeleteData(presence); // synced: kept, marked deleted for upload
