@@ -16,12 +16,12 @@ public class BarcodeFromKeyboardInput
     private readonly char? _finalChar;
     private readonly Action<string>? _onBarcodeComplete;
 
-    public BarcodeFromKeyboardInput(TimeSpan _interval, int _minLength, char? _finalChar = null, Action<String>? _onBarcodeComplete = null)
+    public BarcodeFromKeyboardInput(TimeSpan interval, int minLength, char? finalChar = null, Action<String>? onBarcodeComplete = null)
     {
-        this._interval = _interval;
-        this._minLength = _minLength;
-        this._finalChar = _finalChar;
-        this._onBarcodeComplete = _onBarcodeComplete;
+        _interval = interval;
+        _minLength = minLength;
+        _finalChar = finalChar;
+        _onBarcodeComplete = onBarcodeComplete;
         _barcodeSB = new StringBuilder();
         _lastCharacterInput = DateTime.MinValue;
     }
