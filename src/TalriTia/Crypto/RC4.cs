@@ -13,12 +13,12 @@ public static class RC4
         int key = keys == null ? 37343 : keys[2];
         var rawData = Encoding.UTF8.GetBytes(data);
         var buffer = new byte[rawData.Length];
-        var num = key;
+        var state = key;
         for (var index = 0; index < rawData.Length; ++index)
         {
-            byte cipher = (byte) (num >> 8);
-            buffer[index] = (byte) ((int) rawData[index] ^ (int) cipher);
-            num = ((int) buffer[index] + num) * c1 + c2;
+            byte cipher = (byte) (state >> 8);
+            buffer[index] = (byte) (rawData[index] ^ cipher);
+            state = (buffer[index] + state) * c1 + c2;
         }
 
         var stringBuilder = new StringBuilder();
@@ -35,13 +35,13 @@ public static class RC4
         int c2 = keys == null ? 12586 : keys[1];
         int key = keys == null ? 37343 : keys[2];
         var buffer = ParseHex(data);
-        var num = key;
+        var state = key;
         for (var index = 0; index < buffer.Length; ++index)
         {
-            var num1 = buffer[index];
-            byte cipher = (byte) (num >> 8);
-            buffer[index] = (byte) ((int) buffer[index] ^ (int) cipher);
-            num = ((int) num1 + num) * c1 + c2;
+            var encrypted = buffer[index];
+            byte cipher = (byte) (state >> 8);
+            buffer[index] = (byte) (buffer[index] ^ cipher);
+            state = (encrypted + state) * c1 + c2;
         }
 
         return Encoding.UTF8.GetString(buffer);
@@ -51,16 +51,16 @@ public static class RC4
     {
         var startIndex = !hex.StartsWith("0x") ? 0 : 2;
         if (hex.Length % 2 != 0)
-            throw new ArgumentException("Invalid length: " + (object) hex.Length);
-        var numArray = new byte[(hex.Length - startIndex) / 2];
-        for (var index = 0; index < numArray.Length; ++index)
+            throw new ArgumentException("Invalid length: " + hex.Length);
+        var bytes = new byte[(hex.Length - startIndex) / 2];
+        for (var index = 0; index < bytes.Length; ++index)
         {
-            numArray[index] = (byte) ((int) ParseNybble(hex[startIndex]) << 4 |
-                                      (uint) ParseNybble(hex[startIndex + 1]));
+            bytes[index] = (byte) (ParseNybble(hex[startIndex]) << 4 |
+                                   ParseNybble(hex[startIndex + 1]));
             startIndex += 2;
         }
 
-        return numArray;
+        return bytes;
     }
 
     private static int ParseNybble(char c)
@@ -77,23 +77,23 @@ public static class RC4
             case '7':
             case '8':
             case '9':
-                return (int) c - 48;
+                return c - 48;
             case 'A':
             case 'B':
             case 'C':
             case 'D':
             case 'E':
             case 'F':
-                return (int) c - 65 + 10;
+                return c - 65 + 10;
             case 'a':
             case 'b':
             case 'c':
             case 'd':
             case 'e':
             case 'f':
-                return (int) c - 97 + 10;
+                return c - 97 + 10;
             default:
-                throw new ArgumentException("Invalid hex digit: " + (object) c);
+                throw new ArgumentException("Invalid hex digit: " + c);
         }
     }
 
