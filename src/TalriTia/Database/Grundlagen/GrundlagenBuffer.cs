@@ -57,7 +57,7 @@ public class GrundlagenBuffer : IGrundlagen, IAsyncGrundlagen
             throw new NotImplementedException("Cannot read without buffer if not db backend is configured");
         }
 
-        return await ((IAsyncGrundlagen)_grundlagen).ReadAsync<T>(key);
+        return await _grundlagen.ReadAsync<T>(key);
     }
     
     /// <summary>
@@ -118,7 +118,7 @@ public class GrundlagenBuffer : IGrundlagen, IAsyncGrundlagen
         {
             if (_grundlagen != null)
             {
-                T val = await ((IAsyncGrundlagen)_grundlagen).ReadAsync<T>(keyName);
+                T val = await _grundlagen.ReadAsync<T>(keyName);
                 WriteBuffer(keyName, val);
                 return val;
             }
@@ -178,7 +178,7 @@ public class GrundlagenBuffer : IGrundlagen, IAsyncGrundlagen
         
         if (_grundlagen is not null)
         {
-            await ((IAsyncGrundlagen)_grundlagen).WriteAsync(keyName, value);
+            await _grundlagen.WriteAsync(keyName, value);
         }
     }
 
