@@ -29,7 +29,7 @@ namespace TalriTia.Database.Grundlagen
                 await Task.Delay(1);
             }
             
-            var connection = new SQLiteAsyncConnection(_dbPath, SQLiteOpenFlags.SharedCache | SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create);
+            var connection = new SQLiteAsyncConnection(_dbPath, SqLiteConstants.Flags);
             var grundlagenType = IGrundlagen.GetGrundlagenType(typeof(T));
             var results = await connection.QueryScalarsAsync<T>(
                 $"SELECT {grundlagenType} FROM  {_tableName} WHERE KeyValue=?;",
@@ -93,7 +93,7 @@ namespace TalriTia.Database.Grundlagen
             {
                 await Task.Delay(1);
             }
-            var connection = new SQLiteAsyncConnection(_dbPath, SQLiteOpenFlags.SharedCache | SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create);
+            var connection = new SQLiteAsyncConnection(_dbPath, SqLiteConstants.Flags);
             var exists = await connection.ExecuteScalarAsync<int>("select count(1) from "+_tableName+" where KeyValue=?", Key.ToString());
 
             Log.Debug($"exists (val: {Value} key: {Key}): {exists}");
@@ -123,7 +123,7 @@ namespace TalriTia.Database.Grundlagen
         {
             try
             {
-                var connection = new SQLiteAsyncConnection(_dbPath, SQLiteOpenFlags.SharedCache | SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create);
+                var connection = new SQLiteAsyncConnection(_dbPath, SqLiteConstants.Flags);
                 Directory.CreateDirectory(Path.GetDirectoryName(_dbPath) ?? "");
                 
                 if (!await SqLite.TableExists(connection, _tableName))
