@@ -56,8 +56,7 @@ public class SettingItem<Titem, Tstorage>
     }
 
     public async Task Initialize(Titem defaultValue) {
-        Titem? loadedValue = await _grundlagen.ReadAsync<Titem>(GrundlagenKey, defaultValue, true);
-        _value = loadedValue!;
+        _value = await _grundlagen.ReadAsync<Titem>(GrundlagenKey, defaultValue, true);
     }
 
     public SettingDropdown<Titem> Item {

@@ -67,8 +67,7 @@ public class SettingsManager<Tstorage> where Tstorage : IAsyncGrundlagen
 
             if (item != null)
             {
-                var itemLocal = (SettingItem<bool, Tstorage>) item;
-                return (T?) System.Convert.ChangeType(itemLocal.Value, typeof(T));
+                return (T?) System.Convert.ChangeType(item.Value, typeof(T));
             }
         }
         if (typeof(T) == typeof(int))
@@ -77,8 +76,7 @@ public class SettingsManager<Tstorage> where Tstorage : IAsyncGrundlagen
 
             if (item != null)
             {
-                var itemLocal = (SettingItem<int, Tstorage>) item;
-                return (T?) System.Convert.ChangeType(itemLocal.Value, typeof(T));
+                return (T?) System.Convert.ChangeType(item.Value, typeof(T));
             }
         }
         if (typeof(T) == typeof(string))
@@ -87,8 +85,7 @@ public class SettingsManager<Tstorage> where Tstorage : IAsyncGrundlagen
 
             if (item != null)
             {
-                var itemLocal = (SettingItem<string, Tstorage>) item;
-                return (T?) System.Convert.ChangeType(itemLocal.Value, typeof(T));
+                return (T?) System.Convert.ChangeType(item.Value, typeof(T));
             }
         }
 
