@@ -4,7 +4,6 @@ using Image = System.Drawing.Image;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
-using TalriTia.FileAndFolders;
 
 namespace TalriTia.FileAndFolders
 {

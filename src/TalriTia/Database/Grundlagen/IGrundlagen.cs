@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TalriTia.Database.Grundlagen;
 #pragma warning disable CS1998
 
 namespace TalriTia.Database.Grundlagen

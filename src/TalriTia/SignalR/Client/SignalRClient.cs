@@ -1,4 +1,3 @@
-using TalriTia.SignalR.Client;
 using System;
 using System.Net.Http;
 using System.Threading;
