@@ -1,4 +1,5 @@
 using CloudService.Model.Database.Datatypes;
+using CloudService.RestApi;
 using TalriTia.Crypto;
 using TalriTia.RestApiGeneric;
 using TalriTia.SignalR.Client;
@@ -96,10 +97,10 @@ public class TimeRestClient : ITimeRemoteClient
         int remainingData = 0;
         if (responseHeaders != null)
         {
-            var remHeader = responseHeaders.FirstOrDefault(x => string.Equals(x.Name, "X-remainingData", StringComparison.OrdinalIgnoreCase));
+            var remHeader = responseHeaders.FirstOrDefault(x => string.Equals(x.Name, ResponseHeaderNames.NumberOfEntitesLeft, StringComparison.OrdinalIgnoreCase));
             if (remHeader is not null)
             {
-                if (int.TryParse((string?)remHeader.Value ?? "0", out int rem))
+                if (int.TryParse(remHeader.Value ?? "0", out int rem))
                 {
                     remainingData = rem;
                 }
