@@ -64,9 +64,7 @@ public class DbRepository : IRepository
     public AsyncTableQuery<Ttable> Query<Ttable>(bool includeDeleted = false)
         where Ttable : IAppTypeBase, new()
     {
-        var query = _connection.Table<Ttable>();
-
-        return query;
+        return _connection.Table<Ttable>();
     }
     
 

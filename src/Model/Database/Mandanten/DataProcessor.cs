@@ -36,8 +36,8 @@ public class DataProcessor : IDataProcessor
             bool getNewestOnly = false,
             int batchSize = 100)
     {
-        var itmesToProcess = await remoteClient.GetDataEntries(mandantId, lastDatId, batchSize, dataTypeToGet, excludeDeleted, getNewestOnly);
-        var data = itmesToProcess.Item1;
+        var itemsToProcess = await remoteClient.GetDataEntries(mandantId, lastDatId, batchSize, dataTypeToGet, excludeDeleted, getNewestOnly);
+        var data = itemsToProcess.Item1;
 
         if (!data.Any())
         {
@@ -69,7 +69,7 @@ public class DataProcessor : IDataProcessor
 
         // Send message that we have done a refresh because this could be a background sync
         // This ensures that e.g. the zeiterfassung window is refreshed
-        WeakReferenceMessenger.Default.Send(new AppStatusUpdateMessage(itmesToProcess.Item2));
+        WeakReferenceMessenger.Default.Send(new AppStatusUpdateMessage(itemsToProcess.Item2));
 
         return (moreDataToProcess, lastId, notifyForEveryEntity, changedTypes, false);
     }
@@ -180,8 +180,7 @@ public class DataProcessor : IDataProcessor
             {
                 e.SyncStatus = PocketTime.Model.Database.DatatypesApp.SyncStatus.Synced;
                 e.SmartSyncStatus = PocketTime.Model.Database.DatatypesApp.SmartSyncStatus.Ok;
-                var converted = (Ttable)Convert.ChangeType(e, typeof(Ttable));
-                await _repository.InsertOrReplace(converted, notifyOnChangedEntity);
+                await _repository.InsertOrReplace(entity, notifyOnChangedEntity);
             }
             else
             {

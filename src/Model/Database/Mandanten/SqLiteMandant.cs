@@ -595,8 +595,7 @@ public class SqLiteMandant : SqLiteBase, IMandant,
 
     private async Task UpdateDatabaseIfNeeded()
     {
-        var dbVersion = await GrundlagenMandant.ReadAsync(KeyNameMandant.DbVersion, DbVersionApp);
-        int currentVersion = dbVersion;
+        int currentVersion = await GrundlagenMandant.ReadAsync(KeyNameMandant.DbVersion, DbVersionApp);
         while (currentVersion < DbVersionApp)
         {
             Log.logger.Info($"update Mandant {MandantId} Db from Version {currentVersion} to {DbVersionApp}");
