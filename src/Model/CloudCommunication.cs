@@ -110,19 +110,19 @@ public class CloudCommunication
             Log.Debug(e);
         }
 
-        if (task is CloudCommunicationPostEntity<TypeZErfassungApp> { Entity: var entity1 })
+        if (task is CloudCommunicationPostEntity<TypeZErfassungApp> { Entity: var erfassung })
         {
-            _smartSyncStatus.AddWatch(entity1);
+            _smartSyncStatus.AddWatch(erfassung);
         }
-        else if (task is CloudCommunicationPostEntity<TypeZPraesenzzeitApp> { Entity: var entity2 })
+        else if (task is CloudCommunicationPostEntity<TypeZPraesenzzeitApp> { Entity: var praesenzzeit })
         {
-            _smartSyncStatus.AddWatch(entity2);
+            _smartSyncStatus.AddWatch(praesenzzeit);
         }
-        else if (task is CloudCommunicationPostEntity<Dateien> { Entity: var dateien3 })
+        else if (task is CloudCommunicationPostEntity<Dateien> { Entity: var datei })
         {
-            _smartSyncStatus.AddWatch(dateien3);
+            _smartSyncStatus.AddWatch(datei);
 
-            _filesPending.Add(dateien3.DAT_FileName);
+            _filesPending.Add(datei.DAT_FileName);
             WeakReferenceMessenger.Default.Send(new AppStatusUpdateMessage(_filesPending.Count));
         }
 
@@ -234,25 +234,25 @@ public class CloudCommunication
         {
             await GetData(taskGetData.TypeToGet, taskGetData.CancellationTokenSource);
         }
-        else if (task is CloudCommunicationDeleteEntity<TypeZErfassungApp> eraseEntity1)
+        else if (task is CloudCommunicationDeleteEntity<TypeZErfassungApp> deleteErfassung)
         {
-            await PostEntity(eraseEntity1.Entity, true);
+            await PostEntity(deleteErfassung.Entity, true);
         }
-        else if (task is CloudCommunicationDeleteEntity<TypeZPraesenzzeitApp> eraseEntity2)
+        else if (task is CloudCommunicationDeleteEntity<TypeZPraesenzzeitApp> deletePraesenzzeit)
         {
-            await PostEntity(eraseEntity2.Entity, true);
+            await PostEntity(deletePraesenzzeit.Entity, true);
         }
-        else if (task is CloudCommunicationPostEntity<TypeZErfassungApp> postEntity1)
+        else if (task is CloudCommunicationPostEntity<TypeZErfassungApp> postErfassung)
         {
-            await PostEntity(postEntity1.Entity);
+            await PostEntity(postErfassung.Entity);
         }
-        else if (task is CloudCommunicationPostEntity<TypeZPraesenzzeitApp> postEntity2)
+        else if (task is CloudCommunicationPostEntity<TypeZPraesenzzeitApp> postPraesenzzeit)
         {
-            await PostEntity(postEntity2.Entity);
+            await PostEntity(postPraesenzzeit.Entity);
         }
-        else if (task is CloudCommunicationPostEntity<Dateien> postEntity3)
+        else if (task is CloudCommunicationPostEntity<Dateien> postDatei)
         {
-            await PostFile(postEntity3.Entity);
+            await PostFile(postDatei.Entity);
         }
         else
         {

@@ -101,14 +101,14 @@ public class TypeZErfassungApp : TypeZErfassung, IEditableType, IDateTypeWithSta
 	{
 		TypeZErfassungApp? item = obj as TypeZErfassungApp;
 		if (item == null) return false;
-		bool vat = ZER_Datum == item.ZER_Datum;
+		bool sameDate = ZER_Datum == item.ZER_Datum;
 		if (ZER_Datum < new DateTime(1980, 1, 1) && item.ZER_Datum < new DateTime(1980, 1, 1))
 		{
 			//dateFromTo TimeOnly.MinValue ergibt ungenaues Ergebnis
 			//Fix default Date
-			vat = true;
+			sameDate = true;
 		}
-		return (vat
+		return (sameDate
 			&& ZER_LPE == item.ZER_LPE
 			&& ZER_PRO == item.ZER_PRO
 			&& (ZER_ZKA ?? "") == (item.ZER_ZKA ?? "")

@@ -31,14 +31,14 @@ public class TypeZPraesenzzeitApp : TypeZPraesenzzeit, IEditableType, IDateTypeW
 	{
 		TypeZPraesenzzeitApp? item = obj as TypeZPraesenzzeitApp;
 		if (item == null) return false;
-		bool vat = ZPZ_Datum == item.ZPZ_Datum;
+		bool sameDate = ZPZ_Datum == item.ZPZ_Datum;
 		if (ZPZ_Datum < new DateTime(1980, 1, 1) && item.ZPZ_Datum < new DateTime(1980, 1, 1))
 		{
 			//dateFromTo TimeOnly.MinValue ergibt ungenaues Ergebnis
 			//Fix default Date
-			vat = true;
+			sameDate = true;
 		}
-		return (vat
+		return (sameDate
 			&& ZPZ_LPE_ID == item.ZPZ_LPE_ID
 			&& DateTimeHelper.IsTimeEqualIgnoreSeconds(ZPZ_Von, item.ZPZ_Von)
 			&& DateTimeHelper.IsTimeEqualIgnoreSeconds(ZPZ_Bis, item.ZPZ_Bis)
