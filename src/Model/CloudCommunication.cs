@@ -264,7 +264,7 @@ public class CloudCommunication
 
     private async Task PostFile(Dateien entity)
     {
-        if (MandantId == 16)
+        if (MandantId == SqLiteMandant.MandantIdDemoAccount)
         {
             entity.SyncStatus = SyncStatus.Synced;
             await _repositoryFactory.CreateRepository(MandantId).Update(entity, true);

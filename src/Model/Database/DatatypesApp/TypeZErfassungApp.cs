@@ -167,7 +167,7 @@ public class TypeZErfassungApp : TypeZErfassung, IEditableType, IDateTypeWithSta
 		ZER_Text = "";
 		ZER_MAT_ID = 0;
 		ZER_Type = ErfassungKostenartType.NotSet;
-		Verrechnen = "V";
+		Verrechnen = FakturaTypesDto.Verrechnen;
 		ZER_Von = von;
 		ZER_Bis = null;
 		ZER_Std100 = 0;
