@@ -101,14 +101,14 @@ public class TypeZErfassungApp : TypeZErfassung, IEditableType, IDateTypeWithSta
 	{
 		TypeZErfassungApp? item = obj as TypeZErfassungApp;
 		if (item == null) return false;
-		bool vat = ZER_Datum == item.ZER_Datum;
+		bool sameDate = ZER_Datum == item.ZER_Datum;
 		if (ZER_Datum < new DateTime(1980, 1, 1) && item.ZER_Datum < new DateTime(1980, 1, 1))
 		{
 			//dateFromTo TimeOnly.MinValue ergibt ungenaues Ergebnis
 			//Fix default Date
-			vat = true;
+			sameDate = true;
 		}
-		return (vat
+		return (sameDate
 			&& ZER_LPE == item.ZER_LPE
 			&& ZER_PRO == item.ZER_PRO
 			&& (ZER_ZKA ?? "") == (item.ZER_ZKA ?? "")
@@ -167,7 +167,7 @@ public class TypeZErfassungApp : TypeZErfassung, IEditableType, IDateTypeWithSta
 		ZER_Text = "";
 		ZER_MAT_ID = 0;
 		ZER_Type = ErfassungKostenartType.NotSet;
-		Verrechnen = "V";
+		Verrechnen = FakturaTypesDto.Verrechnen;
 		ZER_Von = von;
 		ZER_Bis = null;
 		ZER_Std100 = 0;
