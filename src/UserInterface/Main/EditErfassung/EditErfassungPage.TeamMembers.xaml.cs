@@ -23,14 +23,14 @@ public partial class EditErfassungPage : ContentPage
 
         try
         {
-            PopupTeamErfassung rrrPopup = new(_viewModel.TeamMembers.ToList()) { Size = new(Width * 0.8, Height * 0.8) };
-            rrrPopup.Color = ThemeHelper.IsDarkModeEnabled ? TimeColors.BackgroundSecondaryDarkTheme : Colors.WhiteSmoke;
-            var rrrResult = await this.ShowPopupAsync(rrrPopup);
-            if (rrrResult is bool and true)
+            PopupTeamErfassung popup = new(_viewModel.TeamMembers.ToList()) { Size = new(Width * 0.8, Height * 0.8) };
+            popup.Color = ThemeHelper.IsDarkModeEnabled ? TimeColors.BackgroundSecondaryDarkTheme : Colors.WhiteSmoke;
+            var result = await this.ShowPopupAsync(popup);
+            if (result is bool and true)
             {
-                await _viewModel.TeamMembersChanged(rrrPopup.TeamMembersErfassung?.Where(x => x.UserSelected).Select(x => x.DbItem) ?? new List<TypeUserApp>());
+                await _viewModel.TeamMembersChanged(popup.TeamMembersErfassung?.Where(x => x.UserSelected).Select(x => x.DbItem) ?? new List<TypeUserApp>());
             }
-            rrrPopup = default!;
+            popup = default!;
         }
         catch (Exception exc)
         {

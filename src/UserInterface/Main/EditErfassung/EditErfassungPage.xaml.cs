@@ -163,12 +163,12 @@ public partial class EditErfassungPage : ContentPage
         {
             return;
         }
-        var sels = await _viewModel.BuildAllowedTeamsSelections(_permissions);
-        if (!sels.Any())
+        var teamSelections = await _viewModel.BuildAllowedTeamsSelections(_permissions);
+        if (!teamSelections.Any())
         {
             return;
         }
-        var popup = new PopupTeamSelection(sels, _viewModel)
+        var popup = new PopupTeamSelection(teamSelections, _viewModel)
         {
             Size = new Microsoft.Maui.Graphics.Size(Width * 0.9, Height * 0.8),
             Color = ThemeHelper.IsDarkModeEnabled ? TimeColors.BackgroundSecondaryDarkTheme : Colors.WhiteSmoke

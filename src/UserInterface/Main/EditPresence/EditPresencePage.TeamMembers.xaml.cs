@@ -13,27 +13,27 @@ namespace PocketTime.UserInterface
         {
             try
             {
-                PopupTeamErfassung navigationPopup = new PopupTeamErfassung([.. _viewModel.TeamMembers])
+                PopupTeamErfassung popup = new PopupTeamErfassung([.. _viewModel.TeamMembers])
                 {
                     Size = new Size(this.Width * 0.8, this.Height * 0.8),
                     Color = ThemeHelper.IsDarkModeEnabled ? PocketTime.Resources.TimeColors.BackgroundSecondaryDarkTheme : Colors.WhiteSmoke
                 };
 
                 // recieve the result
-                var obj = await this.ShowPopupAsync(navigationPopup);
+                var result = await this.ShowPopupAsync(popup);
 
-                if (obj is bool rueckgabeAuswahlAktion && rueckgabeAuswahlAktion == true)
+                if (result is bool rueckgabeAuswahlAktion && rueckgabeAuswahlAktion == true)
                 {
-                    var tmp = navigationPopup.TeamMembersErfassung?
+                    var selectedUsers = popup.TeamMembersErfassung?
                         .Where(x => x.UserSelected == true)
                         .Select(x => x.DbItem);
 
-                    if (tmp == null)
+                    if (selectedUsers == null)
                     {
-                        tmp = [];
+                        selectedUsers = [];
                     }
 
-                    await _viewModel.TeamMembersChanged(tmp);
+                    await _viewModel.TeamMembersChanged(selectedUsers);
                 }
 
             }
