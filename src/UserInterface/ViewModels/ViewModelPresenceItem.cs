@@ -24,14 +24,14 @@ namespace PocketTime.UserInterface
 
         public ViewModelPresenceItem(TypeZPraesenzzeitApp dbItem, ActiveUserPermissions permissions, Action? onChange = null) : base(false, permissions, onChange)
         {
-            var dbItem2 = dbItem.Clone() as TypeZPraesenzzeitApp;
-            var dbItem3 = dbItem.Clone() as TypeZPraesenzzeitApp;
-            if (dbItem2 == null || dbItem3 == null)
+            var presenceClone = dbItem.Clone() as TypeZPraesenzzeitApp;
+            var presenceOriginal = dbItem.Clone() as TypeZPraesenzzeitApp;
+            if (presenceClone == null || presenceOriginal == null)
             {
-                throw new InvalidOperationException($"DbItem {dbItem2} is not of TypeZPraesenzzeitApp");
+                throw new InvalidOperationException($"DbItem {presenceClone} is not of TypeZPraesenzzeitApp");
             }
-            this._dbItem = dbItem2;
-            _dbItemOriginal = dbItem3;
+            this._dbItem = presenceClone;
+            _dbItemOriginal = presenceOriginal;
             this.SetDurationFromVonBis();
             this.UserAllowedToEditTime = permissions?.ZpzStartStop != true;
         }

@@ -110,10 +110,10 @@ namespace PocketTime.UserInterface
                 {
                     foreach (var lpe in teamlist)
                     {
-                        var item2 = newItem.Clone() as TypeZPraesenzzeitApp;
-                        item2.Guid = Guid.NewGuid();
-                        item2.LpeId = lpe;
-                        await _mandant.SaveData(item2);
+                        var teamMemberItem = newItem.Clone() as TypeZPraesenzzeitApp;
+                        teamMemberItem.Guid = Guid.NewGuid();
+                        teamMemberItem.LpeId = lpe;
+                        await _mandant.SaveData(teamMemberItem);
                     }
                 }
             }
