@@ -84,7 +84,7 @@ public partial class ViewModelErfassungList : ObservableObject,
     {
         var itemsExpandable = new List<ErfassungExpandable>();
         var childCount = entitiesGrouped.Select(x => x.Count()).Sum();
-        var groupSmallerEquals20 = entitiesGrouped.Count() <= 2 || childCount < 20;
+        var expandGroups = entitiesGrouped.Count() <= 2 || childCount < 20;
         foreach (var item in entitiesGrouped)
         {
             if (item == null) continue;
@@ -101,7 +101,7 @@ public partial class ViewModelErfassungList : ObservableObject,
             }
             var headerSum = GetTotalHours(entitiesGroupedOrdered);
             itemsExpandable.Add(new ErfassungExpandable(header, headerSum,
-                new ObservableCollection<ITimeEntityViewExpandable>(entitiesGroupedOrdered), groupSmallerEquals20));
+                new ObservableCollection<ITimeEntityViewExpandable>(entitiesGroupedOrdered), expandGroups));
         }
         EntitiesExpandable = new ObservableCollection<ErfassungExpandable>(itemsExpandable);
         OnPropertyChanged(nameof(EntitiesExpandable));
@@ -139,7 +139,7 @@ public partial class ViewModelErfassungList : ObservableObject,
             object[] parameters = queryFilter.statementParameters;
 
             statement += $" AND {nameof(TypeZPraesenzzeitApp.ZPZ_LPE_ID)}=?";
-            parameters = parameters.Append((object)_vmPresence.CurrentlyValidLpeId).ToArray();
+            parameters = parameters.Append(_vmPresence.CurrentlyValidLpeId).ToArray();
             var presence = await repository.Query<TypeZPraesenzzeitApp>("SELECT sum(" + nameof(TypeZPraesenzzeitApp.ZPZ_Std100) +
                                                                         $") as {nameof(TypeZPraesenzzeitApp.ZPZ_Std100)} FROM PT2_Praesenz WHERE " + statement, parameters);
             TotalPresenceInTimeRange = TimeSpan.FromHours(presence.FirstOrDefault()?.ZPZ_Std100 ?? 0);
