@@ -33,7 +33,7 @@ public class ViewModelErfassungItem : ViewModelTimeItem, ITimeEntityViewExpandab
 
     public override bool DidAnythingChange()
     {
-      return !_dbItem.Equals((object)_dbItemOriginal);
+      return !_dbItem.Equals(_dbItemOriginal);
     }
 
     public override double Duration
