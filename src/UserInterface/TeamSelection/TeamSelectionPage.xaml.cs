@@ -27,7 +27,7 @@ public partial class TeamSelectionPage : ContentPage
         }
     }
 
-    private async void TeamErfassungItemLicked(object sender, EventArgs e)
+    private async void TeamErfassungItemClicked(object sender, EventArgs e)
     {
         if (sender is Button button && button.CommandParameter is string userName)
         {
